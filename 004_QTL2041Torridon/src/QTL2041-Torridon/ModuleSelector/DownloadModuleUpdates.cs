@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Net;
+
+namespace Renmeza.Torridon.ModuleSelector
+{
+    class DownloadModuleUpdates
+    {
+        /// <summary>
+        /// Downloads an update file frmo the given ModuleUpdateInfo to the given path
+        /// </summary>
+        /// <param name="Update"></param>
+        /// <param name="Path"></param>
+        internal static void DownloadUpdate(ModuleUpdateInfo Update, string Path)
+        {
+            // get the path to the file
+            string Link = Update.PackageLink;
+            string FileName;
+
+            int LastIndex = Link.LastIndexOf('/');
+
+            if (LastIndex != 0)
+            {
+                //can ge the file path from the link
+                FileName = Link.Substring(LastIndex + 1);
+                FileName = FileName.Replace("%20", " ");
+            }
+            else
+            {
+                //generate a default file name from the parent package name
+                //should never occur but safety in case of future issues
+                FileName = "Galterel Update Pack.zip";
+            }
+
+            //download the actual file
+            WebClient Client = new WebClient();
+            Client.DownloadFile(Link, Path + "\\" + FileName);
+        }
+    }
+}
