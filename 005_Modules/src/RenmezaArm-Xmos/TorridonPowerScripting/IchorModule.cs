@@ -1226,8 +1226,6 @@ port.mPatternPoints;
                 (this.mDevice.ConnectionType != Device_ConnectionType.None && this.mDevice.CheckComms());
         }
 
-        public delegate void ScriptLineSent_Handler(string Text, CommsLogLine_Type Type);
-
         public AttachedDevice Device
         {
             get
