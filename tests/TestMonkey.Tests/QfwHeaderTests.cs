@@ -1,5 +1,5 @@
 using System.IO;
-using Renmeza.Torridon.QfwHeader;
+using Renmeza.Torridon.MiscQfw;
 using Xunit;
 
 namespace TestMonkey.Tests

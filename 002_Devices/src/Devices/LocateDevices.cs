@@ -398,6 +398,7 @@ namespace Renmeza.Torridon.Devices
                     AddressesToScan.Add(IpAddress.Trim(), new IpAddressInfo());
                 }
 
+                mCheckFoundDevicesTimer.Enabled = true;
                 StartEthernetScan(AddressesToScan);
 
                 return mCurrentScanId;
@@ -3549,10 +3550,10 @@ namespace Renmeza.Torridon.Devices
                 {
                     if (!IsUdpRecieveRunning())
                     {
-                        Device = LocateUdpDevice(Address);	//Handles and decodes UDP responses
-                        if (Device != null)
+                        AttachedDevice UdpDevice = LocateUdpDevice(Address);	//Handles and decodes UDP responses
+                        if (UdpDevice != null)
                         {
-                            return Device;
+                            return UdpDevice;
                         }
                         else
                         {

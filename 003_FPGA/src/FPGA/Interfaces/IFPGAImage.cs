@@ -1,6 +1,6 @@
 namespace Renmeza.Torridon.QfwInterfaces
 {
-    public enum FPGAType { None, JTAG, Fixture }
+    public enum FPGAType { None, JTAG, Fixture, FixtureFpga, ModuleFpga }
 
     /// <summary>
     /// Declares an interface responsible for parsing the contents of an FPGA content file.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 
-namespace Renmeza.Torridon.QfwHeader
+namespace Renmeza.Torridon.MiscQfw
 {
     /// <summary>
     /// Represents a single option in a named-option string: i.e. "Foo=Bar"

@@ -1,0 +1,63 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using Renmeza.Torridon.Devices;
+using Renmeza.Torridon.Terminal;
+using SimulatedModule;
+using Xunit;
+
+namespace TestMonkey.Tests
+{
+    /// <summary>Tests that run simulated modules on UDP 30303 run one at a time</summary>
+    [CollectionDefinition("Simulated modules", DisableParallelization = true)]
+    public class SimulatedModulesCollection
+    {
+    }
+
+    /// <summary>
+    ///     Starts a simulated module on 127.0.0.1 (free TCP and telnet ports) and finds it the way the program does:
+    ///     UDP broadcast off, a search at 127.0.0.1
+    /// </summary>
+    public sealed class SimulatedModuleRun : IDisposable
+    {
+        public readonly Simulator Sim;
+        public readonly LocateDevices Locator;
+
+        public SimulatedModuleRun(string Type, Action<Simulator> Setup = null, string Modules = "power")
+        {
+            Sim = new Simulator(Program.CreateDevice(Type, null, Modules)) { TcpPort = 0, TelnetPort = 0 };
+            Setup?.Invoke(Sim);
+            Sim.Start();
+            Locator = new LocateDevices(new LocateParameters())
+            {
+                UdpBroadcastEnabled = false,
+                LanTimeout = 1000,
+                ConnectionPreferenceOrder = new[] { EnumeratedDeviceTarget.CommsType.Rest, EnumeratedDeviceTarget.CommsType.Tcp, EnumeratedDeviceTarget.CommsType.Telnet, EnumeratedDeviceTarget.CommsType.ArrayController }
+            };
+        }
+
+        /// <summary>Searches 127.0.0.1 and waits for the module to be listed</summary>
+        public AttachedDevice Find()
+        {
+            Locator.SearchForDeviceAtIpAddress(new[] { "127.0.0.1" });
+            return WaitFor(() => Locator.AttachedDevices.FirstOrDefault(D => D.IdentityInfo.SerialNumber == Sim.Device.SerialNumber));
+        }
+
+        public static T WaitFor<T>(Func<T> Found, int Milliseconds = 10000) where T : class
+        {
+            Stopwatch Clock = Stopwatch.StartNew();
+            T Result;
+            while ((Result = Found()) == null && Clock.ElapsedMilliseconds < Milliseconds)
+                Thread.Sleep(50);
+            return Result;
+        }
+
+        public void Dispose()
+        {
+            Locator.StopScans(true);
+            Locator.Close();
+            Sim.Stop();
+        }
+    }
+}
