@@ -85,6 +85,12 @@ namespace Renmeza.Torridon.Terminal
             }
         }
 
+        /// <summary>Drops what is left in the queue</summary>
+        public void Close()
+        {
+            lock (mData) mData.Clear();
+        }
+
         internal void Add(byte[] Buffer, int Count)
         {
             lock (mData)

@@ -1742,6 +1742,6 @@ namespace Renmeza.Torridon.StandardModules
         }
 
         //Event Handlers
-        public delegate void ScriptLineSent_Handler(String Text, Renmeza.Torridon.CommsLogLine_Type Type);
+        public delegate void ScriptLineSent_Handler(String Text, CommsLogLine_Type Type);
     }
 }

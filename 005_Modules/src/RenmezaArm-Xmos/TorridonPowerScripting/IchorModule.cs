@@ -18,6 +18,14 @@ namespace Renmeza.Torridon.StandardModules
         Invalid
     }
 
+    /// <summary>
+    /// Warning codes a module reports as "WARNING: 0xNN - ..."
+    /// </summary>
+    public enum Error_Warning_Codes
+    {
+        Warning_ALTERED = 0x2D
+    }
+
     public enum ConnectionState
     {
         Connected,
@@ -42,7 +50,8 @@ namespace Renmeza.Torridon.StandardModules
         ALWAYS_OFF,
         ALWAYS_ON,
         IMMEDIATE_CHANGE,
-        TIMED
+        TIMED,
+        UNCONNECTED
     }
 
     public enum Device_GlitchSequence

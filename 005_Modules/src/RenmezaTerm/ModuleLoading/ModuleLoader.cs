@@ -57,6 +57,8 @@ namespace Renmeza.Torridon.StandardModules
                                 temp.mFilePath = file;
                                 mConfigFiles.Add(temp);
                             }
+                            else
+                                mErrors.Add("Bad File Header: " + file);
                         }
                     }
                     catch (Exception e)
@@ -89,6 +91,8 @@ namespace Renmeza.Torridon.StandardModules
                                 temp.mFilePath = file;
                                 mConfigFiles.Add(temp);
                             }
+                            else
+                                mErrors.Add("Bad File Header: " + file);
                         }
                     }
                     catch (Exception e)
@@ -137,6 +141,8 @@ namespace Renmeza.Torridon.StandardModules
                             temp.mFilePath = file;
                             mConfigFiles.Add(temp);
                         }
+                        else
+                            mErrors.Add("Bad File Header: " + file);
                     }
                     mConfigFiles.Sort(ConfigHeaderInfo.CompareByPartNumber);
                 }
@@ -1073,7 +1079,7 @@ namespace Renmeza.Torridon.StandardModules
                         NewModule.mSignalDrive_Present = false;
 
                     //Signal monitor
-                    setValue = tmpGeneral.GetValue("SignalDrive_Monitor");
+                    setValue = tmpGeneral.GetValue("SignalMonitor_Present");
                     if (setValue != null)
                         NewModule.mSignalMonitor_Present = Convert.ToBoolean(setValue);
                     else
@@ -2346,7 +2352,7 @@ namespace Renmeza.Torridon.StandardModules
                             if (!NewSource.mBounceLengthLimits.Add(ParseLimitString(rangeVal)))
                                 throw new Exception("Bounce length limits section could not be added, possible unit clash");
                         }
-                        NewSource.mBounceLength.SetTime(NewSource.BounceLengthLimits.GetClosestValue(0), NewSource.BounceLength.TimeUnit);
+                        NewSource.mBounceLength = new TimeValue(NewSource.BounceLengthLimits.GetClosestValue(0), NewSource.BounceLengthLimits.RangeUnit);
                     }
 
                     //Bounce Period limits
@@ -2363,7 +2369,7 @@ namespace Renmeza.Torridon.StandardModules
                             if (!NewSource.mBouncePeriodLimits.Add(ParseLimitString(rangeVal)))
                                 throw new Exception("Bounce period limits section could not be added, possible unit clash");
                         }
-                        NewSource.mBouncePeriod.SetTime(NewSource.mBouncePeriodLimits.GetClosestValue(0), NewSource.BouncePeriod.TimeUnit);
+                        NewSource.mBouncePeriod = new TimeValue(NewSource.mBouncePeriodLimits.GetClosestValue(0), NewSource.mBouncePeriodLimits.RangeUnit);
                     }
 
                     //Bounce Duty Cycle limits
