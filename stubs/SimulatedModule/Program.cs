@@ -76,7 +76,7 @@ namespace SimulatedModule
                     }
                     return Controller;
                 case "power":
-                    return new SimulatedDevice("QTL9003", "Simulated Power Module", Serial);
+                    return new SimulatedPowerModule(Serial);
                 case "breaker":
                     return new SimulatedDevice("QTL9001", "Simulated Breaker Module", Serial);
                 case "mux":

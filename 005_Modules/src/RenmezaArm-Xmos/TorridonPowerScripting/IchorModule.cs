@@ -1134,7 +1134,7 @@ port.mPatternPoints;
 
             List<string> lines;
 
-            PowerModulePort p12V = Model_GetPort(12);
+            PowerModulePort p12V = Model_GetPort(0);
 
             foreach (PowerModulePort.PowerModulePatternPoint p in p12V.mPatternPoints)
             {
@@ -1144,7 +1144,7 @@ port.mPatternPoints;
                 }
             }
 
-            CommandResponse response = this.ExecuteDeviceCommand("conf: out: lim 12v volt?", out lines);
+            CommandResponse response = this.ExecuteDeviceCommand("conf:out:lim:" + p12V.PortName + ":volt?", out lines);
             if (response.Status == CommandResponse_Status.Success)
             {
                 if (lines != null && lines.Count == 1)
@@ -1153,7 +1153,7 @@ port.mPatternPoints;
                 }
             }
 
-            PowerModulePort p5V = Model_GetPort(5);
+            PowerModulePort p5V = Model_GetPort(1);
 
             foreach (PowerModulePort.PowerModulePatternPoint p in p5V.mPatternPoints)
             {
@@ -1163,7 +1163,7 @@ port.mPatternPoints;
                 }
             }
 
-            response = this.ExecuteDeviceCommand("conf: out: lim 5v volt?", out lines);
+            response = this.ExecuteDeviceCommand("conf:out:lim:" + p5V.PortName + ":volt?", out lines);
 
             if (response.Status == CommandResponse_Status.Success)
             {

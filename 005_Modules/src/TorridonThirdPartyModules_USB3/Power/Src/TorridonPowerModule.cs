@@ -251,6 +251,7 @@ namespace Renmeza.Torridon.StandardModules
                                 {
                                     theport.mPowerTriggerThreshold = -1;
                                 }
+                                NanoValue = -1;
                                 return retCommand;
                             }
 
@@ -324,6 +325,7 @@ namespace Renmeza.Torridon.StandardModules
                         {
                             return internalCommand;
                         }
+                        NanoValue = (Type == ThresholdChannelType.Current) ? theport.mCurrentTriggerThreshold : theport.mPowerTriggerThreshold;
                     }
                 }
             }

@@ -45,7 +45,7 @@ namespace Renmeza.Torridon.StandardModules
 
                     if ((DeviceLines != null) && (DeviceLines.Count == 1) && (DeviceLines[0].IndexOf("FAIL") == -1))
                     {
-                        if (DeviceLines[0].Trim().ToLower() == "enabled")
+                        if (DeviceLines[0].Trim().ToLower() == "on")
                         {
                             this.mPatternRunExternalTriggerEnable = true;
                             Enabled = true;
