@@ -78,7 +78,7 @@ namespace SimulatedModule
                 case "power":
                     return new SimulatedPowerModule(Serial);
                 case "breaker":
-                    return new SimulatedDevice("QTL9001", "Simulated Breaker Module", Serial);
+                    return new SimulatedBreakerModule(Serial);
                 case "mux":
                     return new SimulatedDevice("QTL9002", "Simulated Mux Module", Serial);
             }

@@ -104,6 +104,23 @@ namespace SimulatedModule
         }
 
         protected static string Number(double Value) => Value.ToString(CultureInfo.InvariantCulture);
+
+        protected static Reply OnOff(string Arg, Action<bool> Set)
+        {
+            string Value = (Arg ?? "").ToUpperInvariant();
+            if (Value != "ON" && Value != "OFF") return Reply.Fail(0x20, "Expected ON or OFF");
+            Set(Value == "ON");
+            return Reply.Ok();
+        }
+
+        /// <summary>Takes one of a list of settings, in any case</summary>
+        protected static Reply Choose(string Arg, string[] Values, Action<string> Set)
+        {
+            string Value = Values.FirstOrDefault(V => V.Equals(Arg, StringComparison.OrdinalIgnoreCase));
+            if (Value == null) return Reply.Fail(0x21, "Invalid setting: " + Arg);
+            Set(Value);
+            return Reply.Ok();
+        }
     }
 
     /// <summary>

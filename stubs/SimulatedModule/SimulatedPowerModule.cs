@@ -562,22 +562,6 @@ namespace SimulatedModule
 
         // ---------------- replies ----------------
 
-        private static Reply OnOff(string Arg, Action<bool> Set)
-        {
-            string Value = (Arg ?? "").ToUpperInvariant();
-            if (Value != "ON" && Value != "OFF") return Reply.Fail(0x20, "Expected ON or OFF");
-            Set(Value == "ON");
-            return Reply.Ok();
-        }
-
-        private static Reply Choose(string Arg, string[] Values, Action<string> Set)
-        {
-            string Value = Values.FirstOrDefault(V => V.Equals(Arg, StringComparison.OrdinalIgnoreCase));
-            if (Value == null) return Reply.Fail(0x21, "Invalid setting: " + Arg);
-            Set(Value);
-            return Reply.Ok();
-        }
-
         private static Reply Number(string Arg, int Minimum, int Maximum, Action<int> Set)
         {
             int Value;

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Renmeza.Torridon.Devices;
 using Renmeza.Torridon.StandardModules;
 using SimulatedModule;
 using Xunit;
+using static TestMonkey.Tests.SimulatedModuleRun;
 using Point = Renmeza.Torridon.StandardModules.PowerModulePort.PowerModulePatternPoint;
 
 namespace TestMonkey.Tests
@@ -12,24 +12,14 @@ namespace TestMonkey.Tests
     [Collection("Simulated modules")]
     public class PowerModuleTests
     {
-        /// <summary>The simulated power module, opened and bound through the loader as the program binds it</summary>
-        static TorridonPowerModule Bind(SimulatedModuleRun Run)
-        {
-            AttachedDevice Device = Run.Find();
-            Assert.True(Device.OpenConnection());
-            return (TorridonPowerModule)new ModuleLoader(ModuleLoaderTests.ShippedConfigs).CreateModuleInterface(Device);
-        }
-
         static SimulatedPowerModule State(SimulatedModuleRun Run) => (SimulatedPowerModule)Run.Sim.Device;
-
-        static void Ok(CommandResponse Response) => Assert.True(Response.TotalSuccess, Response.Message);
 
         [Fact]
         public void SyncFromDevice_ReadsTheStateAndSetDefaultStateResetsIt()
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("power"))
             {
-                TorridonPowerModule Module = Bind(Run);
+                TorridonPowerModule Module = Run.Bind<TorridonPowerModule>();
                 SimulatedPowerModule Sim = State(Run);
                 Sim.Rails["12v"].Level = 11000;
                 Sim.Rails["5v"].Pattern.Add(new SimulatedPowerModule.PatternPoint { TimeUs = 2000, Millivolts = 4500, Interpolate = true });
@@ -91,7 +81,7 @@ namespace TestMonkey.Tests
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("power"))
             {
-                TorridonPowerModule Module = Bind(Run);
+                TorridonPowerModule Module = Run.Bind<TorridonPowerModule>();
                 SimulatedPowerModule Sim = State(Run);
 
                 CommandResponse Snapped = Module.SetPortDcLevel("12v", 11004);
@@ -143,7 +133,7 @@ namespace TestMonkey.Tests
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("power"))
             {
-                TorridonPowerModule Module = Bind(Run);
+                TorridonPowerModule Module = Run.Bind<TorridonPowerModule>();
                 SimulatedPowerModule Sim = State(Run);
                 bool On;
 
@@ -177,7 +167,7 @@ namespace TestMonkey.Tests
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("power"))
             {
-                TorridonPowerModule Module = Bind(Run);
+                TorridonPowerModule Module = Run.Bind<TorridonPowerModule>();
                 Ok(Module.RunPowerUpEvent(true));
 
                 List<TorridonPowerModule.OutputMeasurementValue> Values;
@@ -220,7 +210,7 @@ namespace TestMonkey.Tests
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("power"))
             {
-                TorridonPowerModule Module = Bind(Run);
+                TorridonPowerModule Module = Run.Bind<TorridonPowerModule>();
                 SimulatedPowerModule Sim = State(Run);
                 Ok(Module.SyncFromDevice());
 
@@ -293,7 +283,7 @@ namespace TestMonkey.Tests
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("power"))
             {
-                TorridonPowerModule Module = Bind(Run);
+                TorridonPowerModule Module = Run.Bind<TorridonPowerModule>();
                 SimulatedPowerModule Sim = State(Run);
                 Ok(Module.SyncFromDevice());
 
@@ -354,7 +344,7 @@ namespace TestMonkey.Tests
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("power"))
             {
-                TorridonPowerModule Module = Bind(Run);
+                TorridonPowerModule Module = Run.Bind<TorridonPowerModule>();
                 SimulatedPowerModule Sim = State(Run);
                 Ok(Module.SyncFromDevice());
                 var Current = TorridonPowerModule.ThresholdChannelType.Current;

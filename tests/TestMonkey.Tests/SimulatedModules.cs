@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Renmeza.Torridon.Devices;
+using Renmeza.Torridon.StandardModules;
 using Renmeza.Torridon.Terminal;
 using SimulatedModule;
 using Xunit;
@@ -43,6 +44,16 @@ namespace TestMonkey.Tests
             Locator.SearchForDeviceAtIpAddress(new[] { "127.0.0.1" });
             return WaitFor(() => Locator.AttachedDevices.FirstOrDefault(D => D.IdentityInfo.SerialNumber == Sim.Device.SerialNumber));
         }
+
+        /// <summary>Finds the module, opens it and builds its module object with the loader, as the program does</summary>
+        public T Bind<T>() where T : class, ITorridonBaseModule
+        {
+            AttachedDevice Device = Find();
+            Assert.True(Device.OpenConnection());
+            return (T)new ModuleLoader(ModuleLoaderTests.ShippedConfigs).CreateModuleInterface(Device);
+        }
+
+        public static void Ok(CommandResponse Response) => Assert.True(Response.TotalSuccess, Response.Message);
 
         public static T WaitFor<T>(Func<T> Found, int Milliseconds = 10000) where T : class
         {

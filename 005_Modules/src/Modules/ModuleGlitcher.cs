@@ -42,7 +42,7 @@ namespace Renmeza.Torridon.StandardModules {
 
             foreach (String str in mGlitchMultiplierSettings) {
                 TimeValue.StringToTime(str, out TimeValue mult);
-                long multVal = mult.ToLongTime(TimeUnit.SEC);
+                long multVal = mult.ToLongTime(TimeUnit.nS);
                 foreach (ModuleRangeItem item in mGlitchLengthLimits.mRanges) {
                     long tmpcal = multVal * item.mMaxValue;
                     if (tmpcal > tmpmax) tmpmax = tmpcal;
@@ -70,7 +70,7 @@ namespace Renmeza.Torridon.StandardModules {
 
             foreach (String str in mGlitchMultiplierSettings) {
                 TimeValue.StringToTime(str, out TimeValue mult);
-                long multVal = mult.ToLongTime(TimeUnit.SEC);
+                long multVal = mult.ToLongTime(TimeUnit.nS);
                 long wouldBe = (Int32)((double)Time / (double)multVal + 0.5);
                 long closest = mGlitchLengthLimits.GetClosestValue(wouldBe);
                 long closestDiffTemp = Math.Abs((closest * multVal) - Time);

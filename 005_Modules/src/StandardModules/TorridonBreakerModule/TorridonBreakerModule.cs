@@ -3058,7 +3058,7 @@ namespace Renmeza.Torridon.StandardModules
 
                                         for (int LOOP = 0; LOOP < 16; LOOP++)
                                         {
-                                            if ((PART & 1 << ((16 - LOOP) - 1)) > 0)
+                                            if ((PART & 1 << LOOP) > 0)
                                             {
                                                 TheSource.mBouncePattern[CNT * 16 + LOOP] = true;
                                             }
@@ -4420,11 +4420,11 @@ namespace Renmeza.Torridon.StandardModules
                             {
                                 if (Response[0].Contains("ON") == true)
                                 {
-                                    mPowerInjectionSyncEnable = true;
+                                    Enable = mPowerInjectionSyncEnable = true;
                                 }
                                 else if (Response[0].Contains("OFF") == true)
                                 {
-                                    mPowerInjectionSyncEnable = false;
+                                    Enable = mPowerInjectionSyncEnable = false;
                                 }
                                 else
                                 {
@@ -6365,7 +6365,7 @@ namespace Renmeza.Torridon.StandardModules
                 {
                     if (Response != null && Response.Count == 1)
                     {
-                        if (Response[0].IndexOf("0x") == 0)
+                        if (Response[0].Trim().ToLower().IndexOf("ok") == 0)
                         {
                             //Check for an ok response message
                             if (Response[0].Trim().ToLower().IndexOf("ok") != 0)
