@@ -80,7 +80,7 @@ namespace SimulatedModule
                 case "breaker":
                     return new SimulatedBreakerModule(Serial);
                 case "mux":
-                    return new SimulatedDevice("QTL9002", "Simulated Mux Module", Serial);
+                    return new SimulatedMuxModule(Serial);
             }
             throw new ArgumentException("Unknown module type: " + Type);
         }

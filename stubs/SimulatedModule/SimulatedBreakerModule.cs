@@ -38,7 +38,6 @@ namespace SimulatedModule
         public bool Plugged = true, InjectionSync, InjectionJumper = true;
         public string TriggerInMode = "OFF", TriggerInSource = "EXTERNAL", TriggerInGlitchMode = "ONCE", TriggerInType = "EDGE", TriggerOutMode = "OFF";
         public readonly List<string> Interrupts = new List<string>();
-        public readonly Dictionary<int, int> Registers = new Dictionary<int, int>();
 
         public SimulatedBreakerModule(string Serial) : base("QTL9001", "Simulated Breaker Module", Serial)
         {
@@ -52,6 +51,8 @@ namespace SimulatedModule
             Sources.Add(new Source { Number = 1, Timed = true });
             Sources.Add(new Source { Number = 2 });
         }
+
+        protected override int ReadRegister(int Address) => Address == 0 ? (Plugged ? 1 : 0) : base.ReadRegister(Address);
 
         /// <summary>A signal, or every signal of a group</summary>
         private List<Signal> Find(string Name)
@@ -110,18 +111,6 @@ namespace SimulatedModule
                     return OnOff(Arg, V => InjectionSync = V);
                 case "conf:inj:mode":
                     return Query ? new Reply(InjectionJumper ? "ON" : "OFF") : null;
-                case "reg:read":
-                    int Address = Convert.ToInt32(Arg, 16);
-                    int Value;
-                    if (Address == 0) Value = Plugged ? 1 : 0;
-                    else Registers.TryGetValue(Address, out Value);
-                    return new Reply("0x" + Value.ToString("X4"));
-                case "reg:write":
-                    if (Words.Length < 3) return Reply.Fail(0x20, "Missing value");
-                    Registers[Convert.ToInt32(Arg, 16)] = Convert.ToInt32(Words[2], 16);
-                    return Reply.Ok();
-                case "*tst":
-                    return new Reply("OK");
             }
             if (P[0].ToLowerInvariant() == "meas" && Arg != null && Arg.EndsWith("?")) return Measure(Path, Arg.TrimEnd('?'));
             return null;

@@ -80,9 +80,35 @@ namespace SimulatedModule
 
             lock (this)
             {
-                return Handle(Command, Command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                       ?? Reply.Fail(0x01, "Unknown command: " + Command);
+                string[] Words = Command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                return Handle(Command, Words) ?? Common(Words) ?? Reply.Fail(0x01, "Unknown command: " + Command);
             }
+        }
+
+        public readonly Dictionary<int, int> Registers = new Dictionary<int, int>();
+
+        /// <summary>A register's value; register 0 holds the module's status bits</summary>
+        protected virtual int ReadRegister(int Address)
+        {
+            int Value;
+            return Registers.TryGetValue(Address, out Value) ? Value : 0;
+        }
+
+        /// <summary>Commands every module type answers the same way: registers and a passing self test</summary>
+        private Reply Common(string[] Words)
+        {
+            switch (Words[0].ToLowerInvariant())
+            {
+                case "reg:read":
+                    return new Reply("0x" + ReadRegister(Convert.ToInt32(Words[1], 16)).ToString("X4"));
+                case "reg:write":
+                    if (Words.Length < 3) return Reply.Fail(0x20, "Missing value");
+                    Registers[Convert.ToInt32(Words[1], 16)] = Convert.ToInt32(Words[2], 16);
+                    return Reply.Ok();
+                case "*tst?":
+                    return new Reply("OK");
+            }
+            return null;
         }
 
         /// <summary>

@@ -50,7 +50,6 @@ namespace SimulatedModule
         public double RecordLimit;
         public readonly List<string> Faults = new List<string>();
         public readonly List<Sample> Samples = new List<Sample>();
-        public readonly Dictionary<int, int> Registers = new Dictionary<int, int>();
 
         private readonly Stopwatch mClock = Stopwatch.StartNew();
         private long mPatternStart, mPatternEnd, mRecordStart;     // µs on mClock; pattern end -1 = runs until stopped
@@ -240,12 +239,6 @@ namespace SimulatedModule
                     return new Reply(TriggerOutMode);
                 case "trig:out:mode":
                     return Choose(Arg, new[] { "PATTERN", "RECORD", "THRESHOLD" }, V => TriggerOutMode = V);
-                case "reg:read":
-                    return new Reply("0x" + Register(Convert.ToInt32(Arg, 16)).ToString("X4"));
-                case "reg:write":
-                    if (Words.Length < 3) return Reply.Fail(0x20, "Missing value");
-                    Registers[Convert.ToInt32(Arg, 16)] = Convert.ToInt32(Words[2], 16);
-                    return Reply.Ok();
             }
 
             // meas:<type> <name>?
@@ -423,11 +416,10 @@ namespace SimulatedModule
             return Reply.Ok();
         }
 
-        private int Register(int Address)
+        protected override int ReadRegister(int Address)
         {
-            if (Address == 0) return (mPatternRunning ? 0x0100 : 0) | (Power ? 0x0001 : 0);
-            int Value;
-            return Registers.TryGetValue(Address, out Value) ? Value : 0;
+            Update();
+            return Address == 0 ? (mPatternRunning ? 0x0100 : 0) | (Power ? 0x0001 : 0) : base.ReadRegister(Address);
         }
 
         private string Interrupts()
