@@ -27,7 +27,7 @@ namespace TestMonkey.Tests
 
         public SimulatedModuleRun(string Type, Action<Simulator> Setup = null, string Modules = "power")
         {
-            Sim = new Simulator(Program.CreateDevice(Type, null, Modules)) { TcpPort = 0, TelnetPort = 0 };
+            Sim = new Simulator(SimulatedModule.Program.CreateDevice(Type, null, Modules)) { TcpPort = 0, TelnetPort = 0 };
             Setup?.Invoke(Sim);
             Sim.Start();
             Locator = new LocateDevices(new LocateParameters())

@@ -415,7 +415,7 @@ namespace Renmeza.Torridon.ModuleSelector {
 
             lock ( mUsbEventLock )
             {
-                List<EnumeratedDeviceTarget.CommsType> TypesToScan = new List<EnumeratedDeviceTarget.CommsType>() { EnumeratedDeviceTarget.CommsType.Terminal };
+                List<EnumeratedDeviceTarget.CommsType> TypesToScan = new List<EnumeratedDeviceTarget.CommsType>() { EnumeratedDeviceTarget.CommsType.Usb };
 
                 // We assume that for 500ms all USB Events are caused by a single user action
                 // So on the first instance we scan our Modules for opening and connectivity
@@ -749,7 +749,7 @@ namespace Renmeza.Torridon.ModuleSelector {
             String CommsString;
 
             // Scanning for a Controller is the same as for Terminal
-            if ( ConnectionType == EnumeratedDeviceTarget.CommsType.Controller )
+            if ( ConnectionType == EnumeratedDeviceTarget.CommsType.ArrayController )
             {
                 ConnectionTypesToTry.Add( ParentConnectionType );
                 CommsString = EnumHandler.GetDescriptionFromEnum( ParentConnectionType );
@@ -786,9 +786,9 @@ namespace Renmeza.Torridon.ModuleSelector {
 
             switch ( ConnectionType )
             {
-                case EnumeratedDeviceTarget.CommsType.LAN:
-                case EnumeratedDeviceTarget.CommsType.miniPICo2:
-                case EnumeratedDeviceTarget.CommsType.Bluetooth:
+                case EnumeratedDeviceTarget.CommsType.Rest:
+                case EnumeratedDeviceTarget.CommsType.Tcp:
+                case EnumeratedDeviceTarget.CommsType.Telnet:
 
                     {
                         Delay += 2000;
@@ -798,11 +798,11 @@ namespace Renmeza.Torridon.ModuleSelector {
 
             ScanStautus ConnectionTryCount = mDevLocator.GetStatusOfScan();
 
-            while ( ! Worker.CancellationPending && ( ConnectionTryCount == ScanStautus.Scanning || Delay > 0 ) )
+            while ( ! Worker.CancellationPending && ( ConnectionTryCount == ScanStautus.Running || Delay > 0 ) )
             {
                 Thread.Sleep( 100 );
 
-                if ( ConnectionTryCount != ScanStautus.Scanning )
+                if ( ConnectionTryCount != ScanStautus.Running )
                     Delay -= 100; // Once the Module has been acquired subtract out ms from the delay
 
                 ConnectionTryCount = mDevLocator.GetStatusOfScan();
@@ -815,7 +815,7 @@ namespace Renmeza.Torridon.ModuleSelector {
                 return;
             }
 
-            if ( ConnectionType == EnumeratedDeviceTarget.CommsType.Controller )
+            if ( ConnectionType == EnumeratedDeviceTarget.CommsType.ArrayController )
             {
                 // Locate the Controller in the Locator
                 NewDevice = mDevLocator.DeviceWithIdentity( Device.ParentDevice.IdentityInfo );
@@ -853,7 +853,7 @@ namespace Renmeza.Torridon.ModuleSelector {
                         return;
                     }
 
-                    while ( mDevLocator.GetStatusOfScan() == ScanStautus.Scanning && !Worker.CancellationPending )
+                    while ( mDevLocator.GetStatusOfScan() == ScanStautus.Running && !Worker.CancellationPending )
                     {
                         Thread.Sleep( 100 );
                     }

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Renmeza.Controls.TreeGrid;
 using Renmeza.Torridon.Devices;
 using Renmeza.Torridon.LookAndFeel;
+using Renmeza.Torridon.Terminal;
 
 namespace Renmeza.Torridon.ModuleSelector
 {
@@ -534,7 +535,7 @@ namespace Renmeza.Torridon.ModuleSelector
 
             if (Device.IsControllerSubDevice && !Device.IsController)
             {
-                Node.Cells[mEnclosurePositionColumn].Value = Device.AvailableConnectionTypes[EnumeratedDeviceTarget.CommsType.ADV_SMDA].Address;
+                Node.Cells[mEnclosurePositionColumn].Value = Device.AvailableConnectionTypes[EnumeratedDeviceTarget.CommsType.ArrayController].Address;
             }
 
             //Favourites per device - Don't show in actual device list rows once they become part of a device
@@ -609,7 +610,7 @@ namespace Renmeza.Torridon.ModuleSelector
 
 
             //Check for boot load
-            if (Device.DeviceMode == Device_Mode.BOOT_MODE)
+            if (Device.DeviceMode == Device_Mode.BootloaderMode)
             {
                 var cell = Node.Cells[mTypeColumn];
 
@@ -624,9 +625,9 @@ namespace Renmeza.Torridon.ModuleSelector
             Node.Cells[mPartNumberColumn].Value = Device.IdentityInfo.PartNumber;
 
 
-            if (Device.AvailableConnectionTypes.ContainsKey(EnumeratedDeviceTarget.CommsType.USB))
+            if (Device.AvailableConnectionTypes.ContainsKey(EnumeratedDeviceTarget.CommsType.Serial))
             {
-                Node.Cells[mSerialPortColumn].Value = Device.AvailableConnectionTypes[EnumeratedDeviceTarget.CommsType.USB].SerialPort;
+                Node.Cells[mSerialPortColumn].Value = Device.AvailableConnectionTypes[EnumeratedDeviceTarget.CommsType.Serial].SerialPort;
             }
 
             //PrimaryIdentifier can be set to NO VALUE, so take new value from device if required

@@ -1,0 +1,231 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using Renmeza.Torridon.Devices;
+using Renmeza.Torridon.ModuleSelector;
+using Renmeza.Torridon.StandardModules;
+using Renmeza.Torridon.Terminal;
+using Settings = Renmeza.Torridon.ModuleSelector.Properties.Settings;
+
+namespace TestMonkey
+{
+    /// <summary>
+    ///     TestMonkey's controller: runs the module selector, opens the screen of the module chosen and keeps the
+    ///     program's settings applied. It is a form that is never shown.
+    /// </summary>
+    public class InternalController : ControllerAbstract
+    {
+        /// <summary>What the loader says of a module class TestMonkey has no screen for</summary>
+        internal const string NotSupported = "The selected module is not supported by TestMonkey for direct control";
+
+        private ToolStripButton mSettingsItem, mDemoItem, mAdvancedItem;
+        private readonly ModuleLoader mLoader = new ModuleLoader(AppDomain.CurrentDomain.BaseDirectory);
+        private readonly Dictionary<AttachedDemoDevice, ConfigHeaderInfo> mDemoConfigs = new Dictionary<AttachedDemoDevice, ConfigHeaderInfo>();
+
+        public InternalController(string[] Args)
+        {
+            mSelectionScreen.Toolbar.ItemClicked += MsToolbar_ItemClicked;
+            mSelectionScreen.FormClosed += (S, E) => { if (!exitRequested) Stop(); };
+            FormClosing += (S, E) => ControllerAbstract_FormClosing();
+            mAdvancedItem.Checked = mAdvancedMode;
+        }
+
+        /// <summary>Shows the module selector and looks for modules</summary>
+        public void Start()
+        {
+            mSelectionScreen.Show();
+            mSelectionScreen.LoadPhysicalDeviceList();
+        }
+
+        protected override void SetVisibleCore(bool Value)
+        {
+            base.SetVisibleCore(false);
+        }
+
+        // ---------------- toolbar ----------------
+
+        protected override void InitializeComponent()
+        {
+            mSettingsItem = new ToolStripButton("Settings");
+            mDemoItem = new ToolStripButton("Demo Modules") { CheckOnClick = true };
+            mAdvancedItem = new ToolStripButton("Advanced Mode") { CheckOnClick = true };
+        }
+
+        protected override ToolStripItem[] ToolbarItems => new ToolStripItem[] { mSettingsItem, mDemoItem, mAdvancedItem };
+
+        protected override void MsToolbar_ItemClicked(object sender, ToolStripItemClickedEventArgs e)
+        {
+            if (e.ClickedItem == mSettingsItem) ShowSettingsScreen(mSelectionScreen);
+            else if (e.ClickedItem == mDemoItem) BeginInvoke(new Action(() => Check_DemoListToggle(mDemoItem.Checked)));
+            else if (e.ClickedItem == mAdvancedItem) BeginInvoke(new Action(() => Check_AdvancedMode(mAdvancedItem.Checked)));
+        }
+
+        protected internal override void Check_DemoListToggle(bool Check)
+        {
+            mDemoItem.Checked = Check;
+            mSelectionScreen.ShowDemoList(Check);
+        }
+
+        protected internal override void Check_AdvancedMode(bool Check)
+        {
+            mAdvancedMode = Check;
+            mAdvancedItem.Checked = Check;
+            Settings.Default.AdvancedMode = Check;
+            Settings.Default.Save();
+        }
+
+        protected internal override void EnableAdvancedOption(bool Enabled)
+        {
+            mAdvancedItem.Enabled = Enabled;
+        }
+
+        // ---------------- settings ----------------
+
+        public override void ShowSettingsScreen(Form OriginalScreen)
+        {
+            if (mSettingsScreenIsActive)
+            {
+                mOpenSettingsScreen.BringToFront();
+                return;
+            }
+            mOpenSettingsScreen = new SettingsScreen();
+            mOpenSettingsScreen.FormClosed += Settings_FormClosed;
+            mSettingsScreenIsActive = true;
+            mOpenSettingsScreen.Show(OriginalScreen);
+        }
+
+        protected override void SetScreenSettings(object Type = null)
+        {
+            mDevLocator.UsbTimeout = Settings.Default.UsbTimeout;
+            mDevLocator.SerialTimeout = Settings.Default.SerialTimeout;
+            mDevLocator.LanTimeout = Settings.Default.LanTimeout;
+            mDevLocator.UdpBroadcastEnabled = Settings.Default.UdpBroadcastEnabled;
+            mDevLocator.ConnectionPreferenceOrder = SettingsScreen.ConnectionPreferenceOrder;
+            mSelectionScreen.SetDisplaySettings(SettingsScreen.StoredAliases, SettingsScreen.StoredFavourites, SettingsScreen.ConnectionPreferenceOrder);
+        }
+
+        protected override void InitialiseConnectionPreferenceSetting()
+        {
+            Settings.Default.ConnectionPreferenceOrder = string.Join(",", new[] {
+                EnumeratedDeviceTarget.CommsType.Usb, EnumeratedDeviceTarget.CommsType.Tcp, EnumeratedDeviceTarget.CommsType.Rest,
+                EnumeratedDeviceTarget.CommsType.Telnet, EnumeratedDeviceTarget.CommsType.Serial, EnumeratedDeviceTarget.CommsType.ArrayController });
+        }
+
+        /// <summary>TestMonkey's aliases are the store the selector reads: nothing to merge</summary>
+        protected override void MergeApplicationAliasSettings()
+        {
+        }
+
+        // ---------------- opening modules ----------------
+
+        public override List<AttachedDemoDevice> LoadDemoDevices()
+        {
+            mDemoConfigs.Clear();
+            foreach (ConfigHeaderInfo Config in mLoader.GetConfigFileDetails())
+            {
+                AttachedDemoDevice Demo = new AttachedDemoDevice(new DeviceIdentity("N/A") { PartNumber = Config.DeviceNumbers[0], Name = Config.DeviceDescription });
+                mDemoConfigs[Demo] = Config;
+            }
+            return mDemoConfigs.Keys.ToList();
+        }
+
+        public override void DemoDeviceSelected(AttachedDemoDevice DemoDevice, string Revision)
+        {
+            ConfigHeaderInfo Config;
+            if (!mDemoConfigs.TryGetValue(DemoDevice, out Config)) return;
+            ITorridonBaseModule Module = mLoader.CreateDemoModuleInterface(Config);
+            if (Module == null)
+                MessageBox.Show(mSelectionScreen, mLoader.Errors.LastOrDefault() ?? NotSupported, "TestMonkey", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            else
+                OpenModuleScreen(Module);
+        }
+
+        public override void PhysicalDeviceSelected(AttachedDevice Device, EnumeratedDeviceTarget.CommsType ConnectionType)
+        {
+            if (!Device.OpenConnectionType(ConnectionType))
+            {
+                MessageBox.Show(mSelectionScreen, "Failed to open a connection to " + Device.IdentityInfo.PrimarySerialNumber, "TestMonkey", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            ITorridonBaseModule Module = CreateModuleForDevice(Device);
+            if (Module == null)
+            {
+                Device.CloseConnection();
+                MessageBox.Show(mSelectionScreen, mLoader.Errors.LastOrDefault(), "TestMonkey", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            OpenModuleScreen(Module);
+        }
+
+        /// <summary>The module object for a device, from the config file that matches it; null when none does</summary>
+        public ITorridonBaseModule CreateModuleForDevice(AttachedDevice Device)
+        {
+            return mLoader.CreateModuleInterface(Device);
+        }
+
+        private void OpenModuleScreen(ITorridonBaseModule Module)
+        {
+            if (!(Module is TorridonPowerModule))
+            {
+                Module.Device.CloseConnection();
+                MessageBox.Show(mSelectionScreen, NotSupported, "TestMonkey", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            Module.Device.CloseConnection();
+            MessageBox.Show(mSelectionScreen, "The power module screen is not available yet", "TestMonkey", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        public override string GetDeviceName(string SerialNumber)
+        {
+            return SettingsScreen.GetStoredAlias(SerialNumber)
+                   ?? mDevLocator.AttachedDevices.FirstOrDefault(D => D.IdentityInfo.PrimarySerialNumber == SerialNumber)?.IdentityInfo.Name
+                   ?? SerialNumber;
+        }
+
+        public override void ExceptionThrown(Form ClosingForm, Exception Ex)
+        {
+            MessageBox.Show(mSelectionScreen, Ex == null ? "The module screen had to close" : Ex.Message, "TestMonkey", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            ChildFormChangeModule(ClosingForm);
+        }
+
+        public override void ChildForm_Closed(object sender, FormClosedEventArgs e)
+        {
+            if (mKeepControllerOpen)
+                mKeepControllerOpen = false;
+            else
+                Stop();
+        }
+
+        // ---------------- connections ----------------
+
+        protected internal override void InformWindowsOfConnectionChange(AttachedDevice Device, ConnectionsChangedEventArgs ConnectionChange)
+        {
+        }
+
+        protected internal override void InformWindowsOfLostConnections(AttachedDevice Device, List<EnumeratedDeviceTarget> ConnectionsLost)
+        {
+        }
+
+        protected override void TryToReconnect(Form ChildScreen)
+        {
+            ChildFormChangeModule(ChildScreen);
+        }
+
+        // ---------------- updates and boot mode ----------------
+
+        public override void SoftwareUpdateSearchRequest(bool WaitingFroResponse)
+        {
+        }
+
+        public override void OpenUpdater()
+        {
+        }
+
+        protected internal override string SwitchToBootMode(List<AttachedDevice> DevicesToSwitch)
+        {
+            return "Boot mode is not available";
+        }
+    }
+}
