@@ -173,8 +173,21 @@ namespace TestMonkey
                 MessageBox.Show(mSelectionScreen, NotSupported, "TestMonkey", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            Module.Device.CloseConnection();
-            MessageBox.Show(mSelectionScreen, "The power module screen is not available yet", "TestMonkey", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            PowerMainScreen Screen = new PowerMainScreen((TorridonPowerModule)Module, this);
+            Screen.FormClosed += ChildForm_Closed;
+            mSelectionScreen.Hide();
+            Screen.Show();
+        }
+
+        /// <summary>Tells the user, once for each module, that a screen's module stopped answering, and offers to reconnect</summary>
+        public void DisplayDisconnectMessage(AbstractMainScreen Screen)
+        {
+            string Serial = Screen.Module.Device.IdentityInfo.PrimarySerialNumber;
+            mDisconnectionMessages.ShowOnce(Serial, GetDeviceName(Serial) + " has stopped responding.", Reconnect => BeginInvoke(new Action(() =>
+            {
+                if (Reconnect) TryToReconnect(Screen);
+                else Screen.SwitchToDemoMode();
+            })));
         }
 
         public override string GetDeviceName(string SerialNumber)

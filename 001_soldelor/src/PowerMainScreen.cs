@@ -36,13 +36,13 @@ namespace TestMonkey
 
                 //------------------  DC output controls  ------------------
 
-                mModule.GetPortDcLevel(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName, out iData);
+                mModule.GetPortDcLevel(mModule.Model_GetPort(1).PortName, out iData, false);
                 numeric5vDcLevel.Value = iData;
 
-                mModule.GetPortDcLevel(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName, out iData);
+                mModule.GetPortDcLevel(mModule.Model_GetPort(0).PortName, out iData, false);
                 numeric12vDcLevel.Value = iData;
 
-                mModule.GetPowerUpState(out bData);
+                mModule.GetPowerUpState(out bData, false);
                 if (bData)
                 {
                     bPowerDown.Enabled = true;
@@ -57,7 +57,7 @@ namespace TestMonkey
                 //------------------  Measure controls  ------------------
 
                 string tmpSetRes;
-                mModule.GetRecordAverageMode(out tmpSetRes);
+                mModule.GetRecordAverageMode(out tmpSetRes, false);
                 if (tmpSetRes.IndexOf("0 ") == 0)
                 {
                     comboAveMode.SelectedIndex = 0;
@@ -123,30 +123,30 @@ namespace TestMonkey
                     comboAveMode.SelectedIndex = 15;
                 }
 
-                mModule.GetRecordTriggerMode(ref tmpSetRes);
+                mModule.GetRecordTriggerMode(out tmpSetRes, false);
                 comboRecordTriggerMode.SelectedItem = tmpSetRes;
 
-                mModule.GetRecordTriggerType(ref tmpSetRes);
+                mModule.GetRecordTriggerType(out tmpSetRes, false);
                 comboRecordTriggerType.SelectedItem = tmpSetRes;
 
-                mModule.GetPatternRunExternalTriggerType(ref tmpSetRes);
+                mModule.GetPatternRunExternalTriggerType(out tmpSetRes, false);
                 comboPatternTriggerType.SelectedItem = tmpSetRes;
 
-                mModule.GetTriggerOutMode(ref tmpSetRes);
+                mModule.GetTriggerOutMode(out tmpSetRes, false);
                 comboTriggerOutAction.SelectedItem = tmpSetRes;
 
-                mModule.GetRecordChannelEnableState(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName, TorridonPowerModule.RecordChannelType.Vout, ref bData);
+                mModule.GetRecordChannelEnableState(mModule.Model_GetPort(1).PortName, TorridonPowerModule.RecordChannelType.Voltage, out bData, false);
                 checkRecord5v.Checked = bData;
-                mModule.GetRecordChannelEnableState(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName, TorridonPowerModule.RecordChannelType.Iout, ref bData);
+                mModule.GetRecordChannelEnableState(mModule.Model_GetPort(1).PortName, TorridonPowerModule.RecordChannelType.Current, out bData, false);
                 checkRecord5i.Checked = bData;
-                mModule.GetRecordChannelEnableState(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName, TorridonPowerModule.RecordChannelType.Vout, ref bData);
+                mModule.GetRecordChannelEnableState(mModule.Model_GetPort(0).PortName, TorridonPowerModule.RecordChannelType.Voltage, out bData, false);
                 checkRecord12v.Checked = bData;
-                mModule.GetRecordChannelEnableState(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName, TorridonPowerModule.RecordChannelType.Iout, ref bData);
+                mModule.GetRecordChannelEnableState(mModule.Model_GetPort(0).PortName, TorridonPowerModule.RecordChannelType.Current, out bData, false);
                 checkRecord12i.Checked = bData;
 
                 if (mModule.Model_TriggeringPresent() == true)
                 {
-                    mModule.GetPatternRunExternalTriggerEnable(ref bData);
+                    mModule.GetPatternRunExternalTriggerEnable(out bData, false);
                     if (bData)
                     {
                         comboPatternTriggerMode.SelectedItem = "EXTERNAL";
@@ -166,12 +166,12 @@ namespace TestMonkey
 
                     // 5 Volt Current Threshold
 
-                    mModule.GetTriggerOutThreshold(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName, TorridonPowerModule.ThresholdChannelType.Iout, out temp);
+                    mModule.GetTriggerOutThreshold(mModule.Model_GetPort(1).PortName, TorridonPowerModule.ThresholdChannelType.Current, out temp, false);
                     if (temp == -1)
                     {
                         cb5vCurrThreshDisable.Checked = true;
 
-                        numeric5vCurrentThresh.Value = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).CurrentMeasureLimits.GetClosestValue(int.MaxValue);
+                        numeric5vCurrentThresh.Value = mModule.Model_GetPort(1).CurrentMeasureLimits.GetClosestValue(int.MaxValue);
                         numeric5vCurrentThresh.Enabled = false;
                         comboTrigOut5vCurrent.Enabled = false;
                         comboTrigOut5vCurrent.SelectedIndex = (comboTrigOut5vCurrent.Items.Count - 1);
@@ -196,12 +196,12 @@ namespace TestMonkey
 
                     // 12 Volt Current Threshold
 
-                    mModule.GetTriggerOutThreshold(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName, TorridonPowerModule.ThresholdChannelType.Iout, out temp);
+                    mModule.GetTriggerOutThreshold(mModule.Model_GetPort(0).PortName, TorridonPowerModule.ThresholdChannelType.Current, out temp, false);
                     if (temp == -1)
                     {
                         cb12vCurrThreshDisable.Checked = true;
 
-                        numeric12vCurrentThresh.Value = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).CurrentMeasureLimits.GetClosestValue(int.MaxValue);
+                        numeric12vCurrentThresh.Value = mModule.Model_GetPort(0).CurrentMeasureLimits.GetClosestValue(int.MaxValue);
                         numeric12vCurrentThresh.Enabled = false;
                         comboTrigOut12vCurrent.Enabled = false;
                         comboTrigOut12vCurrent.SelectedIndex = (comboTrigOut12vCurrent.Items.Count - 1);
@@ -226,12 +226,12 @@ namespace TestMonkey
 
                     // 5 Volt Power Threshold
 
-                    mModule.GetTriggerOutThreshold(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName, TorridonPowerModule.ThresholdChannelType.Power, out temp);
+                    mModule.GetTriggerOutThreshold(mModule.Model_GetPort(1).PortName, TorridonPowerModule.ThresholdChannelType.Power, out temp, false);
                     if (temp == -1)
                     {
                         cb5vPowerThreshDisable.Checked = true;
 
-                        numeric5vPowerThresh.Value = (decimal)(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).CurrentMeasureLimits.GetClosestValue(int.MaxValue) * ((double)mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).VoltageLimits.GetClosestValue(long.MaxValue) / 1000));
+                        numeric5vPowerThresh.Value = (decimal)(mModule.Model_GetPort(1).CurrentMeasureLimits.GetClosestValue(int.MaxValue) * ((double)mModule.Model_GetPort(1).VoltageLimits.GetClosestValue(long.MaxValue) / 1000));
                         numeric5vPowerThresh.Enabled = false;
                         comboTrigOut5vPower.Enabled = false;
                         comboTrigOut5vPower.SelectedIndex = (comboTrigOut5vPower.Items.Count - 1);
@@ -262,12 +262,12 @@ namespace TestMonkey
 
                     // 12 Volt Power Threshold
 
-                    mModule.GetTriggerOutThreshold(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName, TorridonPowerModule.ThresholdChannelType.Power, out temp);
+                    mModule.GetTriggerOutThreshold(mModule.Model_GetPort(0).PortName, TorridonPowerModule.ThresholdChannelType.Power, out temp, false);
                     if (temp == -1)
                     {
                         cb12vPowerThreshDisable.Checked = true;
 
-                        numeric12vPowerThresh.Value = (decimal)(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).CurrentMeasureLimits.GetClosestValue(int.MaxValue) * ((double)mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).VoltageLimits.GetClosestValue(long.MaxValue) / 1000));
+                        numeric12vPowerThresh.Value = (decimal)(mModule.Model_GetPort(0).CurrentMeasureLimits.GetClosestValue(int.MaxValue) * ((double)mModule.Model_GetPort(0).VoltageLimits.GetClosestValue(long.MaxValue) / 1000));
                         numeric12vPowerThresh.Enabled = false;
                         comboTrigOut12vPower.Enabled = false;
                         comboTrigOut12vPower.SelectedIndex = (comboTrigOut12vPower.Items.Count - 1);
@@ -305,7 +305,7 @@ namespace TestMonkey
 
                     if (mModule.Model_OutputVoltageLimit_Present() == true)
                     {
-                        mModule.GetPowerUpTriggerMode(out tmpMode);
+                        mModule.GetPowerUpTriggerMode(out tmpMode, false);
                         comboPowerTriggerMode.SelectedItem = (object)tmpMode;
                     }
 
@@ -314,14 +314,14 @@ namespace TestMonkey
                 //------------------  Power output controls  ------------------
                 if (mModule.Model_OutputVoltageLimit_Present() == true)
                 {
-                    mModule.GetPortVoltageLimit(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName, ref iData);
+                    mModule.GetPortVoltageLimit(mModule.Model_GetPort(1).PortName, out iData, false);
                     if (iData > numeric5vOutputVoltageLimit.Maximum)
                     {
                         iData = (int)Math.Floor(numeric5vOutputVoltageLimit.Maximum);
                     }
                     numeric5vOutputVoltageLimit.Value = iData;
 
-                    mModule.GetPortVoltageLimit(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName, ref iData);
+                    mModule.GetPortVoltageLimit(mModule.Model_GetPort(0).PortName, out iData, false);
                     if (iData > numeric12vOutputVoltageLimit.Maximum)
                     {
                         iData = (int)Math.Floor(numeric12vOutputVoltageLimit.Maximum);
@@ -332,9 +332,9 @@ namespace TestMonkey
                 if (mModule.Model_OutputPullDown_Present() == true)
                 {
                     groupOutputConfig.Enabled = true;
-                    mModule.GetOutputPulldownEnable(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName, ref bData);
+                    mModule.GetOutputPulldownEnable(mModule.Model_GetPort(0).PortName, out bData, false);
                     checkOutputPulldown12v.Checked = bData;
-                    mModule.GetOutputPulldownEnable(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName, ref bData);
+                    mModule.GetOutputPulldownEnable(mModule.Model_GetPort(1).PortName, out bData, false);
                     checkOutputPulldown5v.Checked = bData;
                 }
                 else
@@ -347,9 +347,9 @@ namespace TestMonkey
                 if (mModule.Model_OutputCapacitance_Present() == true)
                 {
                     groupOutputConfig.Enabled = true;
-                    mModule.GetOutputCapacitanceEnable(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName, ref bData);
+                    mModule.GetOutputCapacitanceEnable(mModule.Model_GetPort(0).PortName, out bData, false);
                     checkOutputCaps12v.Checked = bData;
-                    mModule.GetOutputCapacitanceEnable(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName, ref bData);
+                    mModule.GetOutputCapacitanceEnable(mModule.Model_GetPort(1).PortName, out bData, false);
                     checkOutputCaps5v.Checked = bData;
                 }
                 else
@@ -364,7 +364,7 @@ namespace TestMonkey
 
                 if (mModule.Model_OutputModeSwitch_Present() == true)
                 {
-                    mModule.GetOutputMode(out tmpMode);
+                    mModule.GetOutputMode(out tmpMode, false);
                     comboOutputMode.Enabled = true;
                     labOutputMode.Enabled = true;
                     if (tmpMode != "DISABLED")
@@ -379,7 +379,7 @@ namespace TestMonkey
                 if (mModule.Model_PreTriggerOffset_Present())
                 {
                     numericPreRecord.Visible = true;
-                    mModule.GetTriggerOffset(ref iData);
+                    mModule.GetTriggerOffset(out iData, false);
                     numericPreRecord.Value = iData;
                 }
                 else
@@ -390,7 +390,7 @@ namespace TestMonkey
                 if (mModule.Model_MemorySizable_Present() == true)
                 {
                     numericMemoryDepth.Enabled = true;
-                    mModule.GetRecordDepth(out tmpValue);
+                    mModule.GetRecordDepth(out tmpValue, false);
                     if ((0.0F < tmpValue) && (tmpValue < 1.0F))
                     {
                         numericMemoryDepth.Value = 1;
@@ -553,13 +553,13 @@ namespace TestMonkey
 
             foreach (PowerModulePort port in mModule.Model_GetPortData())
             {
-                if (mModule.GetPortVoltageMeasurement(port.PortName, ref tmpV).Status != CommandResponse_Status.Okay)
+                if (mModule.GetPortVoltageMeasurement(port.PortName, out tmpV).Status != CommandResponse_Status.Success)
                     tmpV = -1;
 
-                if (mModule.GetPortCurrentMeasurement(port.PortName, ref tmpI).Status != CommandResponse_Status.Okay)
+                if (mModule.GetPortCurrentMeasurement(port.PortName, out tmpI).Status != CommandResponse_Status.Success)
                     tmpI = -1;
 
-                if (mModule.GetPortTemperatureMeasurement(port.PortName, out tmpChannels).Status != CommandResponse_Status.Okay)
+                if (mModule.GetPortTemperatureMeasurement(port.PortName, out tmpChannels).Status != CommandResponse_Status.Success)
                     tmpChannels = -1;
 
                 tmpP = (int)((tmpV / 1000f) * (tmpI / 1000f) * 1000 + 0.5);
@@ -600,23 +600,21 @@ namespace TestMonkey
         {
             if ((mModule.Model_TriggeringPresent() == true) || (mModule.Model_ThresholdRecordTrigger_Present() == true))
             {
-                numeric5vCurrentThresh.Minimum = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).CurrentMeasureLimits.GetClosestValue(int.MinValue);
-                numeric5vCurrentThresh.Maximum = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).CurrentMeasureLimits.GetClosestValue(int.MaxValue);
-                numeric12vCurrentThresh.Minimum = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).CurrentMeasureLimits.GetClosestValue(int.MinValue);
-                numeric12vCurrentThresh.Maximum = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).CurrentMeasureLimits.GetClosestValue(int.MaxValue);
-                numeric5vPowerThresh.Minimum = (decimal)(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).CurrentMeasureLimits.GetClosestValue(int.MinValue) * (double)mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).VoltageLimits.GetClosestValue(int.MaxValue) / 1000.0);
-                numeric5vPowerThresh.Maximum = (decimal)(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).CurrentMeasureLimits.GetClosestValue(int.MaxValue) * (double)mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).VoltageLimits.GetClosestValue(int.MaxValue) / 1000.0);
-                numeric12vPowerThresh.Minimum = (decimal)(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).CurrentMeasureLimits.GetClosestValue(int.MinValue) * (double)mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).VoltageLimits.GetClosestValue(int.MaxValue) / 1000.0);
-                numeric12vPowerThresh.Maximum = (decimal)(mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).CurrentMeasureLimits.GetClosestValue(int.MaxValue) * (double)mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).VoltageLimits.GetClosestValue(int.MaxValue) / 1000.0);
+                numeric5vCurrentThresh.Minimum = mModule.Model_GetPort(1).CurrentMeasureLimits.GetClosestValue(int.MinValue);
+                numeric5vCurrentThresh.Maximum = mModule.Model_GetPort(1).CurrentMeasureLimits.GetClosestValue(int.MaxValue);
+                numeric12vCurrentThresh.Minimum = mModule.Model_GetPort(0).CurrentMeasureLimits.GetClosestValue(int.MinValue);
+                numeric12vCurrentThresh.Maximum = mModule.Model_GetPort(0).CurrentMeasureLimits.GetClosestValue(int.MaxValue);
+                numeric5vPowerThresh.Minimum = (decimal)(mModule.Model_GetPort(1).CurrentMeasureLimits.GetClosestValue(int.MinValue) * (double)mModule.Model_GetPort(1).VoltageLimits.GetClosestValue(int.MaxValue) / 1000.0);
+                numeric5vPowerThresh.Maximum = (decimal)(mModule.Model_GetPort(1).CurrentMeasureLimits.GetClosestValue(int.MaxValue) * (double)mModule.Model_GetPort(1).VoltageLimits.GetClosestValue(int.MaxValue) / 1000.0);
+                numeric12vPowerThresh.Minimum = (decimal)(mModule.Model_GetPort(0).CurrentMeasureLimits.GetClosestValue(int.MinValue) * (double)mModule.Model_GetPort(0).VoltageLimits.GetClosestValue(int.MaxValue) / 1000.0);
+                numeric12vPowerThresh.Maximum = (decimal)(mModule.Model_GetPort(0).CurrentMeasureLimits.GetClosestValue(int.MaxValue) * (double)mModule.Model_GetPort(0).VoltageLimits.GetClosestValue(int.MaxValue) / 1000.0);
             }
             if (mModule.Model_OutputVoltageLimit_Present() == true)
             {
-                numeric5vOutputVoltageLimit.Minimum = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).VoltageLimits.GetClosestValue(int.MinValue);
-                numeric5vOutputVoltageLimit.Maximum = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).VoltageLimits.GetClosestValue(int.MaxValue);
-                numeric12vOutputVoltageLimit.Minimum = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).VoltageLimits.GetClosestValue(int.MinValue);
-                numeric12vOutputVoltageLimit.Maximum = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).VoltageLimits.GetClosestValue(int.MaxValue);
-                numeric5vOutputVoltageLimit.Value = Convert.ToDecimal(numeric5vOutputVoltageLimit.Maximum);
-                numeric12vOutputVoltageLimit.Value = Convert.ToDecimal(numeric12vOutputVoltageLimit.Maximum);
+                numeric5vOutputVoltageLimit.Minimum = mModule.Model_GetPort(1).VoltageLimits.GetClosestValue(int.MinValue);
+                numeric5vOutputVoltageLimit.Maximum = mModule.Model_GetPort(1).VoltageLimits.GetClosestValue(int.MaxValue);
+                numeric12vOutputVoltageLimit.Minimum = mModule.Model_GetPort(0).VoltageLimits.GetClosestValue(int.MinValue);
+                numeric12vOutputVoltageLimit.Maximum = mModule.Model_GetPort(0).VoltageLimits.GetClosestValue(int.MaxValue);
             }
             else
             {
@@ -624,11 +622,11 @@ namespace TestMonkey
                 numeric5vOutputVoltageLimit.Maximum = int.MaxValue;
                 numeric12vOutputVoltageLimit.Minimum = 0;
                 numeric12vOutputVoltageLimit.Maximum = int.MaxValue;
-                numeric5vOutputVoltageLimit.Value = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).VoltageLimits.GetClosestValue(int.MaxValue);
-                numeric12vOutputVoltageLimit.Value = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).VoltageLimits.GetClosestValue(int.MaxValue);
+                numeric5vOutputVoltageLimit.Value = mModule.Model_GetPort(1).VoltageLimits.GetClosestValue(int.MaxValue);
+                numeric12vOutputVoltageLimit.Value = mModule.Model_GetPort(0).VoltageLimits.GetClosestValue(int.MaxValue);
             }
 
-            if (mModule.CableState == TorridonPowerModule.CableStatus.NOT_ATTACHED)
+            if (mModule.CableState == TorridonPowerModule.CableStatus.Unknown)
             {
                 comboOutputMode.Enabled = false;
             }
@@ -640,31 +638,31 @@ namespace TestMonkey
 
         private void SetControlLabels()
         {
-            labPort1ManualControl.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName + " Output (mV)";
-            labPort2ManualControl.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName + " Output (mV)";
+            labPort1ManualControl.Text = mModule.Model_GetPort(0).PortName + " Output (mV)";
+            labPort2ManualControl.Text = mModule.Model_GetPort(1).PortName + " Output (mV)";
 
-            lab12v.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName + " Channel";
-            lab5v.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName + " Channel";
-            lab12i.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName + " Channel";
-            lab5i.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName + " Channel";
-            lab12p.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName + " Channel";
-            lab5p.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName + " Channel";
+            lab12v.Text = mModule.Model_GetPort(0).PortName + " Channel";
+            lab5v.Text = mModule.Model_GetPort(1).PortName + " Channel";
+            lab12i.Text = mModule.Model_GetPort(0).PortName + " Channel";
+            lab5i.Text = mModule.Model_GetPort(1).PortName + " Channel";
+            lab12p.Text = mModule.Model_GetPort(0).PortName + " Channel";
+            lab5p.Text = mModule.Model_GetPort(1).PortName + " Channel";
 
-            checkRecord12v.Text = "Record " + mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName + " Voltage";
-            checkRecord12i.Text = "Record " + mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName + " Current";
-            checkRecord5v.Text = "Record " + mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName + " Voltage";
-            checkRecord5i.Text = "Record " + mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName + " Current";
+            checkRecord12v.Text = "Record " + mModule.Model_GetPort(0).PortName + " Voltage";
+            checkRecord12i.Text = "Record " + mModule.Model_GetPort(0).PortName + " Current";
+            checkRecord5v.Text = "Record " + mModule.Model_GetPort(1).PortName + " Voltage";
+            checkRecord5i.Text = "Record " + mModule.Model_GetPort(1).PortName + " Current";
 
-            labTrigOutThresh_1.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName + " Channel Thresholds";
-            labTrigOutThresh_2.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName + " Channel Thresholds";
+            labTrigOutThresh_1.Text = mModule.Model_GetPort(0).PortName + " Channel Thresholds";
+            labTrigOutThresh_2.Text = mModule.Model_GetPort(1).PortName + " Channel Thresholds";
 
-            labOutputLimit12v.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName + " Voltage";
-            labOutputLimit5v.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName + " Voltage";
+            labOutputLimit12v.Text = mModule.Model_GetPort(0).PortName + " Voltage";
+            labOutputLimit5v.Text = mModule.Model_GetPort(1).PortName + " Voltage";
 
-            checkOutputPulldown12v.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName + "Output Pull-Down Enable";
-            checkOutputPulldown5v.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName + "Output Pull-Down Enable";
-            checkOutputCaps12v.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._12v).PortName + "Output Capacitance Enable";
-            checkOutputCaps5v.Text = mModule.Model_GetPort(TorridonPowerModule.TorridonPort._5v).PortName + "Output Capacitance Enable";
+            checkOutputPulldown12v.Text = mModule.Model_GetPort(0).PortName + " Output Pull-Down Enable";
+            checkOutputPulldown5v.Text = mModule.Model_GetPort(1).PortName + " Output Pull-Down Enable";
+            checkOutputCaps12v.Text = mModule.Model_GetPort(0).PortName + " Output Capacitance Enable";
+            checkOutputCaps5v.Text = mModule.Model_GetPort(1).PortName + " Output Capacitance Enable";
 
             labOutModeValue.Text = EnumHandler.GetDescriptionFromEnum(mModule.DetailedOutputMode);
         }
@@ -688,7 +686,7 @@ namespace TestMonkey
         {
             //Attempt to close
             Module.Device.CloseConnection();
-            LogEventMessage("#Module disconnected!", CommsLogLine_Type.DISCONNECTED);
+            LogEventMessage("#Module disconnected!", CommsLogLine_Type.SystemError);
             mControllerClass.DisplayDisconnectMessage(this);
         }
 

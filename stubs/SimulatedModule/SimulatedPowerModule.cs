@@ -429,7 +429,8 @@ namespace SimulatedModule
             if (mFixtureChanged) Flags.Add("FIX_CHANGE");
             mPatternCompleted = mFixtureChanged = false;
             Flags.Add(Recording ? "M_TRIG" : Samples.Count > 0 ? "M_DONE" : "M_WAIT");
-            Flags.Add(Samples.Count == 0 ? "R_EMPTY" : Samples.Count >= Capacity ? "R_FULL" : "R_PART");
+            // the memory fills while recording; a stopped recording is complete
+            Flags.Add(Recording ? ((Now - mRecordStart) / IntervalUs >= Capacity ? "R_FULL" : "R_PART") : Samples.Count > 0 ? "R_FULL" : "R_EMPTY");
             return string.Join(" ", Flags);
         }
 

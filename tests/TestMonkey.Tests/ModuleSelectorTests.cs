@@ -21,7 +21,7 @@ namespace TestMonkey.Tests
     public class ModuleSelectorTests
     {
         /// <summary>Starts the program as Main does, with its settings in a file of its own: broadcast off, LAN connections only</summary>
-        static InternalController StartProgram(string SettingsFile = null)
+        internal static InternalController StartProgram(string SettingsFile = null)
         {
             Settings.Default = new Settings(SettingsFile ?? Path.GetTempFileName() + ".settings");
             if (SettingsFile == null || !File.Exists(SettingsFile))
@@ -37,14 +37,14 @@ namespace TestMonkey.Tests
         }
 
         /// <summary>Closes the program's windows as an exit does, without ending the test's message loop</summary>
-        static void Exit(InternalController Program)
+        internal static void Exit(InternalController Program)
         {
             Program.exitRequested = true;
             Program.SelectionScreen.Close();
             Program.Close();
         }
 
-        static void Pump(Func<bool> Done, int Milliseconds = 10000)
+        internal static void Pump(Func<bool> Done, int Milliseconds = 10000)
         {
             Stopwatch Clock = Stopwatch.StartNew();
             while (!Done() && Clock.ElapsedMilliseconds < Milliseconds)
@@ -59,23 +59,31 @@ namespace TestMonkey.Tests
 
         static object Cell(ModuleSelectorScreen Selector, TreeGridNode Row, string Column) => Row?.Cells[Selector.Grid.Columns[Column].Index].Value;
 
-        /// <summary>Runs what shows a message box, answers it and gives its text</summary>
-        static string MessageBoxText(Action Show)
+        /// <summary>Runs what shows a message box, answers it (with the button given, else by closing it) and gives its text</summary>
+        internal static string MessageBoxText(Action Show, string Button = null)
         {
             string Text = null;
+            WhileShown(Show, F => F.GetType().Name == "MessageBoxForm", Box =>
+            {
+                Text = (string)Box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Box);
+                if (Button == null) Box.Close();
+                else Box.Controls.OfType<Button>().Single(B => B.Text == Button).PerformClick();
+            });
+            return Text;
+        }
+
+        /// <summary>Runs what shows a modal window and answers the window as a user would</summary>
+        internal static void WhileShown(Action Show, Func<Form, bool> Wanted, Action<Form> Answer)
+        {
             Thread Watcher = new Thread(() =>
             {
                 Stopwatch Clock = Stopwatch.StartNew();
                 while (Clock.ElapsedMilliseconds < 10000)
                 {
-                    Form Box = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(F => F.GetType().Name == "MessageBoxForm");
-                    if (Box != null)
+                    Form Window = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(Wanted);
+                    if (Window != null && Window.Visible)
                     {
-                        Box.Invoke(new Action(() =>
-                        {
-                            Text = (string)Box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Box);
-                            Box.Close();
-                        }));
+                        Window.Invoke(new Action(() => Answer(Window)));
                         return;
                     }
                     Thread.Sleep(50);
@@ -84,10 +92,9 @@ namespace TestMonkey.Tests
             Watcher.Start();
             Show();
             Watcher.Join();
-            return Text;
         }
 
-        static T Locator<T>(InternalController Program) =>
+        internal static T Locator<T>(InternalController Program) =>
             (T)typeof(ControllerAbstract).GetField("mDevLocator", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Program);
 
         [Fact]

@@ -57,7 +57,7 @@ namespace TestMonkey
                 String outMode;
                 //Initialise the module objects for REST access
                 mModule.GetOutputMode(out outMode, true);
-                mModule.CheckCableStatus(ref outMode);
+                mModule.CheckCableStatus(out outMode);
                 mModule.RefreshDetailedOutputMode();
 
                 //realize these updates
@@ -67,7 +67,7 @@ namespace TestMonkey
                 //handler logging will treat syncAll is non-echoed
                 mIsSyncing = true;
 
-                if (mModule.CableState == TorridonPowerModule.CableStatus.MISSING)
+                if (mModule.CableState == TorridonPowerModule.CableStatus.Unknown)
                     comboOutputMode.SelectedIndex = -1;
                 else
                     comboOutputMode.SelectedItem = outMode;
@@ -630,7 +630,7 @@ namespace TestMonkey
             this.Cursor = Cursors.WaitCursor;
             CommandResponse onResponse = mModule.RunPowerUpEvent(true);
 
-            if ((onResponse.Status == CommandResponse_Status.ERR) && (onResponse.ErrorCode == 0x60)) 
+            if ((onResponse.Status == CommandResponse_Status.Failed) && (onResponse.ErrorCode == 0x60)) 
             {
                 OutputOverrideSelect outSelect = new OutputOverrideSelect();
 
@@ -662,7 +662,7 @@ namespace TestMonkey
             LogCmdResponse(onResponse);
 
             UpdateAllMeasurements();
-            if (onResponse.Status == CommandResponse_Status.OK)
+            if (onResponse.Status == CommandResponse_Status.Success)
             {
                 bPowerDown.Enabled = true;
                 bPowerUp.Enabled = false;
@@ -679,7 +679,7 @@ namespace TestMonkey
             CommandResponse offResponse = mModule.RunPowerUpEvent(false);
             LogCmdResponse(offResponse);
             UpdateAllMeasurements();
-            if (offResponse.Status == CommandResponse_Status.OK)
+            if (offResponse.Status == CommandResponse_Status.Success)
             {
                 bPowerDown.Enabled = false;
                 bPowerUp.Enabled = true;
@@ -765,6 +765,171 @@ namespace TestMonkey
 
             mRecordViewer.Show();
             mRecordViewer.BringToFront();
+        }
+
+        //---------------- settings the user changes: each goes to the module, unless the screen is filling itself ----------------
+
+        private bool Filling
+        {
+            get { return mIsSyncing || mFormLoading; }
+        }
+
+        private void cmdShowDebugLog_Click(object sender, EventArgs e)
+        {
+            mEventView.Show();
+            mEventView.BringToFront();
+        }
+
+        private void numeric12vDcLevel_ValueChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetPortDcLevel(mModule.Model_GetPort(0).PortName, (int)numeric12vDcLevel.Value));
+        }
+
+        private void numeric5vDcLevel_ValueChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetPortDcLevel(mModule.Model_GetPort(1).PortName, (int)numeric5vDcLevel.Value));
+        }
+
+        private void bRunPattern1_Click(object sender, EventArgs e)
+        {
+            LogCmdResponse(mModule.RunPatternOnce());
+        }
+
+        private void bStopPattern_Click(object sender, EventArgs e)
+        {
+            LogCmdResponse(mModule.StopPattern());
+        }
+
+        private void bManualTrigger_Click(object sender, EventArgs e)
+        {
+            LogCmdResponse(mModule.SetRecordState(true));
+        }
+
+        private void bStopRecord_Click(object sender, EventArgs e)
+        {
+            LogCmdResponse(mModule.SetRecordState(false));
+        }
+
+        private void comboAveMode_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetRecordAverageMode(comboAveMode.Text.Split(':')[0]));
+            UpdateRecordTime();
+        }
+
+        private void checkRecord_CheckedChanged(object sender, EventArgs e)
+        {
+            CheckBox record = (CheckBox)sender;
+            int port = (record == checkRecord12v || record == checkRecord12i) ? 0 : 1;
+            TorridonPowerModule.RecordChannelType type = (record == checkRecord12v || record == checkRecord5v) ? TorridonPowerModule.RecordChannelType.Voltage : TorridonPowerModule.RecordChannelType.Current;
+            if (!Filling) LogCmdResponse(mModule.SetRecordChannelEnableState(mModule.Model_GetPort(port).PortName, type, record.Checked));
+            UpdateRecordTime();
+        }
+
+        private void numericMemoryDepth_ValueChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetRecordLimit((float)numericMemoryDepth.Value));
+            UpdateRecordTime();
+        }
+
+        private void numericPreRecord_ValueChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetTriggerOffset((int)numericPreRecord.Value));
+        }
+
+        private void comboRecordTriggerMode_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetRecordTriggerMode(comboRecordTriggerMode.Text));
+        }
+
+        private void comboRecordTriggerType_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetRecordTriggerType(comboRecordTriggerType.Text));
+        }
+
+        private void comboPatternTriggerMode_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetPatternRunExternalTriggerEnable(comboPatternTriggerMode.Text == "EXTERNAL"));
+        }
+
+        private void comboPatternTriggerType_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetPatternRunExternalTriggerType(comboPatternTriggerType.Text));
+        }
+
+        private void comboPowerTriggerMode_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetPowerUpTriggerMode(comboPowerTriggerMode.Text));
+        }
+
+        private void comboTriggerOutAction_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetTriggerOutMode(comboTriggerOutAction.Text));
+        }
+
+        private void threshold12vCurrent_Changed(object sender, EventArgs e)
+        {
+            SetThreshold(0, TorridonPowerModule.ThresholdChannelType.Current, numeric12vCurrentThresh, comboTrigOut12vCurrent, cb12vCurrThreshDisable);
+        }
+
+        private void threshold12vPower_Changed(object sender, EventArgs e)
+        {
+            SetThreshold(0, TorridonPowerModule.ThresholdChannelType.Power, numeric12vPowerThresh, comboTrigOut12vPower, cb12vPowerThreshDisable);
+        }
+
+        private void threshold5vCurrent_Changed(object sender, EventArgs e)
+        {
+            SetThreshold(1, TorridonPowerModule.ThresholdChannelType.Current, numeric5vCurrentThresh, comboTrigOut5vCurrent, cb5vCurrThreshDisable);
+        }
+
+        private void threshold5vPower_Changed(object sender, EventArgs e)
+        {
+            SetThreshold(1, TorridonPowerModule.ThresholdChannelType.Power, numeric5vPowerThresh, comboTrigOut5vPower, cb5vPowerThreshDisable);
+        }
+
+        //the unit boxes list nano (power only), micro and milli units; a disabled threshold is sent as -1 (OFF)
+        private void SetThreshold(int Port, TorridonPowerModule.ThresholdChannelType Type, NumericUpDown Value, ComboBox Unit, CheckBox Disable)
+        {
+            if (Filling) return;
+            Value.Enabled = !Disable.Checked;
+            Unit.Enabled = !Disable.Checked && mModule.Model_MultiRangeThresh_Present();
+            TorridonPowerModule.UnitValueMultiplier multiplier = Unit.Text.StartsWith("n") ? TorridonPowerModule.UnitValueMultiplier.Nano
+                : Unit.Text.StartsWith("u") ? TorridonPowerModule.UnitValueMultiplier.Micro : TorridonPowerModule.UnitValueMultiplier.Milli;
+            LogCmdResponse(mModule.SetTriggerOutThreshold(mModule.Model_GetPort(Port).PortName, Type, Disable.Checked ? -1 : (int)Value.Value, multiplier));
+        }
+
+        private void numeric12vOutputVoltageLimit_ValueChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetPortVoltageLimit(mModule.Model_GetPort(0).PortName, (int)numeric12vOutputVoltageLimit.Value));
+        }
+
+        private void numeric5vOutputVoltageLimit_ValueChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetPortVoltageLimit(mModule.Model_GetPort(1).PortName, (int)numeric5vOutputVoltageLimit.Value));
+        }
+
+        private void checkOutputPulldown12v_CheckedChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetOutputPulldownEnable(mModule.Model_GetPort(0).PortName, checkOutputPulldown12v.Checked));
+        }
+
+        private void checkOutputPulldown5v_CheckedChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetOutputPulldownEnable(mModule.Model_GetPort(1).PortName, checkOutputPulldown5v.Checked));
+        }
+
+        private void checkOutputCaps12v_CheckedChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetOutputCapacitanceEnable(mModule.Model_GetPort(0).PortName, checkOutputCaps12v.Checked));
+        }
+
+        private void checkOutputCaps5v_CheckedChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetOutputCapacitanceEnable(mModule.Model_GetPort(1).PortName, checkOutputCaps5v.Checked));
+        }
+
+        private void comboOutputMode_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (!Filling) LogCmdResponse(mModule.SetOutputMode(comboOutputMode.Text));
         }
     }
 }

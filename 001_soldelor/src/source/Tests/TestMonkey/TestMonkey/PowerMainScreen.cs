@@ -293,7 +293,7 @@ namespace TestMonkey
             mModule.GetOutputMode(out outMode, false);
             if (!mModule.FixtureModeChangeFlag || outMode == "UNKNOWN")
             {
-                mModule.CheckCableStatus(ref outMode);
+                mModule.CheckCableStatus(out outMode);
                 if (mModule.CableStatusChanged)
                 {
                     mCabelChanged = true;
@@ -301,7 +301,7 @@ namespace TestMonkey
                     mModule.RefreshDetailedOutputMode();
                     SetControlOptions();
                     SetControlLabels();
-                    if (mModule.CableState != Renmeza.Torridon.StandardModules.TorridonPowerModule.CableStatus.DoubleFail)
+                    if (mModule.CableState != Renmeza.Torridon.StandardModules.TorridonPowerModule.CableStatus.Unknown)
                     {
                         comboOutputMode.SelectedItem = outMode;
                     }
@@ -334,19 +334,19 @@ namespace TestMonkey
 
                     if (measurement.PortName == "5v" || measurement.PortName == "3v3")
                     {
-                        if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Volts)
+                        if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Voltage)
                         {
                             tb5vValue.Text = measurement.Value.ToString() + " mV";
                             //Save most recent value for use in pushes
                             outputVal5v = (int)measurement.Value;
                         }
-                        else if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Amps)
+                        else if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Current)
                         {
                             tb5iValue.Text = measurement.Value.ToString() + " mA";
                             //Save most recent value for use in pushes
                             outputCurrent5v = measurement.Value;
                         }
-                        else if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Watts)
+                        else if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Power)
                         {
                             tb5pValue.Text = measurement.Value.ToString() + " mW";
                             show5Volt = true;
@@ -356,19 +356,19 @@ namespace TestMonkey
                     }
                     else if (measurement.PortName == "12v")
                     {
-                        if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Volts)
+                        if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Voltage)
                         {
                             tb12vValue.Text = measurement.Value.ToString() + " mV";
                             //Save most recent value for use in pushes
                             outputVal12v = (int)measurement.Value;
                         }
-                        else if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Amps)
+                        else if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Current)
                         {
                             tb12iValue.Text = measurement.Value.ToString() + " mA";
                             //Save most recent value for use in pushes
                             outputCurrent12v = measurement.Value;
                         }
-                        else if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Watts)
+                        else if (measurement.MeasType == TorridonPowerModule.OutputMeasureType.Power)
                         {
                             tb12pValue.Text = measurement.Value.ToString() + " mW";
                             show12Volt = true;
@@ -425,7 +425,7 @@ namespace TestMonkey
 
             if (mModule.Model_OutputVoltageLimit_Present())
             {
-                mModule.CheckRunInterruptStatus(ref triggerStatus);
+                mModule.CheckRunInterruptStatus(out triggerStatus);
                 if (triggerStatus.Contains("TRIGGERED"))
                 {
                     labelTriggerInStatus.BackColor = Color.LightGreen;
@@ -441,7 +441,7 @@ namespace TestMonkey
                     mModule.GetOutputMode(out outMode, true);
                     mModule.RefreshDetailedOutputMode();
                     SetControlLabels();
-                    if (mModule.CableState != Renmeza.Torridon.StandardModules.TorridonPowerModule.CableStatus.DoubleFail)
+                    if (mModule.CableState != Renmeza.Torridon.StandardModules.TorridonPowerModule.CableStatus.Unknown)
                     {
                         comboOutputMode.SelectedItem = outMode;
                     }
@@ -525,7 +525,7 @@ namespace TestMonkey
                 }
             }
 
-            mModule.GetPatternRunState(ref runState, true);
+            mModule.GetPatternRunState(out runState, true);
             if (runState)
             {
                 this.bRunPattern1.Visible = false;
@@ -555,7 +555,7 @@ namespace TestMonkey
 
 
             //check for a local fet over-temp fault
-            if (mModule.GetPortTemperatureMeasurement(mModule.Model_GetPort(0).PortName, out fetTemperature12v).Status == CommandResponse_Status.OKAY)
+            if (mModule.GetPortTemperatureMeasurement(mModule.Model_GetPort(0).PortName, out fetTemperature12v).Status == CommandResponse_Status.Success)
             {
                 if (fetTemperature12v >= mModule.FetWarningTemp && fetTemperature12v < mModule.FetCutoffTemp)
                 {
@@ -568,7 +568,7 @@ namespace TestMonkey
                 }
             }
 
-            if (mModule.GetPortTemperatureMeasurement(mModule.Model_GetPort(1).PortName, out fetTemperature5v).Status == CommandResponse_Status.OKAY)
+            if (mModule.GetPortTemperatureMeasurement(mModule.Model_GetPort(1).PortName, out fetTemperature5v).Status == CommandResponse_Status.Success)
             {
                 if (fetTemperature5v >= mModule.FetWarningTemp && fetTemperature5v < mModule.FetCutoffTemp)
                 {
@@ -582,7 +582,7 @@ namespace TestMonkey
             }
 
             //check for unit over-temp
-            if (mModule.GetPortTemperatureMeasurement("Unit", out unitTemperature).Status == CommandResponse_Status.OKAY)
+            if (mModule.GetPortTemperatureMeasurement("Unit", out unitTemperature).Status == CommandResponse_Status.Success)
             {
                 if (unitTemperature >= mModule.UnitWarningTemp && unitTemperature < mModule.UnitCutoffTemp)
                 {
@@ -596,14 +596,14 @@ namespace TestMonkey
             }
 
             //Other fault detected by module
-            if (mModule.GetFaultState(out issueList).Status == CommandResponse_Status.OKAY &&
+            if (mModule.GetFaultState(out issueList).Status == CommandResponse_Status.Success &&
                 issueList != null && issueList.Count > 0 && (issueList[0].Trim().ToLower() != "ok"))
             {
                 mModuleFaults.AddRange(issueList);
             }
 
             //check for overall test status failures
-            if (mModule.GetTestState(out issueList).Status == CommandResponse_Status.OKAY &&
+            if (mModule.GetTestState(out issueList).Status == CommandResponse_Status.Success &&
                 issueList != null && issueList.Count > 0 && (issueList[0] != "OK"))
             {
                 foreach (String issue in issueList)
@@ -748,7 +748,7 @@ namespace TestMonkey
                 mIsSyncing = true;       //blocks ui events
 
                 //generic settings from device
-                if (mModule.SyncFromDevice().Status != CommandResponse_Status.OKAY)
+                if (mModule.SyncFromDevice().Status != CommandResponse_Status.Success)
                 {
                     Trace.TraceInformation("PowerMainScreen.SyncAllFromDevice, Failed to read settings from the device");
                     return false;

@@ -1,0 +1,4 @@
+// PowerMainScreen imports TorridonInstallLocations; the program finds its files beside the exe and needs nothing from it.
+namespace TorridonInstallLocations
+{
+}
