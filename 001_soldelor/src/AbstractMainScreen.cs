@@ -32,6 +32,7 @@ namespace TestMonkey
             mConnected = !Module.DemoMode;
             Load += OnLoad;
             FormClosing += (S, E) => mFormClosing = true;
+            FormClosed += (S, E) => mEventView?.Dispose();
         }
 
         public abstract ITorridonBaseModule Module { get; set; }

@@ -114,8 +114,9 @@ namespace TestMonkey
             Pattern.Clear();
             foreach (DataGridViewRow Row in Grid.Rows)
             {
-                if (Row.IsNewRow || !(Row.Cells[0].Value is int) || !(Row.Cells[1].Value is int)) continue;
-                Pattern.Add(new PowerModulePort.PowerModulePatternPoint((int)Row.Cells[0].Value, (int)Row.Cells[1].Value, Row.Cells[2].Value as bool? ?? false));
+                int Time, Voltage;
+                if (Row.IsNewRow || !int.TryParse(Convert.ToString(Row.Cells[0].Value), out Time) || !int.TryParse(Convert.ToString(Row.Cells[1].Value), out Voltage)) continue;
+                Pattern.Add(new PowerModulePort.PowerModulePatternPoint(Time, Voltage, Convert.ToBoolean(Row.Cells[2].Value ?? false)));
             }
             Pattern.Sort((A, B) => A.Time.CompareTo(B.Time));
             RedrawGraphics(false, false);

@@ -115,6 +115,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class SeriesCollection : NamedCollection<Series>
     {
+        private static readonly Color[] Palette = { Color.Blue, Color.Red, Color.Green, Color.Orange, Color.Purple, Color.Teal, Color.Brown, Color.Gray };
         private readonly Chart mChart;
 
         internal SeriesCollection(Chart Chart)
@@ -124,7 +125,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
         public Series Add(string Name)
         {
-            Series Line = new Series(mChart) { Name = Name };
+            Series Line = new Series(mChart) { Name = Name, Color = Palette[Count % Palette.Length] };
             Add(Line);
             return Line;
         }
@@ -137,7 +138,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
             Points = new DataPointCollection(Chart);
         }
 
-        public Color Color { get; set; } = Color.Blue;
+        public Color Color { get; set; }
         public string ChartArea { get; set; }
         public int BorderWidth { get; set; } = 1;
         public SeriesChartType ChartType { get; set; }

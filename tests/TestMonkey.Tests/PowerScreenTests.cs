@@ -290,8 +290,8 @@ namespace TestMonkey.Tests
                 {
                     DataGridViewRow Row = Grid.Rows[Grid.Rows.Add()];
                     Row.Cells[2].Value = Ramp;
-                    Row.Cells[1].Value = Voltage;
-                    Row.Cells[0].Value = Time;
+                    Row.Cells[1].Value = Voltage.ToString();
+                    Row.Cells[0].Value = Time.ToString();
                 }
                 AddPoint(Grids[0], 2000, 9000, true);
                 AddPoint(Grids[0], 1000, 10000, false);
