@@ -20,7 +20,7 @@ namespace TestMonkey
         /// <summary>What the loader says of a module class TestMonkey has no screen for</summary>
         internal const string NotSupported = "The selected module is not supported by TestMonkey for direct control";
 
-        private ToolStripButton mSettingsItem, mDemoItem, mAdvancedItem;
+        private ToolStripButton mSettingsItem, mDemoItem, mAdvancedItem, mUpdateItem;
         private readonly ModuleLoader mLoader = new ModuleLoader(AppDomain.CurrentDomain.BaseDirectory);
         private readonly Dictionary<AttachedDemoDevice, ConfigHeaderInfo> mDemoConfigs = new Dictionary<AttachedDemoDevice, ConfigHeaderInfo>();
 
@@ -30,6 +30,7 @@ namespace TestMonkey
             mSelectionScreen.FormClosed += (S, E) => { if (!exitRequested) Stop(); };
             FormClosing += (S, E) => ControllerAbstract_FormClosing();
             mAdvancedItem.Checked = mAdvancedMode;
+            mSoftwareUpdateChecker = new SearchForSoftwareUpdates(mSelectionScreen, UpdateSoftware);
         }
 
         /// <summary>Shows the module selector and looks for modules</summary>
@@ -37,6 +38,8 @@ namespace TestMonkey
         {
             mSelectionScreen.Show();
             mSelectionScreen.LoadPhysicalDeviceList();
+            if (SettingsScreen.ScanForDeviceUpdates != UpdateCheckerFrequency.Never)
+                SoftwareUpdateSearchRequest(false);
         }
 
         protected override void SetVisibleCore(bool Value)
@@ -51,15 +54,17 @@ namespace TestMonkey
             mSettingsItem = new ToolStripButton("Settings");
             mDemoItem = new ToolStripButton("Demo Modules") { CheckOnClick = true };
             mAdvancedItem = new ToolStripButton("Advanced Mode") { CheckOnClick = true };
+            mUpdateItem = new ToolStripButton("Check for Updates");
         }
 
-        protected override ToolStripItem[] ToolbarItems => new ToolStripItem[] { mSettingsItem, mDemoItem, mAdvancedItem };
+        protected override ToolStripItem[] ToolbarItems => new ToolStripItem[] { mSettingsItem, mDemoItem, mAdvancedItem, mUpdateItem };
 
         protected override void MsToolbar_ItemClicked(object sender, ToolStripItemClickedEventArgs e)
         {
             if (e.ClickedItem == mSettingsItem) ShowSettingsScreen(mSelectionScreen);
             else if (e.ClickedItem == mDemoItem) BeginInvoke(new Action(() => Check_DemoListToggle(mDemoItem.Checked)));
             else if (e.ClickedItem == mAdvancedItem) BeginInvoke(new Action(() => Check_AdvancedMode(mAdvancedItem.Checked)));
+            else if (e.ClickedItem == mUpdateItem) SoftwareUpdateSearchRequest(true);
         }
 
         protected internal override void Check_DemoListToggle(bool Check)
@@ -230,6 +235,7 @@ namespace TestMonkey
 
         public override void SoftwareUpdateSearchRequest(bool WaitingFroResponse)
         {
+            mSoftwareUpdateChecker.SearchForUpdate(WaitingFroResponse);
         }
 
         public override void OpenUpdater()

@@ -72,25 +72,30 @@ namespace TestMonkey.Tests
             return Text;
         }
 
-        /// <summary>Runs what shows a modal window and answers the window as a user would</summary>
+        /// <summary>Runs what shows modal windows (at once or later) and answers each as a user would, until one at least was answered</summary>
         internal static void WhileShown(Action Show, Func<Form, bool> Wanted, Action<Form> Answer)
         {
+            int Answered = 0;
+            bool Done = false;
             Thread Watcher = new Thread(() =>
             {
                 Stopwatch Clock = Stopwatch.StartNew();
-                while (Clock.ElapsedMilliseconds < 10000)
+                while (!Done && Clock.ElapsedMilliseconds < 15000)
                 {
-                    Form Window = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(Wanted);
-                    if (Window != null && Window.Visible)
+                    Form Window = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(F => F.Visible && Wanted(F));
+                    if (Window != null)
                     {
                         Window.Invoke(new Action(() => Answer(Window)));
-                        return;
+                        Answered++;
+                        while (Window.Visible && Clock.ElapsedMilliseconds < 15000) Thread.Sleep(10);     // a window shown again is answered again
                     }
                     Thread.Sleep(50);
                 }
             });
             Watcher.Start();
             Show();
+            Pump(() => Answered > 0, 15000);
+            Done = true;
             Watcher.Join();
         }
 

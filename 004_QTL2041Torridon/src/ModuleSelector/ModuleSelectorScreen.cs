@@ -52,7 +52,7 @@ namespace Renmeza.Torridon.ModuleSelector
             Search.Controls.Add(Button("Rescan", LoadPhysicalDeviceList));
             Search.Controls.Add(Button("Open", OpenSelected));
 
-            Grid = new TreeGridView { Dock = DockStyle.Fill, AllowUserToResizeRows = false, MultiSelect = false, BackgroundColor = SystemColors.Window };
+            Grid = new TreeGridView { Dock = DockStyle.Fill, AllowUserToResizeRows = false, MultiSelect = true, BackgroundColor = SystemColors.Window };
             Grid.Columns.Add(new DataGridViewImageColumn { Name = "colFavourite", HeaderText = "", Width = 24, DefaultCellStyle = { NullValue = null } });
             Grid.Columns.Add(new DataGridViewImageColumn { Name = "colUpdate", HeaderText = "", Width = 24, DefaultCellStyle = { NullValue = null } });
             foreach (string[] Column in new[] {
@@ -72,6 +72,8 @@ namespace Renmeza.Torridon.ModuleSelector
             ContextMenuStrip Menu = new ContextMenuStrip();
             Menu.Items.Add("Open", null, (S, E) => OpenSelected());
             Menu.Items.Add("Set Alias...", null, (S, E) => { if (SelectedDevice != null) mController.ShowAliasSettings(SelectedDevice.IdentityInfo.PrimarySerialNumber); });
+            Menu.Items.Add("Check for Module Updates", null, (S, E) => CheckForModuleUpdates());
+            Menu.Items.Add("Download Update Pack...", null, (S, E) => DownloadUpdatePacks());
             Grid.ContextMenuStrip = Menu;
             mDisplay = new PhysicalDeviceDisplay(Grid);
 
@@ -174,6 +176,22 @@ namespace Renmeza.Torridon.ModuleSelector
         }
 
         private AttachedDevice SelectedDevice => Grid.CurrentRow == null ? null : Grid.CurrentRow.Tag as AttachedDevice;
+
+        private List<AttachedDevice> SelectedDevices => Grid.SelectedRows.Cast<DataGridViewRow>().Select(R => R.Tag as AttachedDevice).Where(D => D != null && !D.IsEnclosure).ToList();
+
+        /// <summary>Asks the update server about the selected modules and shows the results</summary>
+        internal void CheckForModuleUpdates()
+        {
+            if (SelectedDevices.Count > 0) new SearchForModuleUpdates(this, true).SearchForUpdate(SelectedDevices);
+        }
+
+        /// <summary>Downloads the update packs of the selected modules into a folder the user chooses</summary>
+        internal void DownloadUpdatePacks()
+        {
+            List<AttachedDevice> Devices = SelectedDevices;
+            if (Devices.Count == 1) ControllerAbstract.DownloadUpdateFile(Devices[0]);
+            else if (Devices.Count > 1) ControllerAbstract.DownloadUpdateFiles(Devices);
+        }
 
         /// <summary>Opens the selected module over the connection chosen in its row, or the selected demo module</summary>
         internal void OpenSelected()

@@ -34,7 +34,7 @@ namespace Renmeza.Torridon.ModuleSelector
 
             //download the actual file
             WebClient Client = new WebClient();
-            Client.DownloadFile(Link, Path + "\\" + FileName);
+            Client.DownloadFile(Link, System.IO.Path.Combine(Path, FileName));
         }
     }
 }

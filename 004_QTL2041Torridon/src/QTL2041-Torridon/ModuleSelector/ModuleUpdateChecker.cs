@@ -128,7 +128,7 @@ namespace Renmeza.Torridon.ModuleSelector
                     }
                     else if (Current.ToUpper().IndexOf("ERROR:") == 0)
                     {
-                        CurrentUpdate.Error = Current.Substring(7);
+                        CurrentUpdate.Error = Current.Substring(6).Trim();
                     }
                     else if (Current.ToUpper().IndexOf("LINK:") == 0)
                     {
@@ -438,7 +438,8 @@ namespace Renmeza.Torridon.ModuleSelector
                 Request.IfModifiedSince = DateTime.UtcNow.Subtract(new TimeSpan(100, 0, 0, 0, 0));
                 Request.Method = "GET";
 
-                string HTML = new StreamReader(Request.GetResponse().GetResponseStream(), Encoding.UTF8).ReadToEnd();
+                string HTML;
+                using (WebResponse Response = Request.GetResponse()) HTML = new StreamReader(Response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
 
                 //find the actual version tag in the page
                 int IndexOfUpdateStart = HTML.ToUpper().IndexOf("VER:");

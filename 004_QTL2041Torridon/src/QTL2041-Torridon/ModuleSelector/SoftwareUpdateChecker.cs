@@ -28,11 +28,10 @@ namespace Renmeza.Torridon.ModuleSelector
         internal SoftwareUpdateInfo CreateUpdate(string UpdateSetup)
         {
             SoftwareUpdateInfo UpdateInfo = new SoftwareUpdateInfo();
+            mLatestUpdate = UpdateInfo;
             try
             {
                 UpdateInfo.BuildVersion = new Version(UpdateSetup);
-
-                mLatestUpdate = UpdateInfo;
             }
             catch
             {
@@ -156,7 +155,7 @@ namespace Renmeza.Torridon.ModuleSelector
             SoftwareUpdateHandler Checker = (SoftwareUpdateHandler)ParamsDictionary["Checker"];
             string Software = (string)ParamsDictionary["Software"];
 
-            SoftwareUpdateInfo Update = new SoftwareUpdateInfo();
+            SoftwareUpdateInfo Update = Checker.SoftwareUpdate;
             string ScanServer = "";
 
             //select server by the product name
@@ -189,7 +188,8 @@ namespace Renmeza.Torridon.ModuleSelector
                 Request.IfModifiedSince = DateTime.UtcNow.Subtract(new TimeSpan(100, 0, 0, 0, 0));
                 Request.Method = "GET";
 
-                string UpdateNumber = new StreamReader(Request.GetResponse().GetResponseStream(), Encoding.UTF8).ReadToEnd() ;
+                string UpdateNumber;
+                using (WebResponse Response = Request.GetResponse()) UpdateNumber = new StreamReader(Response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
                 Trace.TraceInformation("AvailableUpdates.StartUpdateScan: Update web request returned");
                 Update = Checker.CreateUpdate(UpdateNumber);
 
