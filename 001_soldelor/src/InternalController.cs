@@ -23,6 +23,7 @@ namespace TestMonkey
         private ToolStripButton mSettingsItem, mDemoItem, mAdvancedItem, mUpdateItem;
         private readonly ModuleLoader mLoader = new ModuleLoader(AppDomain.CurrentDomain.BaseDirectory);
         private readonly Dictionary<AttachedDemoDevice, ConfigHeaderInfo> mDemoConfigs = new Dictionary<AttachedDemoDevice, ConfigHeaderInfo>();
+        private static bool sAccessControlStarted;
 
         public InternalController(string[] Args)
         {
@@ -31,6 +32,9 @@ namespace TestMonkey
             FormClosing += (S, E) => ControllerAbstract_FormClosing();
             mAdvancedItem.Checked = mAdvancedMode;
             mSoftwareUpdateChecker = new SearchForSoftwareUpdates(mSelectionScreen, UpdateSoftware);
+            ExternalAccessControl.AccessControllerEvent = AccessControlEvent;
+            if (!sAccessControlStarted) ExternalAccessControl.Start();      // one access-control thread a process
+            sAccessControlStarted = true;
         }
 
         /// <summary>Shows the module selector and looks for modules</summary>
@@ -149,6 +153,14 @@ namespace TestMonkey
 
         public override void PhysicalDeviceSelected(AttachedDevice Device, EnumeratedDeviceTarget.CommsType ConnectionType)
         {
+            if (ExternalAccessControl.isAccessControlEnabled())
+            {
+                // the module is registered with the access-control server: behind a controller by the controller and its port
+                AttachedDevice Controller = Device.IsControllerSubDevice ? Device.ParentDevice : Device;
+                if (!ExternalAccessControl.RegisterDeviceAndWaitAccess(Controller.IdentityInfo.PrimarySerialNumber, Controller.IpAddress,
+                        Device.IdentityInfo.PrimarySerialNumber, Device.IsControllerSubDevice ? Device.DeviceTarget.Address : ""))
+                    return;
+            }
             if (!Device.OpenConnectionType(ConnectionType))
             {
                 MessageBox.Show(mSelectionScreen, "Failed to open a connection to " + Device.IdentityInfo.PrimarySerialNumber, "TestMonkey", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -210,10 +222,29 @@ namespace TestMonkey
 
         public override void ChildForm_Closed(object sender, FormClosedEventArgs e)
         {
+            ExternalAccessControl.ClearDeviceSelection();
             if (mKeepControllerOpen)
                 mKeepControllerOpen = false;
             else
                 Stop();
+        }
+
+        /// <summary>
+        ///     The access-control server refused a module, cannot be reached or is not configured: the user is told; the
+        ///     open module screen closes when the event ends its use, and the program ends when the server cannot be
+        ///     reached and the settings ask for that
+        /// </summary>
+        private void AccessControlEvent(object sender, AccessControllerEventArgs e)
+        {
+            BeginInvoke(new Action(() =>
+            {
+                MessageBox.Show(mSelectionScreen, e.message, "Access Control", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (AccessControlRequiresExit)
+                    Stop();
+                else if (e.terminate)
+                    foreach (AbstractMainScreen Screen in Application.OpenForms.OfType<AbstractMainScreen>().ToList())
+                        ChildFormChangeModule(Screen);
+            }));
         }
 
         // ---------------- connections ----------------

@@ -8,7 +8,7 @@ namespace RenmezaWeb
 {
     public static class Program
     {
-        public const string Usage = "RenmezaWeb [--port 8080] [--version 2.0.0] [--updates updates.csv]";
+        public const string Usage = "RenmezaWeb [--port 8080] [--version 2.0.0] [--updates updates.csv] [--permissions permissions.csv]";
 
         public static int Main(string[] Args)
         {
@@ -22,6 +22,7 @@ namespace RenmezaWeb
                 if (Args[i] == "--port") Server.Port = int.Parse(Args[i + 1]);
                 else if (Args[i] == "--version") Server.Version = Args[i + 1];
                 else if (Args[i] == "--updates") Server.UpdatesFile = Args[i + 1];
+                else if (Args[i] == "--permissions") Server.PermissionsFile = Args[i + 1];
             }
             try
             {

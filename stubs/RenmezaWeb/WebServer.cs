@@ -1,7 +1,8 @@
 // STAND-IN for the maker's web servers (www.renmeza.example, www.software-updates.example, renmeza.example): a small
 // HTTP server on 127.0.0.1 that the program reaches as its HTTP proxy, so that the program's own URLs stay as written.
 // It serves the TestMonkey version file, the installer files (the installer is this program itself, see Program.cs),
-// the firmware-search page made from a data file of module updates, and the update packs named in that file.
+// the firmware-search page made from a data file of module updates, the update packs named in that file, and the
+// access-control endpoints, answered from a permissions file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +28,9 @@ namespace RenmezaWeb
 
         /// <summary>The module updates file (see updates.csv)</summary>
         public string UpdatesFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates.csv");
+
+        /// <summary>The permissions file (see permissions.csv)</summary>
+        public string PermissionsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "permissions.csv");
 
         /// <summary>Every URL asked for, in order</summary>
         public readonly List<string> Requests = new List<string>();
@@ -78,7 +82,7 @@ namespace RenmezaWeb
 
                 int Status;
                 byte[] Body = Answer(Url, out Status);
-                byte[] Head = Encoding.ASCII.GetBytes("HTTP/1.0 " + Status + (Status == 200 ? " OK" : " Not Found") + "\r\nContent-Length: " + Body.Length +
+                byte[] Head = Encoding.ASCII.GetBytes("HTTP/1.0 " + Status + (Status == 200 ? " OK" : Status == 403 ? " Forbidden" : " Not Found") + "\r\nContent-Length: " + Body.Length +
                                                       "\r\nContent-Type: " + (Url.AbsolutePath.EndsWith(".txt") || Url.AbsolutePath.EndsWith("search") ? "text/html" : "application/octet-stream") +
                                                       "\r\nConnection: close\r\n\r\n");
                 Stream.Write(Head, 0, Head.Length);
@@ -98,6 +102,8 @@ namespace RenmezaWeb
                 return Encoding.UTF8.GetBytes("TestMonkey2 " + Version);
             if (Url.Host == "renmeza.example" && Path == "/product-check/firmware-search")
                 return Encoding.UTF8.GetBytes(FirmwareSearchPage(Uri.UnescapeDataString(Url.Query.Split('=').Last())));
+            if (Path == "/CheckAuthorization" || Path == "/CheckPortPermission")
+                return Encoding.UTF8.GetBytes(Permission(Path, Url.Query, out Status));
             if (Updates().Any(U => new Uri(U[6]).AbsoluteUri == Url.AbsoluteUri))
                 return Encoding.UTF8.GetBytes("Torridon update pack " + Path.Split('/').Last());
             Status = 404;
@@ -109,6 +115,22 @@ namespace RenmezaWeb
         {
             return File.ReadAllLines(UpdatesFile).Where(L => L.Trim().Length > 0 && !L.StartsWith("#"))
                 .Select(L => L.Split(new[] { ',' }, 7).Select(F => F.Trim()).ToArray());
+        }
+
+        /// <summary>
+        ///     CheckAuthorization: allowed while the file grants anything. CheckPortPermission: "OK" when a line of the file
+        ///     matches the user, controller, port and module asked about, else the reason it is refused.
+        /// </summary>
+        private string Permission(string Path, string Query, out int Status)
+        {
+            string[][] Lines = File.ReadAllLines(PermissionsFile).Where(L => L.Trim().Length > 0 && !L.StartsWith("#"))
+                .Select(L => L.Split(',').Select(F => F.Trim()).ToArray()).ToArray();
+            Dictionary<string, string> Asked = Query.TrimStart('?').Split('&').Where(P => P.Contains("="))
+                .ToDictionary(P => P.Substring(0, P.IndexOf('=')), P => Uri.UnescapeDataString(P.Substring(P.IndexOf('=') + 1)));
+            string[] Wanted = new[] { "username", "controller_serial", "port", "module_serial" }.Select(K => Asked.ContainsKey(K) ? Asked[K] : "").ToArray();
+            bool Allowed = Path == "/CheckAuthorization" ? Lines.Length > 0 : Lines.Any(L => L.Length == 4 && Enumerable.Range(0, 4).All(i => L[i] == "*" || L[i] == Wanted[i]));
+            Status = Allowed || Path == "/CheckPortPermission" ? 200 : 403;       // a refused port is told in the body
+            return Allowed ? "OK" : Path == "/CheckAuthorization" ? "No one is authorised" : "Permission denied: " + Wanted[0] + " may not use " + Wanted[3] + " on " + Wanted[1] + " port " + Wanted[2];
         }
 
         /// <summary>The product's updates, a block of lines each, in one section; a product with none has no VER: line</summary>

@@ -8,7 +8,7 @@ namespace SimulatedModule
     {
         public const string Usage =
             "SimulatedModule --type power|breaker|mux|controller [--serial S] [--modules power,breaker,mux]\n" +
-            "                [--bind 127.0.0.1] [--udp 30303] [--tcp 9760] [--telnet 0] [--rest -1]\n" +
+            "                [--bind 127.0.0.1] [--udp 30303] [--tcp 9760] [--telnet 0] [--rest -1] [--user-id ID]\n" +
             "  ports: 0 takes a free port, -1 leaves that server off";
 
         public static int Main(string[] Args)
@@ -58,6 +58,8 @@ namespace SimulatedModule
             Sim.TcpPort = Port("--tcp", 9760);
             Sim.TelnetPort = Port("--telnet", 0);
             Sim.RestPort = Port("--rest", -1);
+            int User = Array.IndexOf(Args, "--user-id");
+            if (User >= 0) Sim.UserId = Args[User + 1];
             return Sim;
         }
 

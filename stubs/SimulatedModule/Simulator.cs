@@ -22,6 +22,9 @@ namespace SimulatedModule
         public int TelnetPort;
         public int RestPort = -1;
 
+        /// <summary>When set, REST requests must carry this user ID (header X-User-Id), else they get 401</summary>
+        public string UserId;
+
         /// <summary>A silent module takes commands but never answers them</summary>
         public volatile bool Silent;
 
@@ -251,6 +254,12 @@ namespace SimulatedModule
             try
             {
                 string Command = new StreamReader(Context.Request.InputStream, Encoding.ASCII).ReadToEnd();
+                if (UserId != null && Context.Request.Headers["X-User-Id"] != UserId)
+                {
+                    Context.Response.StatusCode = 401;
+                    Context.Response.Close();
+                    return;
+                }
                 byte[] Answer = Context.Request.Url.AbsolutePath == "/api/terminal" ? TerminalAnswer(Command) : null;
                 if (Answer == null)
                 {

@@ -72,8 +72,8 @@ namespace TestMonkey.Tests
             return Text;
         }
 
-        /// <summary>Runs what shows modal windows (at once or later) and answers each as a user would, until one at least was answered</summary>
-        internal static void WhileShown(Action Show, Func<Form, bool> Wanted, Action<Form> Answer)
+        /// <summary>Runs what shows modal windows (at once or later) and answers each as a user would, until one at least was answered (and Until holds)</summary>
+        internal static void WhileShown(Action Show, Func<Form, bool> Wanted, Action<Form> Answer, Func<bool> Until = null)
         {
             int Answered = 0;
             bool Done = false;
@@ -94,7 +94,7 @@ namespace TestMonkey.Tests
             });
             Watcher.Start();
             Show();
-            Pump(() => Answered > 0, 15000);
+            Pump(() => Answered > 0 && (Until == null || Until()), 15000);
             Done = true;
             Watcher.Join();
         }

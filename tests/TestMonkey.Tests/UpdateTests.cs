@@ -135,9 +135,13 @@ namespace TestMonkey.Tests
             {
                 InternalController Program = StartProgram();
                 ReportTo(Program.SelectionScreen);
-                AttachedDevice Controller = Run.Find();
-                Run.Locator.SearchForControllerSubDevices(Controller, true, out string Error);
-                AttachedDevice[] Modules = SimulatedModuleRun.WaitFor(() => Run.Locator.FindChildren(Controller).Length == 2 ? Run.Locator.FindChildren(Controller) : null);
+                Program.SelectionScreen.SearchAddress("127.0.0.1");
+                LocateDevices Locator = Locator<LocateDevices>(Program);
+                Pump(() => Locator.AttachedDevices.Any(D => D.IsController));
+                AttachedDevice Controller = Locator.AttachedDevices.Single(D => D.IsController);
+                Locator.SearchForControllerSubDevices(Controller, true, out string Error);
+                Pump(() => Locator.FindChildren(Controller).Length == 2);
+                AttachedDevice[] Modules = Locator.FindChildren(Controller);
                 Assert.Equal("QTL9003-01-0011: FW Update: 1.100\n1 module(s) up to date",
                     MessageBoxText(() => new SearchForModuleUpdates(Program.SelectionScreen, true).SearchForUpdate(Modules.ToList())));
 

@@ -8,9 +8,12 @@ namespace Renmeza.Torridon.Terminal
     /// <summary>
     ///     Terminal over the module's REST interface: each command is POSTed to http://[host]/api/terminal and the
     ///     response body is what the terminal would send, prompt included. The host may carry a port ("host:port").
+    ///     A module with access control answers 401 until a request carries the user's ID (header X-User-Id): the ID is
+    ///     asked for through the open parameters' callback and kept for the host.
     /// </summary>
     public class RestComms : TerminalComms
     {
+        private static readonly System.Collections.Generic.Dictionary<string, string> sUserIds = new System.Collections.Generic.Dictionary<string, string>();
         private readonly string mHost;
         private readonly OpenParameters mOpenParameters;
         private Stream mReply;
@@ -53,16 +56,33 @@ namespace Renmeza.Torridon.Terminal
         {
             if (mReply != null) mReply.Close();
 
-            HttpWebRequest Request = (HttpWebRequest)WebRequest.Create("http://" + mHost + "/api/terminal");
-            Request.Method = "POST";
-            Request.ContentType = "text/plain";
-            Request.Proxy = null;
-            Request.Timeout = mTimeout == 0 ? System.Threading.Timeout.Infinite : (int)mTimeout;
-            byte[] Body = Encoding.ASCII.GetBytes(Command);
-            using (Stream Out = Request.GetRequestStream())
-                Out.Write(Body, 0, Body.Length);
+            while (true)
+            {
+                string Id;
+                lock (sUserIds) sUserIds.TryGetValue(mHost, out Id);
+                HttpWebRequest Request = (HttpWebRequest)WebRequest.Create("http://" + mHost + "/api/terminal");
+                Request.Method = "POST";
+                Request.ContentType = "text/plain";
+                Request.Proxy = null;
+                Request.Timeout = mTimeout == 0 ? System.Threading.Timeout.Infinite : (int)mTimeout;
+                if (Id != null) Request.Headers["X-User-Id"] = Id;
+                byte[] Body = Encoding.ASCII.GetBytes(Command);
+                using (Stream Out = Request.GetRequestStream())
+                    Out.Write(Body, 0, Body.Length);
 
-            mReply = Request.GetResponse().GetResponseStream();
+                try
+                {
+                    mReply = Request.GetResponse().GetResponseStream();
+                    return;
+                }
+                catch (WebException Ex) when ((Ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized && mOpenParameters?.userAccesControlNeededCallback != null)
+                {
+                    Ex.Response.Close();
+                    UserAccesControlInfo Info = mOpenParameters.userAccesControlNeededCallback(new UserAccesControlInfo { id = Id ?? "" });
+                    if (Info.userAccesControlState != UserAccesControlState.UserAccessSet) throw;
+                    lock (sUserIds) sUserIds[mHost] = Info.id;
+                }
+            }
         }
 
         protected override int Receive(byte[] Buffer, int TimeoutMs)

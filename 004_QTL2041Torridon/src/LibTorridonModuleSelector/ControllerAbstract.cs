@@ -1040,7 +1040,7 @@ namespace Renmeza.Torridon.ModuleSelector {
             private static bool accessControlCheckServer = false;
 
             private static String accessControlServerURL;
-            private static int accessControlServerPollRate;
+            private static int accessControlServerPollRate = 30;     // until configured: not a poll without pause
             private static int accessControlServerTimeout;
             private static int accessControlServerPollRetryCount = 0;
             private static int accessControlServerPollMaxRetries;
@@ -1284,6 +1284,7 @@ namespace Renmeza.Torridon.ModuleSelector {
                         else
                         {
                             eventFunction = RaiseControlServerBadConfigurationEvent;
+                            accessControllerEventArgs = new AccessControllerEventArgs();
                         }
                     }
                     else // Access Control is no longer running, admit all
@@ -1523,7 +1524,7 @@ namespace Renmeza.Torridon.ModuleSelector {
 
                     if ( RegisterySubKey != null )
                     {
-                        int intAccessControl = (int)RegisterySubKey.GetValue( "AccessControl", "" );
+                        int intAccessControl = Convert.ToInt32( RegisterySubKey.GetValue( "AccessControl", 0 ) );
 
                         if ( ( intAccessControl & 1 ) != 0 )
                         {
@@ -1539,9 +1540,9 @@ namespace Renmeza.Torridon.ModuleSelector {
                             }
 
                             accessControlServerURL          =      (string)RegisterySubKey.GetValue( "AccessControlServer", "" );
-                            accessControlServerPollRate     = Int32.Parse( (string)RegisterySubKey.GetValue( "ServerPollRate"     , 30 ) );
-                            accessControlServerTimeout      = Int32.Parse( (string)RegisterySubKey.GetValue( "ServerTimeout"      , 10 ) ) * 1000;
-                            accessControlServerPollMaxRetries = Int32.Parse( (string)RegisterySubKey.GetValue( "ServerRetries"      ,  3 ) );
+                            accessControlServerPollRate     = Convert.ToInt32( RegisterySubKey.GetValue( "ServerPollRate"     , 30 ) );
+                            accessControlServerTimeout      = Convert.ToInt32( RegisterySubKey.GetValue( "ServerTimeout"      , 10 ) ) * 1000;
+                            accessControlServerPollMaxRetries = Convert.ToInt32( RegisterySubKey.GetValue( "ServerRetries"      ,  3 ) );
                         }
                     }
                     else
