@@ -24,6 +24,7 @@ namespace TestMonkey
         private readonly ModuleLoader mLoader = new ModuleLoader(AppDomain.CurrentDomain.BaseDirectory);
         private readonly Dictionary<AttachedDemoDevice, ConfigHeaderInfo> mDemoConfigs = new Dictionary<AttachedDemoDevice, ConfigHeaderInfo>();
         private static bool sAccessControlStarted;
+        private bool mAccessControlMessageShown;
 
         public InternalController(string[] Args)
         {
@@ -238,7 +239,10 @@ namespace TestMonkey
         {
             BeginInvoke(new Action(() =>
             {
+                if (exitRequested || mAccessControlMessageShown) return;     // one message at a time, none once ending
+                mAccessControlMessageShown = true;
                 MessageBox.Show(mSelectionScreen, e.message, "Access Control", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                mAccessControlMessageShown = false;
                 if (AccessControlRequiresExit)
                     Stop();
                 else if (e.terminate)
