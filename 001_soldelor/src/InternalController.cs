@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Renmeza.Torridon.Devices;
@@ -20,7 +23,7 @@ namespace TestMonkey
         /// <summary>What the loader says of a module class TestMonkey has no screen for</summary>
         internal const string NotSupported = "The selected module is not supported by TestMonkey for direct control";
 
-        private ToolStripButton mSettingsItem, mDemoItem, mAdvancedItem, mUpdateItem;
+        private ToolStripButton mSettingsItem, mDemoItem, mAdvancedItem, mUpdateItem, mUpdaterItem;
         private readonly ModuleLoader mLoader = new ModuleLoader(AppDomain.CurrentDomain.BaseDirectory);
         private readonly Dictionary<AttachedDemoDevice, ConfigHeaderInfo> mDemoConfigs = new Dictionary<AttachedDemoDevice, ConfigHeaderInfo>();
         private static bool sAccessControlStarted;
@@ -28,6 +31,10 @@ namespace TestMonkey
 
         public InternalController(string[] Args)
         {
+            if (Args.Length == 1 && Args[0].Contains("://"))
+                parseURLArgs(Args[0]);      // started from a link: scheme://<ip>:<port>
+            else
+                parseCommandLineArgs(Args);
             mSelectionScreen.Toolbar.ItemClicked += MsToolbar_ItemClicked;
             mSelectionScreen.FormClosed += (S, E) => { if (!exitRequested) Stop(); };
             FormClosing += (S, E) => ControllerAbstract_FormClosing();
@@ -38,11 +45,22 @@ namespace TestMonkey
             sAccessControlStarted = true;
         }
 
-        /// <summary>Shows the module selector and looks for modules</summary>
+        /// <summary>Opens the module given on the command line, else shows the module selector and looks for modules</summary>
         public void Start()
         {
-            mSelectionScreen.Show();
-            mSelectionScreen.LoadPhysicalDeviceList();
+            string NotOpened = null;
+            if (commandLineDevice != null && commandLineDevice.iPAddress != "")
+            {
+                if (!commandLineStart(commandLineDevice))
+                    NotOpened = "No module found at " + commandLineDevice.iPAddress + (commandLineDevice.portNo == -1 ? " (no controller port given)" : " port " + commandLineDevice.portNo);
+                ClearCmdLineDevice();
+            }
+            if (!Application.OpenForms.OfType<AbstractMainScreen>().Any())
+            {
+                mSelectionScreen.Show();
+                mSelectionScreen.LoadPhysicalDeviceList();
+                if (NotOpened != null) mSelectionScreen.StatusText = NotOpened;
+            }
             if (SettingsScreen.ScanForDeviceUpdates != UpdateCheckerFrequency.Never)
                 SoftwareUpdateSearchRequest(false);
         }
@@ -60,9 +78,10 @@ namespace TestMonkey
             mDemoItem = new ToolStripButton("Demo Modules") { CheckOnClick = true };
             mAdvancedItem = new ToolStripButton("Advanced Mode") { CheckOnClick = true };
             mUpdateItem = new ToolStripButton("Check for Updates");
+            mUpdaterItem = new ToolStripButton("Torridon Updater");
         }
 
-        protected override ToolStripItem[] ToolbarItems => new ToolStripItem[] { mSettingsItem, mDemoItem, mAdvancedItem, mUpdateItem };
+        protected override ToolStripItem[] ToolbarItems => new ToolStripItem[] { mSettingsItem, mDemoItem, mAdvancedItem, mUpdateItem, mUpdaterItem };
 
         protected override void MsToolbar_ItemClicked(object sender, ToolStripItemClickedEventArgs e)
         {
@@ -70,6 +89,7 @@ namespace TestMonkey
             else if (e.ClickedItem == mDemoItem) BeginInvoke(new Action(() => Check_DemoListToggle(mDemoItem.Checked)));
             else if (e.ClickedItem == mAdvancedItem) BeginInvoke(new Action(() => Check_AdvancedMode(mAdvancedItem.Checked)));
             else if (e.ClickedItem == mUpdateItem) SoftwareUpdateSearchRequest(true);
+            else if (e.ClickedItem == mUpdaterItem) OpenUpdater();
         }
 
         protected internal override void Check_DemoListToggle(bool Check)
@@ -257,13 +277,46 @@ namespace TestMonkey
         {
         }
 
+        /// <summary>The screens of a module that stopped answering report it (called from the module's thread)</summary>
         protected internal override void InformWindowsOfLostConnections(AttachedDevice Device, List<EnumeratedDeviceTarget> ConnectionsLost)
         {
+            BeginInvoke(new Action(() =>
+            {
+                foreach (AbstractMainScreen Screen in Application.OpenForms.OfType<AbstractMainScreen>().Where(S => S.Module.Device == Device).ToList())
+                    Screen.DeviceDisconnected();
+            }));
         }
 
+        /// <summary>Scans for the screen's module again over its connection; found, the screen goes live again, else stays offline</summary>
         protected override void TryToReconnect(Form ChildScreen)
         {
-            ChildFormChangeModule(ChildScreen);
+            AbstractMainScreen Screen = (AbstractMainScreen)ChildScreen;
+            AttachedDevice Device = Screen.Module.Device;
+            EnumeratedDeviceTarget.CommsType Connection = Device.DeviceTarget.DeviceComms;
+            mTryForReconnect = new BackgroundWorker();
+            mTryForReconnect.DoWork += TryForReconnection;
+            mTryForReconnect.RunWorkerCompleted += (S, E) =>
+            {
+                AttachedDevice Found = E.Result == null ? mDevLocator.DeviceWithIdentity(Device.IdentityInfo) : null;
+                if (Found != null && Found.OpenConnectionType(Connection))
+                    Screen.SwitchToLiveMode(Found);
+                else
+                {
+                    MessageBox.Show(Screen, (string)E.Result ?? GetDeviceName(Device.IdentityInfo.PrimarySerialNumber) + " was not found\n\nContinuing in Offline Mode",
+                        "Module Disconnected", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    Screen.SwitchToDemoMode();
+                }
+            };
+            mTryForReconnect.RunWorkerAsync(new Dictionary<string, object> {
+                { "Device", Device }, { "Connection", Connection },
+                { "ParentConnection", Device.IsControllerSubDevice ? Device.ParentDevice.DeviceTarget.DeviceComms : Connection } });
+        }
+
+        /// <summary>Windows tells each top-level window when a USB device is plugged in or out (WM_DEVICECHANGE): the list is rescanned</summary>
+        protected override void WndProc(ref Message m)
+        {
+            if (m.Msg == 0x0219) UsbDeviceChange();
+            base.WndProc(ref m);
         }
 
         // ---------------- updates and boot mode ----------------
@@ -273,13 +326,37 @@ namespace TestMonkey
             mSoftwareUpdateChecker.SearchForUpdate(WaitingFroResponse);
         }
 
+        /// <summary>Starts the firmware updater, a separate program installed beside TestMonkey</summary>
         public override void OpenUpdater()
         {
+            string Updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Torridon Updater.exe");
+            try
+            {
+                Process.Start(Updater);
+            }
+            catch (Exception Ex)
+            {
+                MessageBox.Show(mSelectionScreen, "Failed to start " + Updater + "\n\n" + Ex.Message, "TestMonkey", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
 
+        /// <summary>
+        ///     Marks the modules whose firmware holds their boot loader (multi-mode) for boot loading, shown as boot
+        ///     load mode in the list; the others are listed in the error text
+        /// </summary>
         protected internal override string SwitchToBootMode(List<AttachedDevice> DevicesToSwitch)
         {
-            return "Boot mode is not available";
+            List<string> Failed = new List<string>();
+            foreach (AttachedDevice Device in DevicesToSwitch)
+            {
+                if (!Device.IsMultiMode) mDevLocator.IdentifyTerminalDevice(Device, true);     // its *IDN? tells whether it is multi-mode
+                if (Device.IsMultiMode)
+                    Device.MultiModeBootLoadRequested = true;
+                else
+                    Failed.Add(Device.IdentityInfo.PrimarySerialNumber + " cannot be switched to boot mode from TestMonkey");
+            }
+            mSelectionScreen.DeviceChangesWereMade = true;
+            return Failed.Count > 0 ? "\t* " + string.Join("\n\t* ", Failed) : null;
         }
     }
 }

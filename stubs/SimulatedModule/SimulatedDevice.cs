@@ -42,6 +42,8 @@ namespace SimulatedModule
         public string FpgaNumber;
         public string FpgaVersion = "1.0";
         public byte[] Mac = { 0x00, 0x0d, 0x61, 0x5a, 0x00, 0x01 };
+        /// <summary>The separate LAN terminal: as set ("conf eth term on|off"), and as shown since the last reset ("*rst")</summary>
+        public bool LanTerminalSetting, LanTerminalShown;
 
         public SimulatedDevice(string Product, string Name, string Serial)
         {
@@ -63,6 +65,8 @@ namespace SimulatedModule
             Command = Command.Trim();
             if (Command == "") return new Reply();
 
+            if (Command.StartsWith("conf eth term ", StringComparison.OrdinalIgnoreCase))
+                return OnOff(Command.Substring(14).Trim(), On => LanTerminalSetting = On);
             string Keyword = Command.Split(' ')[0].ToLowerInvariant();
             switch (Keyword)
             {
@@ -76,6 +80,9 @@ namespace SimulatedModule
                     return new Reply(SerialNumber);
                 case "*mac?":
                     return new Reply(MacText);
+                case "*rst":
+                    LanTerminalShown = LanTerminalSetting;
+                    return Reply.Ok();
             }
 
             lock (this)

@@ -21,7 +21,7 @@ namespace TestMonkey.Tests
     public class ModuleSelectorTests
     {
         /// <summary>Starts the program as Main does, with its settings in a file of its own: broadcast off, LAN connections only</summary>
-        internal static InternalController StartProgram(string SettingsFile = null)
+        internal static InternalController StartProgram(string SettingsFile = null, params string[] Args)
         {
             Settings.Default = new Settings(SettingsFile ?? Path.GetTempFileName() + ".settings");
             if (SettingsFile == null || !File.Exists(SettingsFile))
@@ -31,7 +31,7 @@ namespace TestMonkey.Tests
                 Settings.Default.LanTimeout = 1000;
                 Settings.Default.ScanForDeviceUpdates = UpdateCheckerFrequency.Never;
             }
-            InternalController Program = new InternalController(new string[0]);
+            InternalController Program = new InternalController(Args);
             Program.Start();
             return Program;
         }
@@ -54,10 +54,10 @@ namespace TestMonkey.Tests
             }
         }
 
-        static TreeGridNode Row(ModuleSelectorScreen Selector, string Serial) =>
+        internal static TreeGridNode Row(ModuleSelectorScreen Selector, string Serial) =>
             Selector.Grid.Rows.Cast<TreeGridNode>().FirstOrDefault(R => (string)Cell(Selector, R, "colPrimarySerial") == Serial);
 
-        static object Cell(ModuleSelectorScreen Selector, TreeGridNode Row, string Column) => Row?.Cells[Selector.Grid.Columns[Column].Index].Value;
+        internal static object Cell(ModuleSelectorScreen Selector, TreeGridNode Row, string Column) => Row?.Cells[Selector.Grid.Columns[Column].Index].Value;
 
         /// <summary>Runs what shows a message box, answers it (with the button given, else by closing it) and gives its text</summary>
         internal static string MessageBoxText(Action Show, string Button = null)

@@ -16,7 +16,7 @@ namespace TestMonkey.Tests
     public class PowerScreenTests
     {
         /// <summary>Starts the program, searches 127.0.0.1 and opens the simulated power module as the selector does</summary>
-        static PowerMainScreen Open(out InternalController Program)
+        internal static PowerMainScreen Open(out InternalController Program)
         {
             Program = StartProgram();
             Program.SelectionScreen.SearchAddress("127.0.0.1");

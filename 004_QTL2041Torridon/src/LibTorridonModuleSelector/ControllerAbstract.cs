@@ -952,6 +952,7 @@ namespace Renmeza.Torridon.ModuleSelector {
                             {
 
                                 AttachedDevice foundDevice = mDevLocator.createControllerDeviceFromDeviceTarget( dest, rootDevice );
+                                foundDevice.DeviceTimeout += DeviceTimeoutOccurred;
                                 mDevLocator.IdentifyTerminalDevice( foundDevice, false );
                                 EnumeratedDeviceTarget.CommsType comms = dest.DeviceComms;
                                 PhysicalDeviceSelected( foundDevice, comms );

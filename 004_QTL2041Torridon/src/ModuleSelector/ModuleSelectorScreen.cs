@@ -74,6 +74,9 @@ namespace Renmeza.Torridon.ModuleSelector
             Menu.Items.Add("Set Alias...", null, (S, E) => { if (SelectedDevice != null) mController.ShowAliasSettings(SelectedDevice.IdentityInfo.PrimarySerialNumber); });
             Menu.Items.Add("Check for Module Updates", null, (S, E) => CheckForModuleUpdates());
             Menu.Items.Add("Download Update Pack...", null, (S, E) => DownloadUpdatePacks());
+            Menu.Items.Add("Show LAN Terminal", null, (S, E) => Report(mController.SearchForLanPic(SelectedDevices)));
+            Menu.Items.Add("Hide LAN Terminals", null, (S, E) => mController.HideVisibleLanPics());
+            Menu.Items.Add("Switch to Boot Mode", null, (S, E) => Report(mController.SwitchToBootMode(SelectedDevices)));
             Grid.ContextMenuStrip = Menu;
             mDisplay = new PhysicalDeviceDisplay(Grid);
 
@@ -105,7 +108,11 @@ namespace Renmeza.Torridon.ModuleSelector
 
         private const string Scanning = "Scanning for modules...";
 
-        internal string StatusText => mStatus.Text;
+        internal string StatusText
+        {
+            get => mStatus.Text;
+            set => mStatus.Text = value;
+        }
 
         public bool DoNotReload { get; set; }
 
@@ -191,6 +198,12 @@ namespace Renmeza.Torridon.ModuleSelector
             List<AttachedDevice> Devices = SelectedDevices;
             if (Devices.Count == 1) ControllerAbstract.DownloadUpdateFile(Devices[0]);
             else if (Devices.Count > 1) ControllerAbstract.DownloadUpdateFiles(Devices);
+        }
+
+        /// <summary>Shows the errors a controller action gave for the selected modules, if any</summary>
+        private void Report(string Errors)
+        {
+            if (Errors != null) MessageBox.Show(this, Errors, "TestMonkey", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         /// <summary>Opens the selected module over the connection chosen in its row, or the selected demo module</summary>
