@@ -5,9 +5,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Renmeza.Controls.TreeGrid;
 using Renmeza.Torridon.Devices;
-using Renmeza.Torridon.ModuleSelector;
 using Renmeza.Torridon.Terminal;
-using SimulatedModule;
 using Xunit;
 using static TestMonkey.Tests.ModuleSelectorTests;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -13,7 +14,7 @@ namespace Renmeza.Torridon.Terminal
     /// </summary>
     public class RestComms : TerminalComms
     {
-        private static readonly System.Collections.Generic.Dictionary<string, string> sUserIds = new System.Collections.Generic.Dictionary<string, string>();
+        private static readonly Dictionary<string, string> sUserIds = new Dictionary<string, string>();
         private readonly string mHost;
         private readonly OpenParameters mOpenParameters;
         private Stream mReply;
