@@ -137,7 +137,7 @@ namespace TestMonkey.Tests
         }
     
         [Fact]
-        public void ControllerRowExpandsToItsModules()
+        public void ControllerRowExpandsToItsModulesAndARescanKeepsItExpanded()
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("controller", null, "power,mux"))
             {
@@ -152,6 +152,33 @@ namespace TestMonkey.Tests
                 Pump(() => Row(Selector, "QTL9002-01-0012") != null);
                 Assert.Equal(new[] { "QTL9003-01-0011", "QTL9002-01-0012" }, Controller.Nodes.Select(N => (string)Cell(Selector, N, "colPrimarySerial")));
                 Assert.Equal(new[] { "1.1", "2.1" }, Controller.Nodes.Select(N => (string)Cell(Selector, N, "colEnclosurePosition")));
+
+                Selector.LoadPhysicalDeviceList();
+                Assert.True(Row(Selector, "QTL9000-01-0001").IsExpanded);
+                Assert.NotNull(Row(Selector, "QTL9002-01-0012"));
+                Exit(Program);
+            }
+        }
+
+        [Fact]
+        public void ChangeDeviceFromAModuleBehindAControllerShowsTheControllerExpanded()
+        {
+            using (SimulatedModuleRun Run = new SimulatedModuleRun("controller"))
+            {
+                InternalController Program = StartProgram();
+                ModuleSelectorScreen Selector = Program.SelectionScreen;
+                Selector.SearchAddress("127.0.0.1");
+                Pump(() => Row(Selector, "QTL9000-01-0001") != null);
+                Row(Selector, "QTL9000-01-0001").Expand();
+                Pump(() => Row(Selector, "QTL9003-01-0011") != null);
+                Selector.Grid.CurrentCell = Row(Selector, "QTL9003-01-0011").Cells[Selector.Grid.Columns["colPrimarySerial"].Index];
+                Selector.OpenSelected();
+                PowerMainScreen Screen = Application.OpenForms.OfType<PowerMainScreen>().Single();
+
+                Program.ChildFormChangeModule(Screen);
+                Assert.True(Selector.Visible);
+                Assert.True(Row(Selector, "QTL9000-01-0001").IsExpanded);
+                Assert.NotNull(Row(Selector, "QTL9003-01-0011"));
                 Exit(Program);
             }
         }

@@ -67,6 +67,7 @@ namespace Renmeza.Torridon.ModuleSelector
             Grid.CurrentCellDirtyStateChanged += (S, E) => { if (Grid.IsCurrentCellDirty) Grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
             Grid.CellValueChanged += GridCellValueChanged;
             Grid.DataError += (S, E) => E.ThrowException = false;
+            Grid.CellFormatting += (S, E) => { if (E.Value == null && Grid.Columns[E.ColumnIndex] is DataGridViewImageColumn) { E.Value = Resources.Blank; E.FormattingApplied = true; } };     // Mono draws a missing image in place of NullValue
             Grid.NodeExpanded += (S, E) => NodeExpanded(E.Node);
             Grid.NodeCollapsed += (S, E) => { if (E.Node.Tag != null) mDisplay.NodeClickedToContract(E.Node); };
             ContextMenuStrip Menu = new ContextMenuStrip();

@@ -803,9 +803,10 @@ namespace Renmeza.Torridon.ModuleSelector
         {
             mGrid.ClearSelection();
 
-            //Restore selected and expanded devices
-            foreach (DataGridViewRow Row in mGrid.Rows)
+            //Restore selected and expanded devices (by index: expanding a row inserts its children after it)
+            for (int RowInd = 0; RowInd < mGrid.Rows.Count; RowInd++)
             {
+                DataGridViewRow Row = mGrid.Rows[RowInd];
                 AttachedDevice RowDevice = (AttachedDevice)Row.Tag;
                 if (RowDevice == null)
                 {
