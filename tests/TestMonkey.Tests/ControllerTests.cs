@@ -23,6 +23,7 @@ namespace TestMonkey.Tests
                 PowerMainScreen Screen = Application.OpenForms.OfType<PowerMainScreen>().Single();
                 Assert.Equal("QTL9003-01-0012", Screen.Module.Device.IdentityInfo.PrimarySerialNumber);
                 Assert.False(Program.SelectionScreen.Visible);
+                StopAndReconnect(Run, Screen);
                 Program.ChildFormChangeModule(Screen);
                 Exit(Program);
 
@@ -62,6 +63,46 @@ namespace TestMonkey.Tests
                 Program.ChildFormChangeModule(Screen);
                 Exit(Program);
             }
+        }
+
+        [Fact]
+        public void AModuleBehindAControllerReconnectsWhenTheControllerIsBack()
+        {
+            using (SimulatedModuleRun Run = new SimulatedModuleRun("controller"))
+            {
+                InternalController Program = StartProgram();
+                Locator<LocateDevices>(Program).LanTimeout = 3000;     // the default: Mono completes a connect on a pool thread, which may come late
+                Program.SelectionScreen.SearchAddress("127.0.0.1");
+                Pump(() => Row(Program.SelectionScreen, "QTL9000-01-0001") != null);
+                Row(Program.SelectionScreen, "QTL9000-01-0001").Expand();
+                Pump(() => Row(Program.SelectionScreen, "QTL9003-01-0011") != null);
+                Program.PhysicalDeviceSelected((AttachedDevice)Row(Program.SelectionScreen, "QTL9003-01-0011").Tag, EnumeratedDeviceTarget.CommsType.ArrayController);
+                PowerMainScreen Screen = Application.OpenForms.OfType<PowerMainScreen>().Single();
+                StopAndReconnect(Run, Screen);
+                Program.ChildFormChangeModule(Screen);
+                Exit(Program);
+            }
+        }
+
+        /// <summary>Stops the simulated module, starts it again while the screen asks and answers Yes: the screen must go live on the module found again</summary>
+        static void StopAndReconnect(SimulatedModuleRun Run, PowerMainScreen Screen)
+        {
+            AttachedDevice Before = Screen.Module.Device;
+            Run.Sim.Stop();
+            bool Asked = false;
+            WhileShown(() => { }, F => F.GetType().Name == "MessageBoxForm", Box =>
+            {
+                if (Asked) Box.Close();     // not found: carry on offline
+                else
+                {
+                    Asked = true;
+                    Run.Sim.Start();
+                    Box.Controls.OfType<Button>().Single(B => B.Text == "Yes").PerformClick();
+                }
+            }, () => Screen.Module.Device != Before || Screen.Module.DemoMode);
+            Assert.False(Screen.Module.DemoMode);
+            Assert.Equal(Before.IdentityInfo.PrimarySerialNumber, Screen.Module.Device.IdentityInfo.PrimarySerialNumber);
+            Assert.DoesNotContain("(Demo Mode)", Screen.Text);
         }
 
         /// <summary>Starts the program, finds the simulated module and selects its row in the selector</summary>

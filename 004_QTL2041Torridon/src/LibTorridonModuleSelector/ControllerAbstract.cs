@@ -853,7 +853,7 @@ namespace Renmeza.Torridon.ModuleSelector {
                         return;
                     }
 
-                    while ( mDevLocator.GetStatusOfScan() == ScanStautus.Running && !Worker.CancellationPending )
+                    while ( ( mDevLocator.GetStatusOfScan() == ScanStautus.Running || mDevLocator.ScanStatus.Contains( "ARRAY" ) ) && !Worker.CancellationPending )
                     {
                         Thread.Sleep( 100 );
                     }
@@ -940,6 +940,7 @@ namespace Renmeza.Torridon.ModuleSelector {
                 List<EnumeratedDeviceTarget> foundDevices = mDevLocator.LocateRestTargets( commandLineDevice.iPAddress );
                 if ( foundDevices.Count > 0 )
                 {
+                    mDevLocator.SearchForDeviceAtIpAddress( new [] { commandLineDevice.iPAddress } );     // known to the locator, so that a reconnect finds it
                     AttachedDevice rootDevice = new AttachedDevice( foundDevices [ 0 ] );
                     rootDevice.LanTimeout = 3000;
                     mDevLocator.IdentifyTerminalDevice( rootDevice, false );
