@@ -228,7 +228,7 @@ namespace TestMonkey.Tests
         }
 
         [Fact]
-        public void VersionDebugLogAndChangeDevice()
+        public void VersionHelpDebugLogAndChangeDevice()
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("power"))
             {
@@ -236,6 +236,10 @@ namespace TestMonkey.Tests
                 ToolStripMenuItem Command(string Name) => Get<ToolStripMenuItem>(Screen, Name);
 
                 Assert.StartsWith("Version: ", MessageBoxText(() => Command("cmdShowVersion").PerformClick()));
+                string Chm = Get<HelpProvider>(Screen, "helpProvider1").HelpNamespace.Replace('\\', Path.DirectorySeparatorChar);     // as Help.ShowHelp reads it
+                string Help = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Chm));
+                Assert.StartsWith("ITSF", Help);     // a compiled HTML Help file, holding the help page
+                Assert.Contains("/TestMonkey2.html", Help);
                 Get<Button>(Screen, "bPowerUp").PerformClick();
                 Command("cmdShowDebugLog").PerformClick();
                 ScriptLogViewer Log = Application.OpenForms.OfType<ScriptLogViewer>().Single();
