@@ -149,7 +149,7 @@ namespace TestMonkey
 
         private static Label Caption(string Text)
         {
-            return new Label { Text = Text, AutoSize = true, Anchor = AnchorStyles.Left };
+            return new Label { Text = Text, AutoSize = true };
         }
 
         /// <summary>A status light: a coloured box whose text the screen changes</summary>
@@ -196,6 +196,7 @@ namespace TestMonkey
         private static GroupBox Arrange(GroupBox Box, string Text, int Columns, params Control[] Children)
         {
             int[] Widths = new int[Columns];
+            foreach (Label Caption in Children.OfType<Label>().Where(L => L.AutoSize)) Caption.Height = Caption.PreferredSize.Height;     // the height it takes once shown
             for (int i = 0; i < Children.Length; i++)
                 Widths[i % Columns] = Math.Max(Widths[i % Columns], Math.Max(Children[i].Width, Children[i].PreferredSize.Width));
             int Top = 20;
