@@ -6,8 +6,8 @@ using System.Windows.Forms;
 namespace Renmeza.Torridon.ModuleSelector
 {
     /// <summary>
-    ///     Tells the user that a module stopped answering: one message at a time for each module, shown without
-    ///     blocking the caller, asking whether to reconnect
+    ///     Tells the user that a module stopped answering: one message at a time for each module, shown after the
+    ///     caller returns, asking whether to reconnect
     /// </summary>
     public class ModuleDiconnectedMessageBoxHandler
     {
@@ -23,15 +23,13 @@ namespace Renmeza.Torridon.ModuleSelector
             {
                 if (!mShowing.Add(SerialNumber)) return false;
             }
-            Thread Box = new Thread(() =>
+            SynchronizationContext.Current.Post(State =>     // later, on the caller's (UI) thread: a window on a thread of its own would share the UI thread's handles
             {
                 DialogResult Result = MessageBox.Show(Message + "\n\nTry to reconnect? (No: carry on offline)", "Module Disconnected",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                 lock (mShowing) mShowing.Remove(SerialNumber);
                 Answer(Result == DialogResult.Yes);
-            }) { IsBackground = true };
-            Box.SetApartmentState(ApartmentState.STA);
-            Box.Start();
+            }, null);
             return true;
         }
     }
