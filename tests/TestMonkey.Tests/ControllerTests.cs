@@ -70,12 +70,8 @@ namespace TestMonkey.Tests
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("controller"))
             {
-                InternalController Program = StartProgram();
+                InternalController Program = ExpandController();
                 Locator<LocateDevices>(Program).LanTimeout = 3000;     // the default: Mono completes a connect on a pool thread, which may come late
-                Program.SelectionScreen.SearchAddress("127.0.0.1");
-                Pump(() => Row(Program.SelectionScreen, "QTL9000-01-0001") != null);
-                Row(Program.SelectionScreen, "QTL9000-01-0001").Expand();
-                Pump(() => Row(Program.SelectionScreen, "QTL9003-01-0011") != null);
                 Program.PhysicalDeviceSelected((AttachedDevice)Row(Program.SelectionScreen, "QTL9003-01-0011").Tag, EnumeratedDeviceTarget.CommsType.ArrayController);
                 PowerMainScreen Screen = Application.OpenForms.OfType<PowerMainScreen>().Single();
                 StopAndReconnect(Run, Screen);

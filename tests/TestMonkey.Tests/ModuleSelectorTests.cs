@@ -160,17 +160,24 @@ namespace TestMonkey.Tests
             }
         }
 
+        /// <summary>Starts the program, searches 127.0.0.1 and expands the simulated controller's row until its power module is listed</summary>
+        internal static InternalController ExpandController()
+        {
+            InternalController Program = StartProgram();
+            Program.SelectionScreen.SearchAddress("127.0.0.1");
+            Pump(() => Row(Program.SelectionScreen, "QTL9000-01-0001") != null);
+            Row(Program.SelectionScreen, "QTL9000-01-0001").Expand();
+            Pump(() => Row(Program.SelectionScreen, "QTL9003-01-0011") != null);
+            return Program;
+        }
+
         [Fact]
         public void ChangeDeviceFromAModuleBehindAControllerShowsTheControllerExpanded()
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("controller"))
             {
-                InternalController Program = StartProgram();
+                InternalController Program = ExpandController();
                 ModuleSelectorScreen Selector = Program.SelectionScreen;
-                Selector.SearchAddress("127.0.0.1");
-                Pump(() => Row(Selector, "QTL9000-01-0001") != null);
-                Row(Selector, "QTL9000-01-0001").Expand();
-                Pump(() => Row(Selector, "QTL9003-01-0011") != null);
                 Selector.Grid.CurrentCell = Row(Selector, "QTL9003-01-0011").Cells[Selector.Grid.Columns["colPrimarySerial"].Index];
                 Selector.OpenSelected();
                 PowerMainScreen Screen = Application.OpenForms.OfType<PowerMainScreen>().Single();
