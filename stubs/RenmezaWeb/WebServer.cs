@@ -32,6 +32,9 @@ namespace RenmezaWeb
         /// <summary>The permissions file (see permissions.csv)</summary>
         public string PermissionsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "permissions.csv");
 
+        /// <summary>When the pages last changed: a request with If-Modified-Since at or after it is answered 304 Not Modified</summary>
+        public DateTime LastModified = DateTime.UtcNow;
+
         /// <summary>Every URL asked for, in order</summary>
         public readonly List<string> Requests = new List<string>();
 
@@ -74,15 +77,18 @@ namespace RenmezaWeb
                 StreamReader Reader = new StreamReader(Stream, Encoding.ASCII);
                 string[] RequestLine = (Reader.ReadLine() ?? "").Split(' ');
                 string Host = "localhost", Line;
+                DateTime ModifiedSince = DateTime.MinValue;
                 while (!string.IsNullOrEmpty(Line = Reader.ReadLine()))
                     if (Line.StartsWith("Host:", StringComparison.OrdinalIgnoreCase)) Host = Line.Substring(5).Trim();
+                    else if (Line.StartsWith("If-Modified-Since:", StringComparison.OrdinalIgnoreCase)) ModifiedSince = DateTime.Parse(Line.Substring(18).Trim()).ToUniversalTime();
                 if (RequestLine.Length < 2) return;
                 Uri Url = new Uri(RequestLine[1].StartsWith("http") ? RequestLine[1] : "http://" + Host + RequestLine[1]);
                 lock (Requests) Requests.Add(Url.ToString());
 
                 int Status;
                 byte[] Body = Answer(Url, out Status);
-                byte[] Head = Encoding.ASCII.GetBytes("HTTP/1.0 " + Status + (Status == 200 ? " OK" : Status == 403 ? " Forbidden" : " Not Found") + "\r\nContent-Length: " + Body.Length +
+                if (Status == 200 && ModifiedSince >= LastModified.AddSeconds(-1)) { Status = 304; Body = new byte[0]; }
+                byte[] Head = Encoding.ASCII.GetBytes("HTTP/1.0 " + Status + (Status == 200 ? " OK" : Status == 403 ? " Forbidden" : Status == 304 ? " Not Modified" : " Not Found") + "\r\nContent-Length: " + Body.Length +
                                                       "\r\nContent-Type: " + (Url.AbsolutePath.EndsWith(".txt") || Url.AbsolutePath.EndsWith("search") ? "text/html" : "application/octet-stream") +
                                                       "\r\nConnection: close\r\n\r\n");
                 Stream.Write(Head, 0, Head.Length);

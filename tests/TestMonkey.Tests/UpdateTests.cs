@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -61,6 +62,7 @@ namespace TestMonkey.Tests
                 Assert.Contains("http://www.renmeza.example" + WebServer.VersionFile, Web.Server.Requests);
 
                 Web.Server.Version = "2.0.0";
+                Web.Server.LastModified = DateTime.UtcNow.AddDays(-200);        // a version file unchanged for long is still read
                 Assert.Equal("TestMonkey is up to date", MessageBoxText(() => new SearchForSoftwareUpdates(null, Handler => { }).SearchForUpdate(true)));
 
                 Web.Server.Stop();
@@ -99,6 +101,7 @@ namespace TestMonkey.Tests
                 {
                     InternalController Program = StartProgram();
                     ReportTo(Program.SelectionScreen);
+                    Web.Server.LastModified = DateTime.UtcNow.AddDays(-200);
                     Renmeza.Torridon.ModuleSelector.Properties.Settings.Default.ScanForDeviceUpdates = UpdateCheckerFrequency.Daily;
                     Program.SelectionScreen.SearchAddress("127.0.0.1");
                     LocateDevices Locator = Locator<LocateDevices>(Program);
@@ -124,6 +127,49 @@ namespace TestMonkey.Tests
                     Assert.False(Locator<LocateDevices>(Program).AttachedDevices.Single().HasUpdateAvailable);
                     Exit(Program);
                 }
+            }
+        }
+
+        [Fact]
+        public void ASecondModuleCheckWaitsForTheScanUnderwayAndAClosedCheckEndsItsScanQuietly()
+        {
+            TcpListener Server = new TcpListener(IPAddress.Loopback, 0);         // takes the requests and answers none until closed
+            Server.Start();
+            List<TcpClient> Requests = new List<TcpClient>();
+            new Thread(() => { try { while (true) { TcpClient Client = Server.AcceptTcpClient(); lock (Requests) Requests.Add(Client); } } catch (SocketException) { } }) { IsBackground = true }.Start();
+            IWebProxy Proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)Server.LocalEndpoint).Port);
+            object Unhandled = null;
+            UnhandledExceptionEventHandler Crash = (S, E) => Unhandled = E.ExceptionObject;      // would end the program
+            AppDomain.CurrentDomain.UnhandledException += Crash;
+            try
+            {
+                InternalController Program = StartProgram();
+                ReportTo(Program.SelectionScreen);
+                ModuleUpdatesHandler.DeviceUpdates.Clear();
+                Func<string, List<AttachedDevice>> Power = Serial => new List<AttachedDevice> { new AttachedDemoDevice(new DeviceIdentity(Serial) { PartNumber = "QTL9003-01" }) };
+                SearchForModuleUpdates First = new SearchForModuleUpdates(Program.SelectionScreen, true);
+                First.SearchForUpdate(Power("QTL9003-01-0001"));
+                Pump(() => Requests.Count > 0);
+                SearchForModuleUpdates Second = new SearchForModuleUpdates(Program.SelectionScreen, true);
+                Assert.Contains("QTL9003-01-0002", MessageBoxText(() =>
+                {
+                    Second.SearchForUpdate(Power("QTL9003-01-0002"));
+                    Pump(() => false, 500);
+                    Assert.Single(Requests);
+                    First.Dispose();
+                    Server.Server.Close();
+                    lock (Requests) Requests.ForEach(C => C.Close());
+                }));
+                Pump(() => false, 300);
+                Assert.Null(Unhandled);
+                Exit(Program);
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.UnhandledException -= Crash;
+                Server.Stop();
+                WebRequest.DefaultWebProxy = Proxy;
             }
         }
 
@@ -154,6 +200,10 @@ namespace TestMonkey.Tests
                 string Several = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tm-pack-" + Guid.NewGuid().ToString("N"))).FullName;
                 WhileShown(() => Assert.True(ControllerAbstract.DownloadUpdateFiles(Modules.ToList())), F => F.GetType().Name == "DialogForm", F => ChooseFolder(F, Several));
                 Assert.Equal(new[] { "QTL9001-01 Update Pack.zip", "QTL9003-01 Update Pack.zip" }, Directory.GetFiles(Several).Select(Path.GetFileName).OrderBy(N => N));
+
+                string Windows = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tm-pack-" + Guid.NewGuid().ToString("N"))).FullName;
+                DownloadModuleUpdates.DownloadUpdate(new ModuleUpdateInfo { PackageLink = "http://www.renmeza.example/packs\\QTL9003-01%20Update%20Pack.zip" }, Windows);
+                Assert.Equal(new[] { "QTL9003-01 Update Pack.zip" }, Directory.GetFiles(Windows).Select(Path.GetFileName));
                 Exit(Program);
             }
         }

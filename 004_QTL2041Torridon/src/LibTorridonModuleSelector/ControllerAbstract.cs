@@ -526,9 +526,12 @@ namespace Renmeza.Torridon.ModuleSelector {
             System.Threading.Tasks.Parallel.ForEach( DevicesToScan, ( Device ) =>
             {
                 // If this device has presviously been seen as having a LAN PIC do not check it again
-                if ( mDevicesWithVisibleLanPics.Contains( Device ) )
+                lock ( ListLock )
                 {
-                    return;
+                    if ( mDevicesWithVisibleLanPics.Contains( Device ) )
+                    {
+                        return;
+                    }
                 }
 
                 if ( !Device.OpenConnection() )
@@ -1631,7 +1634,7 @@ namespace Renmeza.Torridon.ModuleSelector {
 
             private static bool IsAccessControlServerSpecified()
             {
-                return Uri.TryCreate( accessControlServerURL, UriKind.RelativeOrAbsolute, out accessControlServerURI );
+                return Uri.TryCreate( accessControlServerURL, UriKind.Absolute, out accessControlServerURI );
             }
 
             public static bool isAccessControlEnabled()

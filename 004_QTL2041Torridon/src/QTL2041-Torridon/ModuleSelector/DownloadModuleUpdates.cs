@@ -24,6 +24,7 @@ namespace Renmeza.Torridon.ModuleSelector
                 //can ge the file path from the link
                 FileName = Link.Substring(LastIndex + 1);
                 FileName = FileName.Replace("%20", " ");
+                FileName = System.IO.Path.GetFileName(FileName.Replace('\\', '/'));   //the name alone, so the file stays in the folder
             }
             else
             {

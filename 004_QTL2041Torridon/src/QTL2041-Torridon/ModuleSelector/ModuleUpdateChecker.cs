@@ -359,7 +359,6 @@ namespace Renmeza.Torridon.ModuleSelector
 
                     if (mScansInProgress.Contains(Device.IdentityInfo.ProductNumber))
                     {
-                        bool Continue = false;
                         // add a timed thread for checking when the existing scan is done
                         var ExistingMonkeyScanThread = new Thread(
                                 (p) =>
@@ -372,16 +371,14 @@ namespace Renmeza.Torridon.ModuleSelector
 
                                     if (NewUpdate != null)
                                     {
-                                        mCompletedScans.Enqueue(Device.IdentityInfo.ProductNumber);
-                                        Continue = true;
+                                        mCompletedScans?.Enqueue(Device.IdentityInfo.ProductNumber);
                                     }
                                 }
                             );
 
                         ExistingMonkeyScanThread.IsBackground = true;
-
-                        if (Continue)
-                            continue;
+                        ExistingMonkeyScanThread.Start();
+                        continue;
                     }
 
                     var ScanForUpdateThread = new Thread(StartUpdateScan)
@@ -435,7 +432,6 @@ namespace Renmeza.Torridon.ModuleSelector
                     Request.Headers = new WebHeaderCollection();
                 }
 
-                Request.IfModifiedSince = DateTime.UtcNow.Subtract(new TimeSpan(100, 0, 0, 0, 0));
                 Request.Method = "GET";
 
                 string HTML;
@@ -493,7 +489,7 @@ namespace Renmeza.Torridon.ModuleSelector
             }
 
             ModuleUpdatesHandler.DeviceUpdates[ProductNumber] = NewUpdatesForProduct;
-            mCompletedScans.Enqueue(ProductNumber);
+            mCompletedScans?.Enqueue(ProductNumber);
         }
 
         /// <summary>

@@ -185,7 +185,6 @@ namespace Renmeza.Torridon.ModuleSelector
                     Request.Headers = new WebHeaderCollection();
                 }
 
-                Request.IfModifiedSince = DateTime.UtcNow.Subtract(new TimeSpan(100, 0, 0, 0, 0));
                 Request.Method = "GET";
 
                 string UpdateNumber;
@@ -216,6 +215,7 @@ namespace Renmeza.Torridon.ModuleSelector
             if (mSoftwareUpdateChecker.UpdateHasBeenFound)
             {
                 mSoftwareUpdateScanTimer.Stop();
+                mScanIsUnderway = false;
 
                 SoftwareUpdateInfo Update = mSoftwareUpdateChecker.SoftwareUpdate;
 
@@ -234,8 +234,6 @@ namespace Renmeza.Torridon.ModuleSelector
                     UpdateNotFound(Update);
                 }
             }
-
-            mScanIsUnderway = false;
         }
 
         /// <summary>

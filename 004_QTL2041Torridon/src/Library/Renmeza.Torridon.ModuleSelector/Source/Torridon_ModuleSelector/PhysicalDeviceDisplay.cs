@@ -64,8 +64,11 @@ namespace Renmeza.Torridon.ModuleSelector
                     if (RemainingConnections.Contains(comms))
                     {
                         SortedConnections[index++] = comms;
+                        RemainingConnections.Remove(comms);
                     }
                 }
+                //connections the user has not ordered follow those that are
+                RemainingConnections.CopyTo(SortedConnections, index);
             }
             catch (Exception ex)
             {
@@ -461,7 +464,7 @@ namespace Renmeza.Torridon.ModuleSelector
             Node.Cells[this.mPrimarySerialColumn].Value = PrimaryIdentifier;
 
             //Favourites
-            if (mFavouriteDevices.ContainsKey(Device.IdentityInfo.PrimarySerialNumber))
+            if (mFavouriteDevices.ContainsKey(PrimaryIdentifier))
             {
                 Node.Cells[mFavoutiteColumn].Value = Resources.Favourite;
                 Node.Cells[mFavoutiteColumn].ToolTipText = FAVOURITE_TIP;

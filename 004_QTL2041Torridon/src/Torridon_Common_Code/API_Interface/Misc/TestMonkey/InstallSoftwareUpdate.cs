@@ -214,6 +214,7 @@ namespace Renmeza.Torridon.ModuleSelector
             {
                 ProgressForm.Close();
                 FailAction("An error occurred during download of the setup file");
+                return;
             }
 
             if (Application.ProductName.ToLower() == "testmonkey")
@@ -236,6 +237,7 @@ namespace Renmeza.Torridon.ModuleSelector
                 {
                     ProgressForm.Close();
                     FailAction("An error occurred during download of the Installer file");
+                    return;
                 }
             }
             Progress.UpdatePath = Path.Combine(SavePath, FileName);
