@@ -1554,6 +1554,8 @@ namespace Renmeza.Torridon.ModuleSelector {
                     {
                         accessControlRequired = false;
                     }
+                    RegisterySubKey?.Close();
+                    RegistryBaseKey.Close();
                 }
                 catch ( Exception ex )
                 {
@@ -1581,6 +1583,7 @@ namespace Renmeza.Torridon.ModuleSelector {
                         var exceptionReader = new StreamReader( ea.webException.Response.GetResponseStream() );
                         var exceptionContent = exceptionReader.ReadToEnd();
                         ea.message = exceptionContent + "\r\nHTTP status: " + exceptionResponse.StatusDescription + " (" + ((int)exceptionResponse.StatusCode).ToString() + ")";
+                        exceptionResponse.Close();
                     }
                     else if ( ea.message.Length == 0 )
                     {
@@ -1678,10 +1681,10 @@ namespace Renmeza.Torridon.ModuleSelector {
                 Button cancel = new Button() { Text = "Cancel", Left = 135, Width = 100, Top = 100 };
                 confirmation.Click += new EventHandler( ( sender, e ) =>
                 {
-                    retVal = 1;
                     id = inputBox.Text;
                     if ( id.Length == 8 )
                     {
+                        retVal = 1;
                         prompt.Close();
                     }
                 } );

@@ -19,7 +19,7 @@ namespace Renmeza.Torridon.ModuleSelector
 
             int LastIndex = Link.LastIndexOf('/');
 
-            if (LastIndex != 0)
+            if (LastIndex != -1 && LastIndex != Link.Length - 1)
             {
                 //can ge the file path from the link
                 FileName = Link.Substring(LastIndex + 1);
@@ -34,8 +34,8 @@ namespace Renmeza.Torridon.ModuleSelector
             }
 
             //download the actual file
-            WebClient Client = new WebClient();
-            Client.DownloadFile(Link, System.IO.Path.Combine(Path, FileName));
+            using (WebClient Client = new WebClient())
+                Client.DownloadFile(Link, System.IO.Path.Combine(Path, FileName));
         }
     }
 }

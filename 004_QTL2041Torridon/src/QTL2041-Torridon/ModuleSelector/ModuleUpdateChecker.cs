@@ -466,7 +466,7 @@ namespace Renmeza.Torridon.ModuleSelector
             catch (Exception)
             {
                 ModuleUpdateInfo ErrorUpdate = new ModuleUpdateInfo();
-                ErrorUpdate.Error = "Not Found: No update information found";
+                ErrorUpdate.Error = "Error: Scan failed to initialise";
 
                 try
                 {

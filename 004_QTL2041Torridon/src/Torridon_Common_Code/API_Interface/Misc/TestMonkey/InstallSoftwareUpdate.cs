@@ -190,6 +190,7 @@ namespace Renmeza.Torridon.ModuleSelector
             if (UpdatePath == null)
             {
                 //Unknown product
+                ProgressForm.Close();
                 FailAction(Application.ProductName + " is not a recognised software");
                 return;
             }
