@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Renmeza.Torridon.Devices;
 using Renmeza.Torridon.Terminal;
@@ -51,6 +54,26 @@ namespace TestMonkey.Tests
                 Assert.True(Run.Locator.IdentifyTerminalDevice(OverRest, true));
                 Assert.Equal("QTL9001-01-0001", OverRest.IdentityInfo.SerialNumber);
                 Assert.Empty(Run.Locator.LocateRestTargets("127.0.0.1:1"));
+
+                // Other connections of the module: the one asked about is checked, and a port that opens but gives no prompt is none
+                Assert.True(Device.ConnectionExists(Rest));
+                TcpListener Silent = new TcpListener(IPAddress.Loopback, 0);
+                Silent.Start();
+                Assert.False(Device.ConnectionExists(new EnumeratedDeviceTarget { DeviceComms = EnumeratedDeviceTarget.CommsType.Tcp, DevicePath = "127.0.0.1", TcpPort = ((IPEndPoint)Silent.LocalEndpoint).Port.ToString() }));
+                Silent.Stop();
+
+                // A locator given no connection preference order, with two watchers of its scan
+                LocateDevices Plain = new LocateDevices(new LocateParameters()) { UdpBroadcastEnabled = false, LanTimeout = 1000 };
+                int Completed = 0;
+                Plain.ScanComplete += (Sender, E) => Interlocked.Increment(ref Completed);
+                Plain.ScanComplete += (Sender, E) => Interlocked.Increment(ref Completed);
+                Plain.SearchForDeviceAtIpAddress(new[] { "127.0.0.1" });
+                Assert.NotNull(SimulatedModuleRun.WaitFor(() => Plain.AttachedDevices.FirstOrDefault()));
+                Plain.ScanForDevices(out List<string> Errors, new List<EnumeratedDeviceTarget.CommsType> { EnumeratedDeviceTarget.CommsType.Tcp });
+                SimulatedModuleRun.WaitFor(() => Completed == 2 ? "" : null);
+                Assert.Equal(2, Completed);
+                Plain.StopScans(true);
+                Plain.Close();
             }
         }
 

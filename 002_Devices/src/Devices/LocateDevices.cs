@@ -1332,7 +1332,7 @@ namespace Renmeza.Torridon.Devices
             foreach (AttachedDevice Module in FoundModules)
             {
                 mFoundDevices.Enqueue(Module);
-                while (!mAttachedDevices.Contains(Module))
+                while (!mAttachedDevices.Contains(Module) && (mFoundDevices.Contains(Module) || mDeviceBeingProcessed))
                 {
                     Thread.Sleep(50);
                     //Ensure module has been added before allowing the controller to be signaled 
@@ -1430,7 +1430,7 @@ namespace Renmeza.Torridon.Devices
             mEthernetScanner.DoWork += new DoWorkEventHandler(ScanForEthernetDevices);
             mEthernetScanner.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs complete) =>
             {
-                mEthernetScanner = null;
+                if (mEthernetScanner == sender) mEthernetScanner = null;       //a scan started since then keeps its own
                 Trace.TraceInformation("StartEthernetScan - Completed Ethernet scan thread");
 
                 UpdateScanProgress();
@@ -1971,6 +1971,7 @@ namespace Renmeza.Torridon.Devices
                         {
                             {
                                 Device.IdentificationErrors.Add("*IDN? command failed to execute over " + Device.ConnectionType.ToString());
+                                retval = false;
                                 return false;
                             }
                         }
@@ -2187,6 +2188,10 @@ namespace Renmeza.Torridon.Devices
                                                             result = false;
                                                         }
                                                     }
+                                                }
+                                                else
+                                                {
+                                                    result = false;
                                                 }
                                             }
 
@@ -2900,7 +2905,7 @@ namespace Renmeza.Torridon.Devices
 
                 if (part2 != null && part2.Length > 0)
                 {
-                    if (part2[0] != Convert.ToChar("Q") && part1 != "NOT_PRESENT")
+                    if (part2[0] != Convert.ToChar("Q") && part2 != "NOT_PRESENT")
                     {
                         part2 = "QTL" + part2;
                     }
@@ -3049,7 +3054,7 @@ namespace Renmeza.Torridon.Devices
 
                 if (Stride > 0)
                 {
-                    part1 = IdentityStr.Substring(0, 16);
+                    part1 = IdentityStr.Substring(0, Stride);
 
                     if (part1[0] != 0 && part1.Trim().Length > 0)
                     {
@@ -3571,7 +3576,7 @@ namespace Renmeza.Torridon.Devices
                 //Set up connection types if this is the first time this IP address has been scanned
                 List<EnumeratedDeviceTarget.CommsType> ConnectionsSupported = new List<EnumeratedDeviceTarget.CommsType>();
 
-                foreach (var CommsMethod in mConnectionPreferenceOrder)
+                foreach (var CommsMethod in mConnectionPreferenceOrder ?? new[] { EnumeratedDeviceTarget.CommsType.Tcp, EnumeratedDeviceTarget.CommsType.Rest, EnumeratedDeviceTarget.CommsType.Telnet })
                 {
                     if (connectionFound)
                     {
@@ -4571,60 +4576,68 @@ namespace Renmeza.Torridon.Devices
         /// </summary>
         public void CheckFoundDevices(Object sender, EventArgs e)
         {
-            if (mDeviceBeingProcessed)
+            lock (mCheckFoundDevicesTimer)
             {
-                //Another thread is already processing device data - exit early
-                return;
-            }
-
-            mDeviceBeingProcessed = true;
-
-            AttachedDevice item;
-            while (mFoundDevices.TryDequeue(out item))
-            {
-                mDeviceBeingProcessed = true;
-                if (item != null)
+                if (mDeviceBeingProcessed)
                 {
-                    //Check that the device has been identified
-                    if (item.IdentityInfo == null || !item.IdentityInfo.HasBeenIdentified)
+                    //Another thread is already processing device data - exit early
+                    return;
+                }
+
+                mDeviceBeingProcessed = true;
+            }
+            try
+            {
+                AttachedDevice item;
+                while (mFoundDevices.TryDequeue(out item))
+                {
+                    mDeviceBeingProcessed = true;
+                    if (item != null)
                     {
-                        if (IdentifyDevice(item))
+                        //Check that the device has been identified
+                        if (item.IdentityInfo == null || !item.IdentityInfo.HasBeenIdentified)
                         {
-                            Trace.TraceInformation("LocateDevices.CheckFoundDevices: Post identify complete for device: " + item.IdentityInfo.SerialNumber);
+                            if (IdentifyDevice(item))
+                            {
+                                Trace.TraceInformation("LocateDevices.CheckFoundDevices: Post identify complete for device: " + item.IdentityInfo.SerialNumber);
+                            }
+                            else
+                            {
+                                Trace.TraceInformation("LocateDevices.CheckFoundDevices: Post identify FAILED for device");
+                                continue;
+                            }
+                        }
+
+                        //Either the device was identified in the past or is now identified
+                        DeviceDiscovered(item);
+                        if (string.IsNullOrEmpty(item.IdentityInfo.EnclosureSerialNumber))
+                        {
+                            Trace.TraceInformation("LocateDevices.CheckForFoundDevices: FOUND: " + item.IdentityInfo.SerialNumber);
                         }
                         else
                         {
-                            Trace.TraceInformation("LocateDevices.CheckFoundDevices: Post identify FAILED for device");
-                            continue;
+                            Trace.TraceInformation("LocateDevices.CheckForFoundDevices: FOUND: " + item.IdentityInfo.EnclosureSerialNumber);
                         }
-                    }
 
-                    //Either the device was identified in the past or is now identified
-                    DeviceDiscovered(item);
-                    if (string.IsNullOrEmpty(item.IdentityInfo.EnclosureSerialNumber))
-                    {
-                        Trace.TraceInformation("LocateDevices.CheckForFoundDevices: FOUND: " + item.IdentityInfo.SerialNumber);
-                    }
-                    else
-                    {
-                        Trace.TraceInformation("LocateDevices.CheckForFoundDevices: FOUND: " + item.IdentityInfo.EnclosureSerialNumber);
-                    }
-
-                    //Fully processed the parent device - process any remaining child device entries of the wrapper object
-                    List<AttachedDevice> children = item.GetChildDeviceList();
-                    if (children != null)
-                    {
-                        foreach (AttachedDevice childDevice in children)
+                        //Fully processed the parent device - process any remaining child device entries of the wrapper object
+                        List<AttachedDevice> children = item.GetChildDeviceList();
+                        if (children != null)
                         {
-                            DeviceDiscovered(childDevice);
-                            Trace.TraceInformation("LocateDevices.CheckForFoundDevices: FOUND: " + childDevice.IdentityInfo.SerialNumber);
+                            foreach (AttachedDevice childDevice in children)
+                            {
+                                DeviceDiscovered(childDevice);
+                                Trace.TraceInformation("LocateDevices.CheckForFoundDevices: FOUND: " + childDevice.IdentityInfo.SerialNumber);
+                            }
                         }
                     }
                 }
-            }
 
-            UpdateScanProgress();
-            mDeviceBeingProcessed = false;
+                UpdateScanProgress();
+            }
+            finally
+            {
+                mDeviceBeingProcessed = false;
+            }
         }
 
         /// <summary>
@@ -4763,7 +4776,8 @@ namespace Renmeza.Torridon.Devices
 
             if (handler == null) return;
 
-            handler.BeginInvoke(this, e, null, null);
+            foreach (EventHandler Target in handler.GetInvocationList())
+                Target.BeginInvoke(this, e, null, null);
         }
 
         /// <summary>

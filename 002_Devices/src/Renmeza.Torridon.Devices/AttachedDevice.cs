@@ -308,13 +308,13 @@ namespace Renmeza.Torridon.Devices
             return true;
         }
 
-        private ITerminalComms OpenRestComms()
+        private ITerminalComms OpenRestComms(EnumeratedDeviceTarget Target = null)
         {
       
 
                 using (LocateDevices.LockDeviceCommunications lockMe = new LocateDevices.LockDeviceCommunications(this.IdentityInfo.SerialNumber, "Thread " + System.Threading.Thread.CurrentThread.ManagedThreadId.ToString() + " Locate Sub Devices"))
                 {
-                var Comms = new RestComms(DeviceTarget.DevicePath, mLanTimeout, openParameters);
+                var Comms = new RestComms((Target ?? DeviceTarget).DevicePath, mLanTimeout, openParameters);
                 return Comms;
             } 
 
@@ -564,7 +564,7 @@ namespace Renmeza.Torridon.Devices
         public bool ExecuteTerminalCommand_Binary(string Command, out byte[] Response, WinUsbDevice.ProgressCallBack ProgUpdate)
         {
             Response = null;
-            if (ConnectionType == Device_ConnectionType.Usb && mUsbConnectionType != Usb_ConnectionType.TerminalWinUsb && ConnectionType != Device_ConnectionType.ArrayController)
+            if (ConnectionType == Device_ConnectionType.Usb && mUsbConnectionType != Usb_ConnectionType.TerminalWinUsb && ConnectionType != Device_ConnectionType.ArrayController || !(mTerminalComms is UsbComms))
                 return false;
 
             return ((UsbComms)mTerminalComms).RunCommand_Binary(Command, (int)mUsbTimeout, out Response, ProgUpdate);
@@ -724,7 +724,7 @@ namespace Renmeza.Torridon.Devices
                                 UsbTerminalComms.SupportsStream = mSupportsStreamMode;
 
                                 //Open it and check the comms
-                                if (UsbTerminalComms.OpenPort() == false && UsbTerminalComms.CheckComms() == false)
+                                if (UsbTerminalComms.OpenPort() == false || UsbTerminalComms.CheckComms() == false)
                                     return false;
 
                                 break;
@@ -741,15 +741,15 @@ namespace Renmeza.Torridon.Devices
                     case EnumeratedDeviceTarget.CommsType.Serial:
                         SerialTerminalComms = new UsartComms(Connection.DevicePath, false, mSerialTimeout);
                         //Open it and check the comms
-                        if (SerialTerminalComms.OpenPort() == false && SerialTerminalComms.CheckComms() == false)
+                        if (SerialTerminalComms.OpenPort() == false || SerialTerminalComms.CheckComms() == false)
                             return false;
 
                         break;
                     case EnumeratedDeviceTarget.CommsType.Rest:
-                        EthTerminalComms = OpenRestComms();
+                        EthTerminalComms = OpenRestComms(Connection);
 
                         //Open it and check the comms
-                        if (EthTerminalComms.OpenPort() == false && EthTerminalComms.CheckComms() == false)
+                        if (EthTerminalComms.OpenPort() == false || EthTerminalComms.CheckComms() == false)
                             return false;
 
                         break;
@@ -761,7 +761,7 @@ namespace Renmeza.Torridon.Devices
 
 
                         //Open it and check the comms
-                        if (EthTerminalComms.OpenPort() == false && EthTerminalComms.CheckComms() == false)
+                        if (EthTerminalComms.OpenPort() == false || EthTerminalComms.CheckComms() == false)
                             return false;
 
                         break;
@@ -771,15 +771,15 @@ namespace Renmeza.Torridon.Devices
 
                         EthTerminalComms = new TelnetComms(Connection.DevicePath, TcpPort, mLanTimeout);
                         //Open it and check the comms
-                        if (EthTerminalComms.OpenPort() == false && EthTerminalComms.CheckComms() == false)
+                        if (EthTerminalComms.OpenPort() == false || EthTerminalComms.CheckComms() == false)
                             return false;
 
                         break;
                     case EnumeratedDeviceTarget.CommsType.ArrayController:
-                        EthTerminalComms = new IntermediaryArrayComms(mParentDevice.mTerminalComms, mTargetInfo.Address);
+                        EthTerminalComms = new IntermediaryArrayComms(mParentDevice.mTerminalComms, Connection.Address);
 
                         //Open it and check the comms
-                        if (EthTerminalComms.OpenPort() == false && EthTerminalComms.CheckComms() == false)
+                        if (EthTerminalComms.OpenPort() == false || EthTerminalComms.CheckComms() == false)
                             return false;
 
                         break;
