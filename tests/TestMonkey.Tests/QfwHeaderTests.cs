@@ -35,6 +35,16 @@ namespace TestMonkey.Tests
         }
 
         [Fact]
+        public void GetQfwDetails_ReadsThreePartVersionsAndEveryOption()
+        {
+            FWHeaderInfo info = FWHeaderInfo.GetQfwDetails(WriteQfw("1,1.10.3,Updater firmware", "QTL1995", "A=1,Target Fpga-Qpf", "BODY"));
+
+            Assert.Equal("1.10.3", info.StrFirmwareVersion);
+            Assert.Equal("1", info.GetOption("A"));
+            Assert.Equal("A=1,Target Fpga,TargetsFileType=Qpf", info.GetHeaderStrings()[2]);
+        }
+
+        [Fact]
         public void GetQfwDetails_RejectsCorruptHeaders()
         {
             Assert.Null(FWHeaderInfo.GetQfwDetails(WriteQfw("3,1.0,Unknown header version", "QTL1995", "Target")));

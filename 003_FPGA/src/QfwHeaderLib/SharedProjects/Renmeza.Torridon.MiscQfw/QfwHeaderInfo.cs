@@ -33,7 +33,7 @@ namespace Renmeza.Torridon.MiscQfw
             Setting = Option.Substring(assignPos + 1);
         }
 
-        public override string ToString() => Name + "=" + Setting;
+        public override string ToString() => Setting == null ? Name : Name + "=" + Setting;
     }
 
     /// <summary>
@@ -195,9 +195,13 @@ namespace Renmeza.Torridon.MiscQfw
                     {
                         //Split around the assignment char
                         index = line.LastIndexOf("=");
-                        if (index > 1)
+                        if (index > 0)
                         {                                                        
                             mOptions[i] = new OptionString(line.Substring(0,index),line.Substring(index + 1 ,line.Length - index - 1));
+                        }
+                        else
+                        {
+                            mOptions[i] = new OptionString(line, null);     //an option without a setting, such as the target's name
                         }
                         i++;
                     }
@@ -231,7 +235,7 @@ namespace Renmeza.Torridon.MiscQfw
             try
             {
                 headerInfoStrings = new string[3];
-                headerInfoStrings[0] = "1," + FirmwareVersion.ToString(CultureInfo.GetCultureInfo("en")) + "," + FirmwareDescrip;
+                headerInfoStrings[0] = "1," + (StrFirmwareVersion ?? FirmwareVersion.ToString(CultureInfo.GetCultureInfo("en"))) + "," + FirmwareDescrip;
                 headerInfoStrings[1] = "";
                 foreach(string product in mCompatibleProducts)
                 {
@@ -316,7 +320,7 @@ namespace Renmeza.Torridon.MiscQfw
                     (deviceOptionsLines.Length != 0))
                 {
                     firmwareHeaderAttrib.HeaderVersion = headerVersion;
-                    firmwareHeaderAttrib.FirmwareVersion = Convert.ToSingle(header1Lines[1], CultureInfo.GetCultureInfo("en"));
+                    float.TryParse(header1Lines[1], NumberStyles.Float, CultureInfo.GetCultureInfo("en"), out firmwareHeaderAttrib.FirmwareVersion);     //"x.y.z" stays 0: see StrFirmwareVersion
                     firmwareHeaderAttrib.StrFirmwareVersion = header1Lines[1];
                     firmwareHeaderAttrib.FirmwareDescrip = header1Lines[2];
                     firmwareHeaderAttrib.CompatibleProducts = deviceOptionsLines;
