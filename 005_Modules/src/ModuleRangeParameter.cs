@@ -45,10 +45,10 @@ namespace Renmeza.Torridon.StandardModules {
             if (mRanges == null) { return false; } //No data or single empty range
 
             foreach (ModuleRangeItem R in mRanges) {
-                if (R.mMinValue <= Value) { MinInRange = true; }
-                if (R.mMaxValue >= Value) { MaxInRange = true; }
+                MinInRange = R.mMinValue <= Value;
+                MaxInRange = R.mMaxValue >= Value;
+                if (MinInRange && MaxInRange) { return true; } //Both limits of one range
             }
-            if (MinInRange && MaxInRange) { return true; }
 
             return false;
         }
@@ -78,10 +78,10 @@ namespace Renmeza.Torridon.StandardModules {
 
             if (Value > Range.mMaxValue) { return Range.mMaxValue; }
 
-            Int64 RoundDown = (Int64)(((double)Value / Range.mStepValue) + 0.5) * Range.mStepValue;
+            Int64 RoundDown = Range.mMinValue + (Value - Range.mMinValue) / Range.mStepValue * Range.mStepValue; //Steps count from the minimum
             Int64 RoundUp = RoundDown + Range.mStepValue;
 
-            if (Math.Abs(RoundDown - Value) < Math.Abs(RoundUp - Value)) { return RoundDown; }
+            if (RoundUp > Range.mMaxValue || Math.Abs(RoundDown - Value) < Math.Abs(RoundUp - Value)) { return RoundDown; }
             else { return RoundUp; }
         }
 

@@ -104,6 +104,7 @@ namespace Renmeza.Torridon.StandardModules {
 
         public List<PowerModulePatternPoint> OutputPattern {
             set {
+                value = new List<PowerModulePatternPoint>(value); //Our own copy: the list given may be ours, or stay the caller's
                 if (mPatternPoints == null) {
                     mPatternPoints = value;
                     return;

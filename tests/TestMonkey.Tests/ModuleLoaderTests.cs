@@ -38,6 +38,27 @@ namespace TestMonkey.Tests
         }
 
         [Fact]
+        public void Loader_ReadsAnXmlHeaderAndBreakerSectionsAsWritten()
+        {
+            string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "qfg-" + Guid.NewGuid())).FullName;
+            File.WriteAllText(Path.Combine(Folder, "XML_MODULE.QFG"), "<?xml version=\"1.0\"?>\n<Module_Information Version=\"1\"><Header>" +
+                "<DeviceDescription>Xml Module</DeviceDescription><DeviceClass>TorridonModule</DeviceClass><DeviceNumbers><N>QTL9008-xx</N></DeviceNumbers>" +
+                "<DeviceNumbersExclude/><MinFirmwareRequired>1.5</MinFirmwareRequired><MinFPGARequired>2.0</MinFPGARequired></Header></Module_Information>\n");
+            File.WriteAllText(Path.Combine(Folder, "BREAKER_MODULE.QFG"), File.ReadAllText(Path.Combine(ShippedConfigs, "BREAKER_MODULE.QFG"))
+                .Replace("SourceBounce_Present=true\n", "").Replace("HostPowerTriggering_Present=3V3_HOST,12V_HOST", "HostPowerTriggering_Present=true"));
+
+            ModuleLoader Loader = new ModuleLoader(Folder, null);
+            ConfigHeaderInfo Xml = Loader.GetConfigFileDetails().Single(C => C.DeviceClass == "TorridonModule" && C.DeviceDescription == "Xml Module");
+            Assert.Equal(1.5m, Xml.MinFirmwareRequired);
+            Assert.Equal("2.0", Xml.MinFpgaRequired.ToString());
+
+            TorridonBreakerModule Breaker = (TorridonBreakerModule)Loader.CreateDemoModuleInterface(Loader.GetConfigFileDetails().Single(C => C.DeviceDescription != "Xml Module"));
+            Assert.Equal(3, Breaker.Model_GetSourceData().Count);
+            Assert.False(Breaker.Model_GetSourceData()[1].mBounceAvail);
+            Assert.Equal(new[] { "3V3_HOST", "12V_HOST" }, Breaker.mHostPowerTriggering_Channels);
+        }
+
+        [Fact]
         public void CreateModuleInterface_BindsEachSimulatedModuleToItsClass()
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("controller", null, "power,breaker,mux"))
@@ -92,6 +113,7 @@ namespace TestMonkey.Tests
             TorridonMuxModule Mux = (TorridonMuxModule)Loader.CreateDemoModuleInterface(Configs[2]);
             Assert.Equal("Torridon Demo MUX Module", Mux.IdentityInfo.Name);
             Assert.Equal(new[] { "H1", "H2", "D1", "D2" }, Mux.Model_GetPortData().Select(P => P.PortName));
+            SimulatedModuleRun.Ok(Mux.SetRegisterValue_Legacy(0x20, 1));
 
             TorridonPowerModule Power = (TorridonPowerModule)Loader.CreateDemoModuleInterface(Configs[3]);
             Assert.True(Power.DemoMode);

@@ -25,6 +25,12 @@ namespace TestMonkey.Tests
             Assert.True(range.IsInRange(500));
             Assert.False(range.IsInRange(5));
             Assert.False(range.IsInRange(10001));
+            Assert.False(range.IsInRange(1500));        // between the two ranges
+
+            ModuleRangeParam offset = new ModuleRangeParam();
+            Assert.True(offset.Add(Item("mV", 5, 100, 10)));
+            Assert.Equal(15, offset.GetClosestValue(17));   // steps count from the minimum
+            Assert.Equal(95, offset.GetClosestValue(99));   // the next step is past the maximum
             Assert.Equal("us", range.RangeUnit);
         }
 

@@ -202,6 +202,9 @@ namespace TestMonkey.Tests
                 Ok(Module.ResetFaultState());
                 Ok(Module.GetFaultState(out Lines));
                 Assert.Equal("OK", Lines.Single());
+
+                Ok(Module.SetRegisterValue_Legacy(0x20, 0x1234));
+                Assert.Equal(0x1234, State(Run).Registers[0x20]);
             }
         }
 
@@ -306,6 +309,10 @@ namespace TestMonkey.Tests
                 Assert.Equal(10, Sim.PreTrigger);
                 Ok(Module.SetRecordLimit(50));
                 Assert.Equal(50, Sim.RecordLimit);
+                System.Globalization.CultureInfo Culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try { Ok(Module.SetRecordLimit(12.5f)); } finally { Thread.CurrentThread.CurrentCulture = Culture; }
+                Assert.Equal(12.5, Sim.RecordLimit);
 
                 Ok(Module.RunPowerUpEvent(true));
                 Ok(Module.SetRecordState(true));
@@ -374,7 +381,12 @@ namespace TestMonkey.Tests
                 Assert.Equal(-1, Nano);
                 Assert.Equal(-1, Sim.Rails["12v"].PowerThreshold);
                 Assert.Equal(CommandResponse_Status.Invalid, Module.SetTriggerOutThreshold("12v", Current, 6000, TorridonPowerModule.UnitValueMultiplier.Milli).Status);
+                Assert.Equal(CommandResponse_Status.Invalid, Module.SetTriggerOutThreshold("12v", Current, 900, TorridonPowerModule.UnitValueMultiplier.Nano).Status);
                 Assert.Equal(250000000, Sim.Rails["12v"].CurrentThreshold);
+
+                Module.mPorts[0].mPatternRepeatLimits = null;     // thresholds do not rest on pattern repeats
+                Ok(Module.GetTriggerOutThreshold("12v", Current, out Nano, true));
+                Assert.Equal(250000000, Nano);
             }
         }
 
@@ -395,6 +407,9 @@ namespace TestMonkey.Tests
             Assert.True(On);
             Ok(Module.AddPatternPoint("5v", new Point(1000, 3000, false), true));
             List<Point> Points;
+            Ok(Module.GetPatternPoints("5v", out Points, true));
+            Assert.Single(Points);
+            Module.Model_GetPort("5v").OutputPattern = Module.Model_GetPort("5v").OutputPattern;     // the port's own list given back
             Ok(Module.GetPatternPoints("5v", out Points, true));
             Assert.Single(Points);
             Ok(Module.SetRecordTriggerMode("POWER"));

@@ -71,7 +71,7 @@ namespace Renmeza.Torridon.StandardModules {
             foreach (String str in mGlitchMultiplierSettings) {
                 TimeValue.StringToTime(str, out TimeValue mult);
                 long multVal = mult.ToLongTime(TimeUnit.nS);
-                long wouldBe = (Int32)((double)Time / (double)multVal + 0.5);
+                long wouldBe = (long)((double)Time / (double)multVal + 0.5);
                 long closest = mGlitchLengthLimits.GetClosestValue(wouldBe);
                 long closestDiffTemp = Math.Abs((closest * multVal) - Time);
                 if (closestDiffTemp < closestDiff) {

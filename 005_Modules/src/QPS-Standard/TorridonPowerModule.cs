@@ -535,6 +535,11 @@ namespace Renmeza.Torridon.StandardModules {
                                         response.Message = "Invalid response from device";
                                     }
                                 }
+                                else {
+                                    response.Status = CommandResponse_Status.Invalid;
+                                    response.ErrorCode = -1;
+                                    response.Message = "Invalid response from device";
+                                }
                             }
                             else {
                                 response.Status = CommandResponse_Status.Invalid;
@@ -611,6 +616,11 @@ namespace Renmeza.Torridon.StandardModules {
                                         response.ErrorCode = -1;
                                         response.Message = "Invalid response from device";
                                     }
+                                }
+                                else {
+                                    response.Status = CommandResponse_Status.Invalid;
+                                    response.ErrorCode = -1;
+                                    response.Message = "Invalid response from device";
                                 }
                             }
                             else {

@@ -238,7 +238,8 @@ namespace Renmeza.Torridon.StandardModules
                 if (mConnectDelay_Present)
                 {
                     int V;
-                    GetConnectionDelay(out V, true);
+                    if (GetConnectionDelay(out V, true).Status != CommandResponse_Status.Success)
+                        throw new Exception("Failed to get the connection delay");
                     mConnectDelay = V;
                 }
                 else
@@ -251,16 +252,20 @@ namespace Renmeza.Torridon.StandardModules
                 int Value;
                 foreach (MuxModulePort Port in mPorts)
                 {
-                    GetPortSource(Port.PortName, out SourcePort, true);
+                    if (GetPortSource(Port.PortName, out SourcePort, true).Status != CommandResponse_Status.Success)
+                        throw new Exception("Failed to get port: " + Port.PortName + ", source");
                     Port.mSourcePort = SourcePort;
 
-                    GetPortAmplitude(Port.PortName, out Value, true);
+                    if (GetPortAmplitude(Port.PortName, out Value, true).Status != CommandResponse_Status.Success)
+                        throw new Exception("Failed to get port: " + Port.PortName + ", amplitude");
                     Port.mAmplitude = Value;
 
-                    GetPortEqualisation(Port.PortName, out Value, true);
+                    if (GetPortEqualisation(Port.PortName, out Value, true).Status != CommandResponse_Status.Success)
+                        throw new Exception("Failed to get port: " + Port.PortName + ", equalisation");
                     Port.mEqualisation = Value;
 
-                    GetPortPreEmphasis(Port.PortName, out Value, true);
+                    if (GetPortPreEmphasis(Port.PortName, out Value, true).Status != CommandResponse_Status.Success)
+                        throw new Exception("Failed to get port: " + Port.PortName + ", pre-emphasis");
                     Port.mPreEmphasis = Value;
                 }
             }
@@ -452,6 +457,8 @@ namespace Renmeza.Torridon.StandardModules
                 String RegVal = Value.ToString("X");
                 if (RegVal.Length == 1 || RegVal.Length == 3) { RegVal = "0" + RegVal; }
 
+                if (this.mDemoDevice) { return cmdResp; }
+
                 NotifyLogItem("#Write register: 0x" + RegAdr, CommsLogLine_Type.LineComment);
                 NotifyLogItem("REGister:WRIte 0x" + RegAdr + " 0x" + RegVal, CommsLogLine_Type.SettingQuery);
 
@@ -537,19 +544,6 @@ namespace Renmeza.Torridon.StandardModules
                     NotifyLogItem("#Exclusively connect port: " + Port1 + " to port: " + Port2, CommsLogLine_Type.LineComment);
                     NotifyLogItem("MUX:CONnect " + Port1 + " " + Port2, CommsLogLine_Type.Command);
 
-                    //Clear previous connections for both of those ports
-                    foreach (MuxModulePort P in this.Model_GetPortData())
-                    {
-                        if (P.SourcePort == Source.PortName || P.SourcePort == Dest.PortName)
-                        {
-                            P.mSourcePort = this.mPortOffName;
-                        }
-                    }
-
-                    //Set both of the connections
-                    Source.mSourcePort = Dest.PortName;
-                    Dest.mSourcePort = Source.PortName;
-
                     if (!this.mDemoDevice)
                     {
                         cmdResp = ExecuteDeviceCommand("mux:con " + Port1 + " " + Port2, out strResp);
@@ -572,6 +566,22 @@ namespace Renmeza.Torridon.StandardModules
                                 cmdResp.Message = "Invalid response from device";
                             }
                         }
+                    }
+
+                    if (cmdResp.Status == CommandResponse_Status.Success) //The model follows what the module accepted
+                    {
+                        //Clear previous connections for both of those ports
+                        foreach (MuxModulePort P in this.Model_GetPortData())
+                        {
+                            if (P.SourcePort == Source.PortName || P.SourcePort == Dest.PortName)
+                            {
+                                P.mSourcePort = this.mPortOffName;
+                            }
+                        }
+
+                        //Set both of the connections
+                        Source.mSourcePort = Dest.PortName;
+                        Dest.mSourcePort = Source.PortName;
                     }
                 }
             }
@@ -604,6 +614,7 @@ namespace Renmeza.Torridon.StandardModules
                     cmdResp.Status = CommandResponse_Status.Invalid;
                     cmdResp.Message = "Port off not supported on this module";
                     cmdResp.ErrorCode = -1;
+                    return cmdResp;
                 }
 
                 List<string> strResp;
@@ -797,6 +808,7 @@ namespace Renmeza.Torridon.StandardModules
                     cmdResp.Status = CommandResponse_Status.Invalid;
                     cmdResp.Message = "Port Forwarding not supported on this module";
                     cmdResp.ErrorCode = -1;
+                    return cmdResp;
                 }
 
                 List<string> strResp;

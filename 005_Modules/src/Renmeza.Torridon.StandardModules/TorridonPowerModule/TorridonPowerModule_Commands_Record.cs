@@ -566,7 +566,7 @@ namespace Renmeza.Torridon.StandardModules
 
         private int doAbsoluteDataPacket(int dataLen, PowerModuleRecordGridData OutputData, ref UInt64 StripeTime, UInt64 AverageWindow)
         {
-            int length = 10; // length is 10 bytes for this type of frame
+            int length = 12; // length is 12 bytes for this type of frame: its ID, group and 10 data bytes
             if((streamDataIdx + 1) > dataLen) { throw new Exception("Not enough bytes to get group ID"); }
             if(StreamData[streamDataIdx + 1] != (byte)0) { throw new Exception("Invalid group ID for PPM"); }
             
@@ -630,13 +630,16 @@ namespace Renmeza.Torridon.StandardModules
                     double v12val = OutputData.Rows[OutputData.Rows.Count - 1].voltage_12V;
                     double c12val = OutputData.Rows[OutputData.Rows.Count - 1].current_12V;
 
-                    OutputData.addRow(StripeTime);
-                    StripeTime += AverageWindow;
-                    OutputData.addValuetoRow(OutputData.Rows.Count - 1, PowerModuleRecordGridData.columnType.v_5V, v5val);
-                    OutputData.addValuetoRow(OutputData.Rows.Count - 1, PowerModuleRecordGridData.columnType.c_5V, c5val);
-                    OutputData.addValuetoRow(OutputData.Rows.Count - 1, PowerModuleRecordGridData.columnType.v_12V, v12val);
-                    OutputData.addValuetoRow(OutputData.Rows.Count - 1, PowerModuleRecordGridData.columnType.c_12V, c12val);
-                    OutputData.calculatePower(OutputData.Rows.Count - 1);
+                    for (int Repeat = 0; Repeat < repeatCount; Repeat++) //A row for each repeat of the last values
+                    {
+                        OutputData.addRow(StripeTime);
+                        StripeTime += AverageWindow;
+                        OutputData.addValuetoRow(OutputData.Rows.Count - 1, PowerModuleRecordGridData.columnType.v_5V, v5val);
+                        OutputData.addValuetoRow(OutputData.Rows.Count - 1, PowerModuleRecordGridData.columnType.c_5V, c5val);
+                        OutputData.addValuetoRow(OutputData.Rows.Count - 1, PowerModuleRecordGridData.columnType.v_12V, v12val);
+                        OutputData.addValuetoRow(OutputData.Rows.Count - 1, PowerModuleRecordGridData.columnType.c_12V, c12val);
+                        OutputData.calculatePower(OutputData.Rows.Count - 1);
+                    }
                 }
 
                 return length;

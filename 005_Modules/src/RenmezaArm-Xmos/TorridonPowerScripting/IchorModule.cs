@@ -845,7 +845,7 @@ port.mPatternPoints;
                 {
                     if (output != null && output.Count == 1)
                     {
-                        if (output[0].IndexOf("0x") == 0)
+                        if (output[0].Trim().ToLower().IndexOf("ok") == 0)
                         {
                             if (output[0].Trim().ToLower().IndexOf("ok") != 0)
                             {

@@ -1101,7 +1101,7 @@ namespace Renmeza.Torridon.StandardModules
                             {
                                 NewModule.mHostPowerTriggering_Channels.Clear();
                                 NewModule.mHostPowerTriggering_Channels.Add("3V3_HOST");
-                                NewModule.mHostPowerTriggering_Channels.Add("5V_HOST");
+                                NewModule.mHostPowerTriggering_Channels.Add("12V_HOST");
                             }
                                 
                         }
@@ -2333,6 +2333,8 @@ namespace Renmeza.Torridon.StandardModules
                     if (configVal == null)
                     {
                         NewSource.mBounceAvail = false;
+                        if (tmp != null)
+                            InFile.ReturnLine(tmp); //The next section's line
                         return true;
                     }
                     else
@@ -3314,11 +3316,11 @@ namespace Renmeza.Torridon.StandardModules
                 string tmpStr = tmpSubelementHeader["MinFirmwareRequired"].InnerText;
                 if (tmpStr != null)
                 {
-                    HeaderInfo.mMinFpgaRequired = new FpgaVersionNumber(tmpStr);
+                    HeaderInfo.mMinFirmwareRequired = Convert.ToDecimal(tmpStr, System.Globalization.CultureInfo.GetCultureInfo("en"));
                 }
                 else
                 {
-                    HeaderInfo.mMinFpgaRequired = new FpgaVersionNumber("0.0");
+                    HeaderInfo.mMinFirmwareRequired = 0;
                 }
 
                 tmpStr = tmpSubelementHeader["MinFPGARequired"].InnerText;

@@ -1350,7 +1350,7 @@ namespace Renmeza.Torridon.StandardModules
                             }
                         }
 
-                        return _TempResponse;
+                        return _TempResponse.Status == CommandResponse_Status.Success ? _Response : _TempResponse;
                     }
                 }
             }

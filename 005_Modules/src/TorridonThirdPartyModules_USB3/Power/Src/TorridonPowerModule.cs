@@ -74,6 +74,14 @@ namespace Renmeza.Torridon.StandardModules
                             {
                                 unit = " mA";
                             }
+                            else
+                            {
+                                //Current thresholds go to the module in uA or mA only
+                                retCommand.Status = CommandResponse_Status.Invalid;
+                                retCommand.ErrorCode = -1;
+                                retCommand.Message = "Unit Multiplier is not supported for current thresholds";
+                                return retCommand;
+                            }
                         }
                         else if (Type == ThresholdChannelType.Power)
                         {
@@ -204,7 +212,7 @@ namespace Renmeza.Torridon.StandardModules
                 retCommand.ErrorCode = 0;
 
                 //Check if valid
-                if (mPorts[0].PatternRepeatLimits == null)
+                if (mTriggering_Present == false && mThresholdRecordTrigger_Present == false)
                 {
                     retCommand.Status = CommandResponse_Status.Invalid;
                     retCommand.Message = "Module does not support trigger thresholds";
@@ -1136,10 +1144,10 @@ namespace Renmeza.Torridon.StandardModules
                 retCommand.Message = null;
 
                 NotifyLogItem("#Set the record limit", CommsLogLine_Type.LineComment);
-                NotifyLogItem("RECord:LIMit:PERcentage " + Limit.ToString(), CommsLogLine_Type.Command);
+                NotifyLogItem("RECord:LIMit:PERcentage " + Limit.ToString(System.Globalization.CultureInfo.InvariantCulture), CommsLogLine_Type.Command);
                 CommandResponse internalCommand;
                 List<string> commandResponse;
-                string command = "rec:lim:per " + Limit.ToString();
+                string command = "rec:lim:per " + Limit.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
                 if (this.mDemoDevice == false)
                 {

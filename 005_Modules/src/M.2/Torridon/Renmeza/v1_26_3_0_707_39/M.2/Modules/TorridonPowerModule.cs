@@ -724,7 +724,7 @@ namespace Renmeza.Torridon.StandardModules
             //throw away first line from the terminal
             byte[] trash = new byte[Reader.DataCount];
             int i = 0;
-            while (Reader.DataCount > 0)
+            while (i < trash.Length && Reader.DataCount > 0)
             {
                 trash[i++] = (byte)Reader.Dequeue();
             }
