@@ -59,7 +59,7 @@ namespace Renmeza.Torridon.StandardModules {
             Int64 ValueDist = 0;
             Int64 ValueProposed = 0;
 
-            if (mRanges == null) { return 0; } //No data or single empty range
+            if (mRanges == null || mRanges.Count == 0) { return 0; } //No data or single empty range
 
             foreach (ModuleRangeItem R in mRanges) {
                 ValueProposed = GetClosestValue(R, Value);

@@ -676,7 +676,7 @@ namespace Renmeza.Torridon.StandardModules
                         //Update the model object's port attributes to reflect this data'
                         if (ExistingPort != null)
                         {
-                            ExistingPort.mSourcePort = "0";
+                            ExistingPort.mSourcePort = this.mPortOffName;
                         }
                         else
                         {
@@ -685,7 +685,7 @@ namespace Renmeza.Torridon.StandardModules
                                 ExistingPort = this.Model_GetPort(G);
                                 if (ExistingPort != null)
                                 {
-                                    ExistingPort.mSourcePort = "0";
+                                    ExistingPort.mSourcePort = this.mPortOffName;
                                 }
                             }
                         }
@@ -934,8 +934,6 @@ namespace Renmeza.Torridon.StandardModules
                     NotifyLogItem("#Set the equalisation value for port: " + Port.ToString() + " to: " + Eq.ToString(), CommsLogLine_Type.LineComment);
                     NotifyLogItem("CONFig:MUX:" + Port.ToString() + ":EQUalisation " + Eq.ToString(), CommsLogLine_Type.Command);
 
-                    ActivePort.mEqualisation = Eq;
-
                     if (!this.mDemoDevice)
                     {
                         cmdResp = ExecuteDeviceCommand("conf:mux:" + Port.ToString() + ":equ " + Eq.ToString(), out strResp);
@@ -966,6 +964,8 @@ namespace Renmeza.Torridon.StandardModules
                             }
                         }
                     }
+                    if (cmdResp.Status <= CommandResponse_Status.Warning) //The model follows what the module accepted
+                        ActivePort.mEqualisation = Eq;
                 }
             }
             catch (Exception ex)
@@ -1024,8 +1024,6 @@ namespace Renmeza.Torridon.StandardModules
                     NotifyLogItem("#Set the amplitude value for port: " + Port.ToString() + " to: " + Amp.ToString(), CommsLogLine_Type.LineComment);
                     NotifyLogItem("CONFig:MUX:" + Port.ToString() + ":AMPlitude " + Amp.ToString(), CommsLogLine_Type.Command);
 
-                    ActivePort.mAmplitude = Amp;
-
                     if (!this.mDemoDevice)
                     {
                         cmdResp = ExecuteDeviceCommand("conf:mux:" + Port.ToString() + ":amp " + Amp.ToString(), out strResp);
@@ -1056,6 +1054,8 @@ namespace Renmeza.Torridon.StandardModules
                             }
                         }
                     }
+                    if (cmdResp.Status <= CommandResponse_Status.Warning) //The model follows what the module accepted
+                        ActivePort.mAmplitude = Amp;
                 }
             }
             catch (Exception ex)
@@ -1114,8 +1114,6 @@ namespace Renmeza.Torridon.StandardModules
                     NotifyLogItem("#Set the Pre-Emphasis value for port: " + Port.ToString() + " to: " + PreCloset.ToString(), CommsLogLine_Type.LineComment);
                     NotifyLogItem("CONFig:MUX:" + Port.ToString() + ":PREemphasis " + PreCloset.ToString(), CommsLogLine_Type.Command);
 
-                    ActivePort.mPreEmphasis = PreCloset;
-
                     if (!this.mDemoDevice)
                     {
                         cmdResp = ExecuteDeviceCommand("conf:mux:" + Port.ToString() + ":pre " + PreCloset.ToString(), out strResp);
@@ -1146,6 +1144,8 @@ namespace Renmeza.Torridon.StandardModules
                             }
                         }
                     }
+                    if (cmdResp.Status <= CommandResponse_Status.Warning) //The model follows what the module accepted
+                        ActivePort.mPreEmphasis = PreCloset;
                 }
             }
             catch (Exception ex)
@@ -1516,8 +1516,6 @@ namespace Renmeza.Torridon.StandardModules
                     NotifyLogItem("#Set the connection delay to: " + DelayCloset.ToString(), CommsLogLine_Type.LineComment);
                     NotifyLogItem("CONFig:MUX:DELAY " + DelayCloset.ToString(), CommsLogLine_Type.Command);
 
-                    this.mConnectDelay = DelayCloset;
-
                     if (!this.mDemoDevice)
                     {
                         cmdResp = ExecuteDeviceCommand("conf:mux:delay " + DelayCloset.ToString(), out strResp);
@@ -1548,6 +1546,8 @@ namespace Renmeza.Torridon.StandardModules
                             }
                         }
                     }
+                    if (cmdResp.Status <= CommandResponse_Status.Warning) //The model follows what the module accepted
+                        this.mConnectDelay = DelayCloset;
                 }
             }
             catch (Exception ex)

@@ -536,7 +536,7 @@ namespace Renmeza.Torridon.StandardModules
             }
             catch (Exception e)
             {
-                if (reader == null || reader.DataCount > 10 || e.Message != "Object reference not set to an instance of an object.")
+                if (reader == null || reader.DataCount > 10 || !(e is NullReferenceException))
                 {
                     response = new CommandResponse();
                     response.ErrorCode = -1;

@@ -1133,6 +1133,7 @@ namespace Renmeza.Torridon.StandardModules
                 }
                 else
                     return false;
+                success = true;
             }
             catch
             {
@@ -1144,8 +1145,6 @@ namespace Renmeza.Torridon.StandardModules
                     //Return the last line to the passed FS
                     InFile.ReturnLine(tmp);
 
-                //Set the success
-                success = true;
             }
 
             return success;
@@ -1371,6 +1370,7 @@ namespace Renmeza.Torridon.StandardModules
                 }
                 else
                     return false;
+                success = true;
             }
             catch
             {
@@ -1382,8 +1382,6 @@ namespace Renmeza.Torridon.StandardModules
                     //Return the last line to the passed FS
                     InFile.ReturnLine(tmp);
 
-                //Set the success
-                success = true;
             }
 
             return success;
@@ -2068,15 +2066,12 @@ namespace Renmeza.Torridon.StandardModules
                     //Return the last line to the passed FS
                     InFile.ReturnLine(tmp);
 
+                success = true;
             }
             catch
             {
                 Glitcher = null;
                 success = false;
-            }
-            finally
-            {
-                success = true;
             }
 
             return success;
@@ -2539,6 +2534,7 @@ namespace Renmeza.Torridon.StandardModules
                 }
                 else
                     return false;
+                success = true;
             }
             catch
             {
@@ -2551,8 +2547,6 @@ namespace Renmeza.Torridon.StandardModules
                     //Return the last line to the passed FS
                     InFile.ReturnLine(tmp);
 
-                //Set the success
-                success = true;
             }
 
             return success;
@@ -2707,6 +2701,7 @@ namespace Renmeza.Torridon.StandardModules
                 }
                 else
                     return false;
+                success = true;
             }
             catch
             {
@@ -2719,8 +2714,6 @@ namespace Renmeza.Torridon.StandardModules
                     //Return the last line to the passed FS
                     InFile.ReturnLine(tmp);
 
-                //Set the success
-                success = true;
             }
 
             return success;

@@ -353,7 +353,7 @@ namespace Renmeza.Torridon.StandardModules
                         if (A.mSourceType == ModuleSource_Type.TIMED)
                         {
                             //Set the initial delay
-                            if (SetSourceInitialDelay(A.mSourceNumber, A.InitialDelay).Status != CommandResponse_Status.Success)
+                            if (SetSourceInitialDelay(A.mSourceNumber, A.InitialDelay).Status > CommandResponse_Status.Warning)
                                 throw new Exception("Failed to set source: " + A.mSourceNumber + ", initial delay");
 
                             if (A.mBounceAvail)
@@ -363,7 +363,7 @@ namespace Renmeza.Torridon.StandardModules
                                     throw new Exception("Failed to set source: " + A.mSourceNumber + ", bounce mode");
 
                                 //Set the bounce length
-                                if (SetSourceBounceLength(A.mSourceNumber, A.BounceLength).Status != CommandResponse_Status.Success)
+                                if (SetSourceBounceLength(A.mSourceNumber, A.BounceLength).Status > CommandResponse_Status.Warning)
                                     throw new Exception("Failed to set source: " + A.mSourceNumber + ", bounce length");
 
                                 //Set the bounce period, if its not default
@@ -371,23 +371,23 @@ namespace Renmeza.Torridon.StandardModules
                                 {
                                     if (MultiResTiming_Present == true)
                                     {
-                                        if (SetSourceBouncePeriod(A.mSourceNumber, new TimeValue(100, TimeUnit.nS)).Status != CommandResponse_Status.Success)
+                                        if (SetSourceBouncePeriod(A.mSourceNumber, new TimeValue(100, TimeUnit.nS)).Status > CommandResponse_Status.Warning)
                                             throw new Exception("Failed to set source: " + A.mSourceNumber + ", bounce period");
                                     }
                                     else
                                     {
-                                        if (SetSourceBouncePeriod(A.mSourceNumber, new TimeValue(10, TimeUnit.uS)).Status != CommandResponse_Status.Success)
+                                        if (SetSourceBouncePeriod(A.mSourceNumber, new TimeValue(10, TimeUnit.uS)).Status > CommandResponse_Status.Warning)
                                             throw new Exception("Failed to set source: " + A.mSourceNumber + ", bounce period");
                                     }
                                 }
                                 else
                                 {
-                                    if (SetSourceBouncePeriod(A.mSourceNumber, A.BouncePeriod).Status != CommandResponse_Status.Success)
+                                    if (SetSourceBouncePeriod(A.mSourceNumber, A.BouncePeriod).Status > CommandResponse_Status.Warning)
                                         throw new Exception("Failed to set source: " + A.mSourceNumber + ", bounce period");
                                 }
 
                                 //Set the bounce duty-cycle
-                                if (SetSourceBounceDutyCycle(A.mSourceNumber, A.BounceDutyCycle).Status != CommandResponse_Status.Success)
+                                if (SetSourceBounceDutyCycle(A.mSourceNumber, A.BounceDutyCycle).Status > CommandResponse_Status.Warning)
                                     throw new Exception("Failed to set source: " + A.mSourceNumber + ", bounce duty-cycle");
                             }
                         }
@@ -414,20 +414,20 @@ namespace Renmeza.Torridon.StandardModules
                     if (mGlitcher.mSignalGlitchAvail == true)
                     {
                         //Set the glitch length
-                        if (SetGlitchLength(mGlitcher.GlitchLength).Status != CommandResponse_Status.Success)
+                        if (SetGlitchLength(mGlitcher.GlitchLength).Status > CommandResponse_Status.Warning)
                             throw new Exception("Failed to set glitch length");
 
                         //Single glitch repeat mode
                         if (mGlitcher.SignalGlitchVersion == 1)
                         {
                             //Set the glitch cycle count
-                            if (SetGlitchCycle(mGlitcher.GlitchCycle).Status != CommandResponse_Status.Success)
+                            if (SetGlitchCycle(mGlitcher.GlitchCycle).Status > CommandResponse_Status.Warning)
                                 throw new Exception("Failed to set glitch cycle count");
                         }
                         else //advanced glitching
                         {
                             //Set the glitch cycle length
-                            if (SetGlitchCycleLength(mGlitcher.GlitchCycleLength).Status != CommandResponse_Status.Success)
+                            if (SetGlitchCycleLength(mGlitcher.GlitchCycleLength).Status > CommandResponse_Status.Warning)
                                 throw new Exception("Failed to set glitch cycle length");
                         }
 
@@ -955,14 +955,14 @@ namespace Renmeza.Torridon.StandardModules
                             else
                             {
                                 //Check for an in range value
-                                if (TheSource.mBouncePeriodLimits.IsInRange((long)A.BouncePeriod.ToPreciseTime(TheSource.BouncePeriod.TimeUnit)) == false)
+                                if (TheSource.mBouncePeriodLimits.IsInRange((long)A.BouncePeriod.ToPreciseTime(TheSource.mBouncePeriodLimits.RangeUnit)) == false)
                                 {
                                     Error = "Failed to record source: " + A.mSourceNumber.ToString() + ", bounce period" + "\n\n" + "Bounce period out of range";
                                     return Commands;
                                 }
 
                                 //Get the closest device suppoted value
-                                TVALUE = TheSource.mBouncePeriodLimits.GetClosestValue((long)A.BouncePeriod.ToPreciseTime(TheSource.BouncePeriod.TimeUnit));
+                                TVALUE = TheSource.mBouncePeriodLimits.GetClosestValue((long)A.BouncePeriod.ToPreciseTime(TheSource.mBouncePeriodLimits.RangeUnit));
 
                                 //Get the string for the time value
                                 BPERIOD = TVALUE.ToString();
@@ -2957,6 +2957,8 @@ namespace Renmeza.Torridon.StandardModules
                                     break;
                                 }
                             }
+                            else
+                                break;
                         }
                     }
                 }
@@ -3084,6 +3086,9 @@ namespace Renmeza.Torridon.StandardModules
                                     BouncePattern = null;
                                 }
                             }
+
+                            if (_Response.Status != CommandResponse_Status.Success)
+                                break;
                         }
                     }
                 }
@@ -3986,8 +3991,7 @@ namespace Renmeza.Torridon.StandardModules
                     _Response.Message = "External triggering not supported on this module";
                     _Response.ErrorCode = -1;
                 }
-
-                if (mHostPowerTriggering_Present == false)
+                else if (mHostPowerTriggering_Present == false)
                 {
                     _Response.Status = CommandResponse_Status.Invalid;
                     _Response.Message = "Only External Triggering supported by this module";
@@ -5718,6 +5722,12 @@ namespace Renmeza.Torridon.StandardModules
                                     _Response.ErrorCode = -1;
                                     _Response.Message = "Invalid response from device";
                                 }
+                            }
+                            else
+                            {
+                                _Response.Status = CommandResponse_Status.Invalid;
+                                _Response.ErrorCode = -1;
+                                _Response.Message = "Invalid response from device";
                             }
                         }
                     }
