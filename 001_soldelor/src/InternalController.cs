@@ -259,10 +259,13 @@ namespace TestMonkey
         {
             BeginInvoke(new Action(() =>
             {
-                if (exitRequested || mAccessControlMessageShown) return;     // one message at a time, none once ending
-                mAccessControlMessageShown = true;
-                MessageBox.Show(mSelectionScreen, e.message, "Access Control", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                mAccessControlMessageShown = false;
+                if (exitRequested) return;     // none once ending
+                if (!mAccessControlMessageShown)        // one message at a time; a later event still takes effect
+                {
+                    mAccessControlMessageShown = true;
+                    MessageBox.Show(mSelectionScreen, e.message, "Access Control", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    mAccessControlMessageShown = false;
+                }
                 if (AccessControlRequiresExit)
                     Stop();
                 else if (e.terminate)

@@ -413,6 +413,7 @@ namespace TestMonkey
                 Trace.TraceInformation("PowerMainScreen.UpdateScreenControls, Exception: " + ex.Message);
                 Trace.TraceInformation("\tTrace:" + ex.StackTrace);
                 ExceptionThrown("Failed to update screen controls", true, ex);
+                success = false;
             }
             finally
             {
@@ -548,52 +549,56 @@ namespace TestMonkey
             int count = 0;
 
             mIsSyncing = true;
-
-            int tmpData;
-
-            foreach (PowerModulePort port in mModule.Model_GetPortData())
+            try
             {
-                if (mModule.GetPortVoltageMeasurement(port.PortName, out tmpV).Status != CommandResponse_Status.Success)
-                    tmpV = -1;
+                int tmpData;
 
-                if (mModule.GetPortCurrentMeasurement(port.PortName, out tmpI).Status != CommandResponse_Status.Success)
-                    tmpI = -1;
-
-                if (mModule.GetPortTemperatureMeasurement(port.PortName, out tmpChannels).Status != CommandResponse_Status.Success)
-                    tmpChannels = -1;
-
-                tmpP = (int)((tmpV / 1000f) * (tmpI / 1000f) * 1000 + 0.5);
-
-                if (port.PortName.ToLower() == "5v" || port.PortName.ToLower() == "3v3")
+                foreach (PowerModulePort port in mModule.Model_GetPortData())
                 {
-                    if (tmpV >= 0) mLast5vValue = tmpV;
-                    if (tmpI >= 0) mLast5iValue = tmpI;
-                    if (tmpP >= 0) mLast5pValue = tmpP;
-                    tb5vValue.Text = mLast5vValue.ToString() + " mV";
-                    tb5iValue.Text = mLast5iValue.ToString() + " mA";
-                    tb5pValue.Text = mLast5pValue.ToString() + " mW";
-                    mModule.GetPortDcLevel(port.PortName, out tmpData, true);
-                    numeric5vDcLevel.Value = port.DcVoltage;
+                    if (mModule.GetPortVoltageMeasurement(port.PortName, out tmpV).Status != CommandResponse_Status.Success)
+                        tmpV = -1;
+
+                    if (mModule.GetPortCurrentMeasurement(port.PortName, out tmpI).Status != CommandResponse_Status.Success)
+                        tmpI = -1;
+
+                    if (mModule.GetPortTemperatureMeasurement(port.PortName, out tmpChannels).Status != CommandResponse_Status.Success)
+                        tmpChannels = -1;
+
+                    tmpP = (tmpV < 0 || tmpI < 0) ? -1 : (int)((tmpV / 1000f) * (tmpI / 1000f) * 1000 + 0.5);     //no power from a failed reading
+
+                    if (port.PortName.ToLower() == "5v" || port.PortName.ToLower() == "3v3")
+                    {
+                        if (tmpV >= 0) mLast5vValue = tmpV;
+                        if (tmpI >= 0) mLast5iValue = tmpI;
+                        if (tmpP >= 0) mLast5pValue = tmpP;
+                        tb5vValue.Text = mLast5vValue.ToString() + " mV";
+                        tb5iValue.Text = mLast5iValue.ToString() + " mA";
+                        tb5pValue.Text = mLast5pValue.ToString() + " mW";
+                        mModule.GetPortDcLevel(port.PortName, out tmpData, true);
+                        numeric5vDcLevel.Value = port.DcVoltage;
+                    }
+                    else if (port.PortName.ToLower() == "12v")
+                    {
+                        if (tmpV >= 0) mLast12vValue = tmpV;
+                        if (tmpI >= 0) mLast12iValue = tmpI;
+                        if (tmpP >= 0) mLast12pValue = tmpP;
+                        tb12vValue.Text = mLast12vValue.ToString() + " mV";
+                        tb12iValue.Text = mLast12iValue.ToString() + " mA";
+                        tb12pValue.Text = mLast12pValue.ToString() + " mW";
+                        mModule.GetPortDcLevel(port.PortName, out tmpData, true);
+                        numeric12vDcLevel.Value = port.DcVoltage;
+                    }
+                    count++;
                 }
-                else if (port.PortName.ToLower() == "12v")
+                if ((mOutputEditor != null) && (!mOutputEditor.IsDisposed))
                 {
-                    if (tmpV >= 0) mLast12vValue = tmpV;
-                    if (tmpI >= 0) mLast12iValue = tmpI;
-                    if (tmpP >= 0) mLast12pValue = tmpP;
-                    tb12vValue.Text = mLast12vValue.ToString() + " mV";
-                    tb12iValue.Text = mLast12iValue.ToString() + " mA";
-                    tb12pValue.Text = mLast12pValue.ToString() + " mW";
-                    mModule.GetPortDcLevel(port.PortName, out tmpData, true);
-                    numeric12vDcLevel.Value = port.DcVoltage;
+                    mOutputEditor.RedrawGraphics(false, false);
                 }
-                count++;
             }
-            if ((mOutputEditor != null) && (!mOutputEditor.IsDisposed))
+            finally
             {
-                mOutputEditor.RedrawGraphics(false, false);
+                mIsSyncing = false;
             }
-
-            mIsSyncing = false;
         }
 
         private void SetControlOptions()

@@ -100,6 +100,23 @@ namespace TestMonkey.Tests
         }
 
         [Fact]
+        public void AccessRevokedWhileAnEarlierMessageIsOpenStillClosesTheScreen()
+        {
+            InternalController Program = StartProgram();
+            Program.DemoDeviceSelected(Program.LoadDemoDevices().Single(D => D.IdentityInfo.PartNumber == "QTL9003-xx"), "xx");
+            PowerMainScreen Screen = Application.OpenForms.OfType<PowerMainScreen>().Single();
+            Action<bool> Event = Terminate => typeof(InternalController).GetMethod("AccessControlEvent", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Program, new object[] { null, new ControllerAbstract.AccessControllerEventArgs("", "", Terminate ? "Permission denied" : "Server busy", "", Terminate) });
+            WhileShown(() => Event(false), F => F.GetType().Name == "MessageBoxForm", Box =>
+            {
+                Event(true);                                        // revoked while the first message is open
+                Box.BeginInvoke(new Action(Box.Close));
+            }, () => Screen.IsDisposed);
+            Assert.True(Screen.IsDisposed);
+            Exit(Program);
+        }
+
+        [Fact]
         public void AModuleThatAsksForAUserIdGetsThePromptWhichRefusesAnIdOfTheWrongLength()
         {
             using (SimulatedModuleRun Run = new SimulatedModuleRun("power", Sim => { Sim.RestPort = 80; Sim.UserId = "AB12CD34"; }))

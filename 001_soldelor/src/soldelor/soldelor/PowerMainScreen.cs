@@ -277,7 +277,8 @@ namespace TestMonkey
                                              last5i,
                                              last12i,
                                             (float)mLast5pValue,
-                                            (float)mLast12pValue);
+                                            (float)mLast12pValue,
+                                            (float)(mLast5pValue + mLast12pValue));
 
                 //clean our chart series, and populate with persistant values
                 chartPushVoltage.Series.Clear();
@@ -619,7 +620,7 @@ namespace TestMonkey
             }
             catch
             {
-                if (mEventView.IsDisposed)
+                if (mEventView != null && mEventView.IsDisposed)
                     mEventView = null;
             }
         }

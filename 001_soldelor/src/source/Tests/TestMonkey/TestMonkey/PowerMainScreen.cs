@@ -253,7 +253,7 @@ namespace TestMonkey
             }
             catch 
             {
-                if (mEventView.IsDisposed)
+                if (mEventView != null && mEventView.IsDisposed)
                 {
                     mEventView = null;
                 }
@@ -765,6 +765,7 @@ namespace TestMonkey
             {
                 Trace.TraceInformation("PowerMainScreen.SyncAllFromDevice, Error while syncing data from device: " + ex.Message);
                 ExceptionThrown("Error while syncing data from device", false, ex);
+                success = false;
             }
             finally
             {
