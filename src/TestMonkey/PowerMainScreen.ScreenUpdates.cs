@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using CSVTools;
 using Renmeza.Torridon.Controls;
 using Renmeza.Torridon.Devices;
 using Renmeza.Torridon.Helpers;
