@@ -324,9 +324,9 @@ namespace TestMonkey
 
         // ---------------- updates and boot mode ----------------
 
-        public override void SoftwareUpdateSearchRequest(bool WaitingFroResponse)
+        public override void SoftwareUpdateSearchRequest(bool WaitingForResponse)
         {
-            mSoftwareUpdateChecker.SearchForUpdate(WaitingFroResponse);
+            mSoftwareUpdateChecker.SearchForUpdate(WaitingForResponse);
         }
 
         /// <summary>Starts the firmware updater, a separate program installed beside TestMonkey</summary>

@@ -598,7 +598,7 @@ namespace TestMonkey
             Close();
         }
 
-        void mDevice_ScriptLineSent(String Text, CommsLogLine_Type Type)
+        void mModule_ScriptLineSent(String Text, CommsLogLine_Type Type)
         {
             try
             {

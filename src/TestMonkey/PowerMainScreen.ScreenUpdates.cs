@@ -305,7 +305,7 @@ namespace TestMonkey
                     if (mModule.Model_OutputVoltageLimit_Present() == true)
                     {
                         mModule.GetPowerUpTriggerMode(out tmpMode, false);
-                        comboPowerTriggerMode.SelectedItem = (object)tmpMode;
+                        comboPowerTriggerMode.SelectedItem = tmpMode;
                     }
 
                 }
@@ -524,7 +524,7 @@ namespace TestMonkey
             }
 
             float tmpResult = ((float)sampleInterval) / ((float)tmpScale);
-            tmpResult = (float)Math.Floor((double)tmpResult);
+            tmpResult = (float)Math.Floor(tmpResult);
 
             string tmpDisplay;
             if (tmpLabel != "")

@@ -29,7 +29,7 @@ namespace TestMonkey
         /***************************
          * Power Module Specific Variables
          * 
-         *  mDevice : Reference to the Renmeza Library TorridonPowerModule Class, allowing them to be reused across any screen
+         *  mModule : Reference to the Renmeza Library TorridonPowerModule Class, allowing them to be reused across any screen
          **************************/
         internal Renmeza.Torridon.StandardModules.TorridonPowerModule mModule;
         private Renmeza.Torridon.Controls.SyncSplash mSyncWaitDialog = null;        //waiting screen to be displayed to indicate initial sync (slow)
@@ -51,7 +51,7 @@ namespace TestMonkey
         int mLast12pValue = 0;
         int mLast5pValue = 0;
         bool mSkipLogging = false;
-        bool mCabelChanged = false;
+        bool mCableChanged = false;
 
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.MenuStrip menuMain;
@@ -213,7 +213,7 @@ namespace TestMonkey
             mExecuteDialog = null;
             mIsSyncing = false;                     //may be changed below
             mModuleInitialising = false;
-            mCabelChanged = false;
+            mCableChanged = false;
 
             mAbsolutePattern = false;
 
@@ -295,7 +295,7 @@ namespace TestMonkey
                 mModule.CheckCableStatus(out outMode);
                 if (mModule.CableStatusChanged)
                 {
-                    mCabelChanged = true;
+                    mCableChanged = true;
                     mModule.GetOutputMode(out outMode, true);
                     mModule.RefreshDetailedOutputMode();
                     SetControlOptions();
@@ -315,7 +315,7 @@ namespace TestMonkey
                         bPowerDown.Enabled = false;
                         bPowerUp.Enabled = true;
                     }
-                    mCabelChanged = false;
+                    mCableChanged = false;
                 }
             }
 
@@ -436,7 +436,7 @@ namespace TestMonkey
                 //if detecting cable status - do we have a new output mode?
                 if (triggerStatus.Contains("FIX_CHANGE"))
                 {
-                    mCabelChanged = true;
+                    mCableChanged = true;
                     mModule.GetOutputMode(out outMode, true);
                     mModule.RefreshDetailedOutputMode();
                     SetControlLabels();
@@ -455,7 +455,7 @@ namespace TestMonkey
                         bPowerDown.Enabled = false;
                         bPowerUp.Enabled = true;
                     }
-                    mCabelChanged = false;
+                    mCableChanged = false;
                 }
                 //could be auto-off
                 if (triggerStatus.Contains("COMPLETE"))
@@ -666,7 +666,7 @@ namespace TestMonkey
                 }
             }
         }
-#endregion // Funcitons for UI Event Handlers
+#endregion // Functions for UI Event Handlers
 
 
 
@@ -716,7 +716,7 @@ namespace TestMonkey
                 this.Cursor = Cursors.WaitCursor;
                 ShowSyncDialog();
 
-                mModule.ScriptLineSent += new TorridonPowerModule.ScriptLineSent_Handler(mDevice_ScriptLineSent);
+                mModule.ScriptLineSent += new TorridonPowerModule.ScriptLineSent_Handler(mModule_ScriptLineSent);
 
                 mModule.Model_GetPortData();
                 UpdateAllMeasurements();

@@ -99,7 +99,7 @@ namespace Renmeza.Torridon.ModuleSelector {
         //==============================================================================================================================
 
         #region Abstracts for loading the Settings Screen
-        public abstract void SoftwareUpdateSearchRequest( bool WaitingFroResponse );
+        public abstract void SoftwareUpdateSearchRequest( bool WaitingForResponse );
         public abstract void OpenUpdater();
         public abstract void ShowSettingsScreen( Form OriginalScreen );
         protected abstract void SetScreenSettings( Object Type = null );
