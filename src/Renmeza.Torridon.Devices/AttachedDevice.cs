@@ -144,7 +144,7 @@ namespace Renmeza.Torridon.Devices
             if (mConnectionOpen) return true;
 
             //Close out some comms
-            if (mTerminalComms != null) //Tidy up the old, if its not usded
+            if (mTerminalComms != null) //Tidy up the old, if its not used
             {
                 mTerminalComms.Close();
                 mTerminalComms = null;

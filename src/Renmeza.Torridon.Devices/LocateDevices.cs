@@ -265,7 +265,7 @@ namespace Renmeza.Torridon.Devices
         object mAttachedDevicesLock;
         object mKnownUsbPathsLock;
         object mKnownSerialPortsLock;
-        object mUdpIdentitfyLock;
+        object mUdpIdentifyLock;
         object mSerialLock;
         object mPingLock;
         object mFailedTargetsLock;
@@ -332,7 +332,7 @@ namespace Renmeza.Torridon.Devices
             mFailedTargetsLock = new object();
             mKnownUsbPathsLock = new object();
             mKnownSerialPortsLock = new object();
-            mUdpIdentitfyLock = new object();
+            mUdpIdentifyLock = new object();
             mSerialLock = new object();
             mPingLock = new object();
             mStartScansLock = new object();
@@ -910,7 +910,7 @@ namespace Renmeza.Torridon.Devices
                 Object ScanLock = new Object();
 
                 ++mEthernetScanCounter;
-                StopBroadcastListners();
+                StopBroadcastListeners();
 
                 //Update the dictionary of known IPs
                 lock (ScanLock)
@@ -1062,7 +1062,7 @@ namespace Renmeza.Torridon.Devices
             }
         }
 
-        private void StopBroadcastListners()
+        private void StopBroadcastListeners()
         {
             //Close the UDP sockets BEFORE working with the list of active devices and waiting for any other threads to stop		
             //(so any pending AsyncCallbacks will complete && no further packets will be processed after we make changes)
@@ -1076,7 +1076,7 @@ namespace Renmeza.Torridon.Devices
             }
         }
 
-        private bool IsUdpRecieveRunning()
+        private bool IsUdpReceiveRunning()
         {
             for (int i = 0; i < mUdp.UdpClients.Count; ++i)
             {
@@ -1266,11 +1266,11 @@ namespace Renmeza.Torridon.Devices
             }
 
             //Start by removing any existing sub devices known to the controller
-            AttachedDevice[] exisitingDevices = FindChildren(ParentArrayController);
-            for (int ix = exisitingDevices.Length - 1; ix >= 0; --ix)
+            AttachedDevice[] existingDevices = FindChildren(ParentArrayController);
+            for (int ix = existingDevices.Length - 1; ix >= 0; --ix)
             {
                 //Cleanly handle disappeared devices
-                DeviceConnectionLost(EnumeratedDeviceTarget.CommsType.ArrayController, exisitingDevices[ix].DeviceTarget.Address, ParentArrayController.IdentityInfo.PrimarySerialNumber);
+                DeviceConnectionLost(EnumeratedDeviceTarget.CommsType.ArrayController, existingDevices[ix].DeviceTarget.Address, ParentArrayController.IdentityInfo.PrimarySerialNumber);
             }
             if (Worker != null && Worker.CancellationPending) { return; }
 
@@ -2297,12 +2297,12 @@ namespace Renmeza.Torridon.Devices
         /// <summary>
         /// Parse the response of a UDP discovery request
         /// </summary>
-        /// <param name="RecievedContent"></param>
+        /// <param name="ReceivedContent"></param>
         /// <param name="IpAddress"></param>
         /// <returns></returns>
-        AttachedDevice IdentifyEthernetDevice(byte[] RecievedContent, string IpAddress)
+        AttachedDevice IdentifyEthernetDevice(byte[] ReceivedContent, string IpAddress)
         {
-            lock (mUdpIdentitfyLock)
+            lock (mUdpIdentifyLock)
             {
                 List<UdpLine> Lines = new List<UdpLine>();
                 int Index;
@@ -2317,9 +2317,9 @@ namespace Renmeza.Torridon.Devices
                 UdpLine thisLine = new UdpLine();
                 Int32 count = 0;
                 bool typeFound = false;
-                while (start < RecievedContent.Length)
+                while (start < ReceivedContent.Length)
                 {
-                    if (start + 1 < RecievedContent.Length && RecievedContent[start] == 13 && RecievedContent[start + 1] == 10)
+                    if (start + 1 < ReceivedContent.Length && ReceivedContent[start] == 13 && ReceivedContent[start + 1] == 10)
                     {
                         if (count > 1)
                         {
@@ -2350,12 +2350,12 @@ namespace Renmeza.Torridon.Devices
 
                     if (typeFound)
                     {
-                        thisLine.Key = RecievedContent[start];
+                        thisLine.Key = ReceivedContent[start];
                         typeFound = false;
                     }
                     else
                     {
-                        buffer.Add(RecievedContent[start]);
+                        buffer.Add(ReceivedContent[start]);
                     }
                     start++;
                 }
@@ -3553,7 +3553,7 @@ namespace Renmeza.Torridon.Devices
             {
                 if (Info.SupportsUdp != UdpSupported.No)
                 {
-                    if (!IsUdpRecieveRunning())
+                    if (!IsUdpReceiveRunning())
                     {
                         AttachedDevice UdpDevice = LocateUdpDevice(Address);	//Handles and decodes UDP responses
                         if (UdpDevice != null)
@@ -3774,7 +3774,7 @@ namespace Renmeza.Torridon.Devices
             }
             finally
             {
-                StopBroadcastListners();
+                StopBroadcastListeners();
             }
         }
 
@@ -4095,7 +4095,7 @@ namespace Renmeza.Torridon.Devices
 
             //Close the UDP sockets BEFORE working with the list of active devices and waiting for any other threads to stop		
             //(so any pending AsyncCallbacks will complete && no further packets will be processed after we make changes)
-            StopBroadcastListners();
+            StopBroadcastListeners();
 
             //Forget any previous UDP clients
             mUdp.UdpClients.Clear();
