@@ -54,11 +54,11 @@ namespace Renmeza.Torridon.ModuleSelector {
             public int portNo;
             public Form splashScreen;
 
-            public CommandLineDevice(string iPAddress, string controller, int potrNo)
+            public CommandLineDevice(string iPAddress, string controller, int portNo)
             {
                 this.iPAddress = iPAddress;
                 this.controller = controller;
-                this.portNo = potrNo;
+                this.portNo = portNo;
                 splashScreen = null;
             }
         }
@@ -799,16 +799,16 @@ namespace Renmeza.Torridon.ModuleSelector {
                     }
             }
 
-            ScanStautus ConnectionTryCount = mDevLocator.GetStatusOfScan();
+            ScanStautus LocatorScanState = mDevLocator.GetStatusOfScan();
 
-            while ( ! Worker.CancellationPending && ( ConnectionTryCount == ScanStautus.Running || Delay > 0 ) )
+            while ( ! Worker.CancellationPending && ( LocatorScanState == ScanStautus.Running || Delay > 0 ) )
             {
                 Thread.Sleep( 100 );
 
-                if ( ConnectionTryCount != ScanStautus.Running )
+                if ( LocatorScanState != ScanStautus.Running )
                     Delay -= 100; // Once the Module has been acquired subtract out ms from the delay
 
-                ConnectionTryCount = mDevLocator.GetStatusOfScan();
+                LocatorScanState = mDevLocator.GetStatusOfScan();
             }
 
             mDevLocator.StopScans( false );

@@ -416,7 +416,7 @@ namespace Renmeza.Torridon.ModuleSelector
             }
 
             // Ensure we have a product list item to store test results in
-            if (!ModuleUpdatesHandler.DeviceUpdates.ContainsKey((string)Parameters))
+            if (!ModuleUpdatesHandler.DeviceUpdates.ContainsKey(ProductNumber))
                 ModuleUpdatesHandler.DeviceUpdates.TryAdd(ProductNumber, new Dictionary<string, ModuleUpdateInfo>());
 
             Dictionary<string, ModuleUpdateInfo> NewUpdatesForProduct = ModuleUpdatesHandler.DeviceUpdates[ProductNumber];

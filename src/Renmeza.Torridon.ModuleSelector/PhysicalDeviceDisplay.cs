@@ -26,7 +26,7 @@ namespace Renmeza.Torridon.ModuleSelector
         bool mIgnoreListEvents;
         bool mFavouriteNodeUpdating;
 
-        int mFavoutiteColumn, mUpdateColumn, mPrimarySerialColumn, mEnclosurePositionColumn, mTypeColumn, mConnectionColumn, mFixSerialColumn, mIpColumn, mNetBiosColumn, mAliasColumn, mPartNumberColumn, mFirmwareColumn, mSerialPortColumn, mFpgaColumn;
+        int mFavouriteColumn, mUpdateColumn, mPrimarySerialColumn, mEnclosurePositionColumn, mTypeColumn, mConnectionColumn, mFixSerialColumn, mIpColumn, mNetBiosColumn, mAliasColumn, mPartNumberColumn, mFirmwareColumn, mSerialPortColumn, mFpgaColumn;
 
         int mLockedUsbDevices, mLockedSerialDevices;
         EnumeratedDeviceTarget.CommsType[] mUserPrefOrder;
@@ -309,18 +309,18 @@ namespace Renmeza.Torridon.ModuleSelector
                 mGrid.Columns[mTypeColumn].Width += RemainingSpace;
             }
 
-            DataGridViewColumn laColumn = null;
+            DataGridViewColumn lastColumn = null;
 
             foreach (DataGridViewColumn Col in mGrid.Columns)
             {
                 if (Col.Visible)
                 {
-                    laColumn = Col;
+                    lastColumn = Col;
                 }
             }
 
-            laColumn.MinimumWidth = laColumn.Width;
-            laColumn.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+            lastColumn.MinimumWidth = lastColumn.Width;
+            lastColumn.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         }
 
 
@@ -346,7 +346,7 @@ namespace Renmeza.Torridon.ModuleSelector
 
         internal void SyncColumnPositions()
         {
-            mFavoutiteColumn = mGrid.Columns["colFavourite"].Index;
+            mFavouriteColumn = mGrid.Columns["colFavourite"].Index;
             mUpdateColumn = mGrid.Columns["colUpdate"].Index;
             mPrimarySerialColumn = mGrid.Columns["colPrimarySerial"].Index;
             mEnclosurePositionColumn = mGrid.Columns["colEnclosurePosition"].Index;
@@ -466,13 +466,13 @@ namespace Renmeza.Torridon.ModuleSelector
             //Favourites
             if (mFavouriteDevices.ContainsKey(PrimaryIdentifier))
             {
-                Node.Cells[mFavoutiteColumn].Value = Resources.Favourite;
-                Node.Cells[mFavoutiteColumn].ToolTipText = FAVOURITE_TIP;
+                Node.Cells[mFavouriteColumn].Value = Resources.Favourite;
+                Node.Cells[mFavouriteColumn].ToolTipText = FAVOURITE_TIP;
             }
             else
             {
-                Node.Cells[mFavoutiteColumn].Value = Resources.NotFavourite;
-                Node.Cells[mFavoutiteColumn].ToolTipText = NON_FAVOURITE_TIP;
+                Node.Cells[mFavouriteColumn].Value = Resources.NotFavourite;
+                Node.Cells[mFavouriteColumn].ToolTipText = NON_FAVOURITE_TIP;
             }
 
             Node.Cells[mTypeColumn].Value = Device.IdentityInfo.Name;
@@ -502,8 +502,8 @@ namespace Renmeza.Torridon.ModuleSelector
 
             try
             {
-                Node.Cells[mFavoutiteColumn].Value = Resources.Blank;
-                Node.Cells[mFavoutiteColumn].ToolTipText = "";
+                Node.Cells[mFavouriteColumn].Value = Resources.Blank;
+                Node.Cells[mFavouriteColumn].ToolTipText = "";
                 Node.Cells[mUpdateColumn].Value = Resources.Locked;
                 Node.Cells[mUpdateColumn].ToolTipText = "Device is Already in Use";
                 mShowUpdatesColumn = true;
@@ -546,19 +546,19 @@ namespace Renmeza.Torridon.ModuleSelector
             {
                 if (mFavouriteDevices.ContainsKey(Device.IdentityInfo.PrimarySerialNumber))
                 {
-                    Node.Cells[mFavoutiteColumn].Value = Resources.Favourite;
-                    Node.Cells[mFavoutiteColumn].ToolTipText = FAVOURITE_TIP;
+                    Node.Cells[mFavouriteColumn].Value = Resources.Favourite;
+                    Node.Cells[mFavouriteColumn].ToolTipText = FAVOURITE_TIP;
                 }
                 else
                 {
-                    Node.Cells[mFavoutiteColumn].Value = Resources.NotFavourite;
-                    Node.Cells[mFavoutiteColumn].ToolTipText = NON_FAVOURITE_TIP;
+                    Node.Cells[mFavouriteColumn].Value = Resources.NotFavourite;
+                    Node.Cells[mFavouriteColumn].ToolTipText = NON_FAVOURITE_TIP;
                 }
             } else
             {
                 //Handle listed subdevice
-                Node.Cells[mFavoutiteColumn].Value = Resources.Blank;
-                Node.Cells[mFavoutiteColumn].ToolTipText = "";
+                Node.Cells[mFavouriteColumn].Value = Resources.Blank;
+                Node.Cells[mFavouriteColumn].ToolTipText = "";
             }
            
 
