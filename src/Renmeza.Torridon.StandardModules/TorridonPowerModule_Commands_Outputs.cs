@@ -4,7 +4,6 @@ namespace Renmeza.Torridon.StandardModules {
     using System.Reflection;
     using System.Collections.Generic;
     using Renmeza.Torridon.Helpers;
-    using CSVTools;
     using System.Globalization;
 
     public partial class TorridonPowerModule : ITorridonBaseModule {

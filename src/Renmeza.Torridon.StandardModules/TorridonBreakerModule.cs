@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CSVTools;
 using System.Globalization;
 using Renmeza.Torridon.Helpers;
 using Renmeza.Torridon.Terminal;
