@@ -219,11 +219,3 @@ namespace Renmeza.Controls.TreeGrid
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
-
-namespace Renmeza.Torridon.Controls.TreeGridView
-{
-    /// <summary>The tree grid's header, imported by PowerMainScreen under the alias Header; nothing else uses it</summary>
-    public static class Header
-    {
-    }
-}

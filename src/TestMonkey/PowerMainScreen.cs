@@ -12,7 +12,6 @@ using Renmeza.Torridon.LookAndFeel;
 using Renmeza.Torridon.Devices;
 using Renmeza.Torridon.Controls;
 using Renmeza.Torridon.StandardModules;
-using Header = Renmeza.Torridon.Controls.TreeGridView.Header;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Renmeza.Torridon.ModuleSelector;
