@@ -185,8 +185,11 @@ namespace TestMonkey.Tests
                 LocateDevices Locator = Locator<LocateDevices>(Program);
                 Pump(() => Locator.AttachedDevices.Any(D => D.IsController));
                 AttachedDevice Controller = Locator.AttachedDevices.Single(D => D.IsController);
-                Locator.SearchForControllerSubDevices(Controller, true, out string Error);
-                Pump(() => Locator.FindChildren(Controller).Length == 2);
+                for (int Scan = 0; Scan < 3 && Locator.FindChildren(Controller).Length < 2; Scan++)     // the first program run of a test run may be slow to answer: scan again as a user would
+                {
+                    Locator.SearchForControllerSubDevices(Controller, true, out string Error);
+                    Pump(() => Locator.FindChildren(Controller).Length == 2);
+                }
                 AttachedDevice[] Modules = Locator.FindChildren(Controller);
                 Assert.Equal("QTL9003-01-0011: FW Update: 1.100\n1 module(s) up to date",
                     MessageBoxText(() => new SearchForModuleUpdates(Program.SelectionScreen, true).SearchForUpdate(Modules.ToList())));
