@@ -768,17 +768,7 @@ port.mPatternPoints;
                 {
                     if (output != null && output.Count == 1)
                     {
-                        if (output[0].Trim().ToLower().IndexOf("ok") == 0)
-                        {
-                            if (output[0].Trim().ToLower().IndexOf("ok") != 0)
-                            {
-                                response.Status = CommandResponse_Status.Invalid;
-                                response.ErrorCode = -1;
-                                response.Message = "Invalid response from device";
-                            }
-
-                        }
-                        else
+                        if (output[0].Trim().ToLower().IndexOf("ok") != 0)
                         {
                             response.Status = CommandResponse_Status.Invalid;
                             response.ErrorCode = -1;
